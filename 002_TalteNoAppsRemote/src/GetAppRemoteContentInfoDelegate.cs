@@ -1,0 +1,11 @@
+using System.Threading;
+using TalteNo.Core.CSharp;
+
+namespace TalteNo.Apps.Remote
+{
+    /// <summary>
+    /// Returns the package info for a version's full content; each listed failure goes to its own
+    /// handler.
+    /// </summary>
+    public delegate AppRemotePackageInfo GetAppRemoteContentInfoDelegate(AppRemote appRemote, AppVersionId versionId, AppLicenseSecret? licenseSecret, AppPassword? password, CancellationToken cancellationToken, HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound, HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword, HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey, HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+}

@@ -1,0 +1,28 @@
+using System;
+using TalteNo.Core.CSharp;
+
+namespace TalteNo.Network
+{
+    public partial class GetHttpResponse
+    {
+        private void LogTrace(string message, Exception exception = null)
+        {
+            Log(new LogMessage(message, LogMessageType.Trace, exception));
+        }
+
+        private void LogInfo(string message, Exception exception = null)
+        {
+            Log(new LogMessage(message, LogMessageType.Info, exception));
+        }
+
+        private void LogWarning(string message, Exception exception = null)
+        {
+            Log(new LogMessage(message, LogMessageType.Warning, exception));
+        }
+
+        private void LogError(string message, Exception exception = null)
+        {
+            Log(new LogMessage(message, LogMessageType.Error, exception));
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using TalteNo.Core.CSharp;
+
+namespace TalteNo.Apps
+{
+    /// <summary>
+    /// Wraps a plain password; null is rejected by the constructor and empty by Validate.
+    /// </summary>
+    public struct AppPassword : IValidatedStruct
+    {
+        public static string Validate(string value)
+        {
+            // Only the exact empty string is refused; whitespace-only passwords pass.
+            if (value == string.Empty)
+            {
+                return "Value cannot be empty.";
+            }
+
+            return null;
+        }
+
+        public string Value { get; }
+
+        public bool IsValid { get; }
+
+        public AppPassword(string v)
+        {
+            this = default(AppPassword);
+
+            Arg.IsNotNull(v, nameof(v));
+            {
+                string __validationError = Validate(v);
+                if (__validationError != null)
+                {
+                    throw new ValidationFailed(__validationError);
+                }
+            }
+            Value = v;
+            IsValid = true;
+        }
+
+        /// <summary>
+        /// Implicit conversion lets the password be passed where a string is expected; on a default
+        /// instance this yields null.
+        /// </summary>
+        public static implicit operator string(AppPassword @this)
+        {
+            return @this.Value;
+        }
+
+        public override string ToString()
+        {
+            return Value.ToString();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using TalteNo.Core.CSharp;
+using TalteNo.Core.IO;
+
+namespace TalteNo.Apps
+{
+    /// <summary>
+    /// Passing null clears the last installed version. A missing root dir or denied access each go
+    /// to their own handler.
+    /// </summary>
+    public delegate object SetAppLastInstalledVersionIdDelegate(App app, AppVersionId? value, HandleExceptionDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist, HandleExceptionDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir);
+}
