@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Autofac;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
 using TalteNo.Core.IO;
@@ -107,13 +108,13 @@ namespace TalteNo.Librsync
             
             switch (GetCurrentPlatformType())
             {
-                case PlatformType.Windows64:
+                case PlatformType.Win64:
                     nativePatch = GetNativePatchDelegate(
                         rsync_win_x64_rs_rdiff_patch,
                         librsync_win_x64_rs_rdiff_patch);
                     break;
 
-                case PlatformType.Windows32:
+                case PlatformType.Win32:
                     nativePatch = GetNativePatchDelegate(
                         rsync_win_x86_rs_rdiff_patch,
                         librsync_win_x86_rs_rdiff_patch);
@@ -131,7 +132,7 @@ namespace TalteNo.Librsync
                         librsync_linux_x86_rs_rdiff_patch);
                     break;
 
-                case PlatformType.OsX64:
+                case PlatformType.Osx64:
                     nativePatch = GetNativePatchDelegate(
                         rsync_osx_x64_rs_rdiff_patch,
                         librsync_osx_x64_rs_rdiff_patch,
@@ -155,13 +156,13 @@ namespace TalteNo.Librsync
             {
                 case PlatformType.Linux64:
                 case PlatformType.Linux32:
-                case PlatformType.OsX64:
+                case PlatformType.Osx64:
                     platformPath = (string) path;
                     platformDiffPath = (string) diffPath;
                     platformTargetPath = (string) targetPath;
                     break;
-                case PlatformType.Windows64:
-                case PlatformType.Windows32:
+                case PlatformType.Win64:
+                case PlatformType.Win32:
                     // The "\\?\" prefix lifts the 260-character path limit on Windows. It also
                     // turns off path normalization, so forward slashes must become backslashes
                     // first. For example, "C:/a/b" becomes "\\?\C:\a\b".
@@ -379,7 +380,7 @@ namespace TalteNo.Librsync
 
         private void LogInfo(string message, Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, Exception exception = null)

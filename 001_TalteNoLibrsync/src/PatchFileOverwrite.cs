@@ -1,4 +1,5 @@
 using System;
+using Autofac;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
 using TalteNo.Core.IO;
@@ -198,7 +199,7 @@ namespace TalteNo.Librsync
 
         private void LogInfo(string message, Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, Exception exception = null)

@@ -57,10 +57,12 @@ namespace TalteNo.LibTurboPatch
             // ArgumentOutOfRangeException, which the caller sees wrapped in FunctionFatalError.
             switch (GetCurrentPlatformType())
             {
-                case PlatformType.Linux:
+                case PlatformType.Linux64:
+                case PlatformType.Linux32:
                     nativePatch = GetNativePatchDelegate(turbopatch_linux_x64_tb_patch);
                     break;
-                case PlatformType.Windows:
+                case PlatformType.Win64:
+                case PlatformType.Win32:
                     nativePatch = GetNativePatchDelegate(turbopatch_win_x64_tb_patch);
                     break;
                 default:
@@ -304,7 +306,7 @@ namespace TalteNo.LibTurboPatch
 
         private void LogInfo(string message, Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, Exception exception = null)

@@ -1,5 +1,6 @@
 using TalteNo.Core.CSharp;
 using System;
+using Autofac;
 using System.IO;
 using System.Threading;
 

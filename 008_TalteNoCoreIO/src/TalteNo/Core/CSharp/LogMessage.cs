@@ -1,0 +1,28 @@
+using System;
+
+namespace TalteNo.Core.CSharp
+{
+    /// <summary>
+    /// One log entry: its text, its severity and the exception it tells of, if any.
+    /// </summary>
+    public struct LogMessage
+    {
+        public string Message { get; }
+
+        public LogMessageType Type { get; }
+
+        public Exception Exception { get; }
+
+        public LogMessage(string message, LogMessageType type, Exception exception = null)
+        {
+            Message = message;
+            Type = type;
+            Exception = exception;
+        }
+
+        public override string ToString()
+        {
+            return "[" + Type + "] " + Message + (Exception != null ? Environment.NewLine + Exception : "");
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalteNo.Core.CSharp
+{
+    /// <summary>
+    /// Reports the progress of a running function.
+    /// </summary>
+    public delegate void ReportProgressDelegate<in T>(T progress);
+}
