@@ -43,7 +43,7 @@ namespace TalteNo.Apps.Remote
 
         public bool IsValid { get; }
 
-		public AppRemoteActionConditionInfo([CanBeNull] AppRemoteActionAndConditionInfo? and, [CanBeNull] AppRemoteActionOrConditionInfo? or, [CanBeNull] AppRemoteActionFileDoesNotExistConditionInfo? fileDoesNotExist, [CanBeNull] AppRemoteActionRegistryKeyValueExistsConditionInfo? registryKeyValueExists, [CanBeNull] AppRemoteActionRegistryKeyValueDoesNotExistConditionInfo? registryKeyValueDoesNotExist, [CanBeNull] AppRemoteActionRegistryKeyValueDataIsGreaterThanConditionInfo? registryKeyValueDataIsGreaterThan, [CanBeNull] AppRemoteActionRegistryKeyValueDataIsLessThanConditionInfo? registryKeyValueDataIsLessThan)
+		public AppRemoteActionConditionInfo([CanBeNull] AppRemoteActionAndConditionInfo? and = null, [CanBeNull] AppRemoteActionOrConditionInfo? or = null, [CanBeNull] AppRemoteActionFileDoesNotExistConditionInfo? fileDoesNotExist = null, [CanBeNull] AppRemoteActionRegistryKeyValueExistsConditionInfo? registryKeyValueExists = null, [CanBeNull] AppRemoteActionRegistryKeyValueDoesNotExistConditionInfo? registryKeyValueDoesNotExist = null, [CanBeNull] AppRemoteActionRegistryKeyValueDataIsGreaterThanConditionInfo? registryKeyValueDataIsGreaterThan = null, [CanBeNull] AppRemoteActionRegistryKeyValueDataIsLessThanConditionInfo? registryKeyValueDataIsLessThan = null)
         {
             // Each nullable slot is checked on its own before the combined check runs. Null slots
             // are passed along as they are.

@@ -18,7 +18,7 @@ namespace TalteNo.Apps.Remote
             return null;
         }
 
-        public AppRemoteActionStepInfo(AppRemoteActionDownloadFileStepInfo? downloadFile, AppRemoteActionExecuteFileStepInfo? executeFile, AppRemoteActionRemoveRegistryKeyStepInfo? removeRegistryKey)
+        public AppRemoteActionStepInfo(AppRemoteActionDownloadFileStepInfo? downloadFile = null, AppRemoteActionExecuteFileStepInfo? executeFile = null, AppRemoteActionRemoveRegistryKeyStepInfo? removeRegistryKey = null)
             : this()
         {
             // Each optional part is checked on its own before the combined Validate runs.

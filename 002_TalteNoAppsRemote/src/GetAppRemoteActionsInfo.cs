@@ -27,7 +27,7 @@ namespace TalteNo.Apps.Remote
             // or step type, or unparsable registry data, fails the entire call rather than only
             // that action.
             var appActionInfo = rawActions.Actions.Select(rawAction => new AppRemoteActionInfo(
-                ident: new Text(rawAction.Ident),
+                id: new Text(rawAction.Ident),
                 triggers: rawAction.Triggers.Select(ParseTriggerInfo).AsImmutable(),
                 conditionLoopConfig: ParseConditionLoopConfig(rawAction.ConditionLoopConfig),
                 condition: ParseConditionInfo(rawAction.Condition),
@@ -97,13 +97,13 @@ namespace TalteNo.Apps.Remote
             {
                 return new AppRemoteActionConditionInfo(
                     fileDoesNotExist: new AppRemoteActionFileDoesNotExistConditionInfo(
-                        filePath: new Text(rawCondition.FilePath)));
+                        filePathTemplate: new Text(rawCondition.FilePath)));
             }
 
             if (rawCondition.Type == "registry-key-value-exist")
             {
                 return new AppRemoteActionConditionInfo(
-                    registryKeyValueExist: new AppRemoteActionRegistryKeyValueExistsConditionInfo(
+                    registryKeyValueExists: new AppRemoteActionRegistryKeyValueExistsConditionInfo(
                         registryKeyPath: new Text(rawCondition.RegistryKeyPath),
                         registryKeyValueName: new Text(rawCondition.RegistryKeyValueName)));
             }
@@ -111,7 +111,7 @@ namespace TalteNo.Apps.Remote
             if (rawCondition.Type == "registry-key-value-not-exist")
             {
                 return new AppRemoteActionConditionInfo(
-                    registryKeyValueNotExist: new AppRemoteActionRegistryKeyValueDoesNotExistConditionInfo(
+                    registryKeyValueDoesNotExist: new AppRemoteActionRegistryKeyValueDoesNotExistConditionInfo(
                         registryKeyPath: new Text(rawCondition.RegistryKeyPath),
                         registryKeyValueName: new Text(rawCondition.RegistryKeyValueName)));
             }
@@ -119,19 +119,19 @@ namespace TalteNo.Apps.Remote
             if (rawCondition.Type == "registry-key-value-data-greater-than")
             {
                 return new AppRemoteActionConditionInfo(
-                    registryKeyValueDataGreaterThan: new AppRemoteActionRegistryKeyValueDataIsGreaterThanConditionInfo(
+                    registryKeyValueDataIsGreaterThan: new AppRemoteActionRegistryKeyValueDataIsGreaterThanConditionInfo(
                         registryKeyPath: new Text(rawCondition.RegistryKeyPath),
                         registryKeyValueName: new Text(rawCondition.RegistryKeyValueName),
-                        registryValueDataInt: int.Parse(rawCondition.RegistryKeyValueData)));
+                        registryKeyValueDataAsNumber: int.Parse(rawCondition.RegistryKeyValueData)));
             }
 
             if (rawCondition.Type == "registry-key-value-data-less-than")
             {
                 return new AppRemoteActionConditionInfo(
-                    registryKeyValueDataLessThan: new AppRemoteActionRegistryKeyValueDataIsLessThanConditionInfo(
+                    registryKeyValueDataIsLessThan: new AppRemoteActionRegistryKeyValueDataIsLessThanConditionInfo(
                         registryKeyPath: new Text(rawCondition.RegistryKeyPath),
                         registryKeyValueName: new Text(rawCondition.RegistryKeyValueName),
-                        registryValueDataInt: int.Parse(rawCondition.RegistryKeyValueData)));
+                        registryKeyValueDataAsNumber: int.Parse(rawCondition.RegistryKeyValueData)));
             }
 
             throw new UnpredictedCondition("Unknown action condition type: " + rawCondition.Type);
@@ -146,8 +146,8 @@ namespace TalteNo.Apps.Remote
 
                 return new AppRemoteActionStepInfo(
                     executeFile: new AppRemoteActionExecuteFileStepInfo(
-                        filePath: filePath,
-                        processArgs: rawStep.FileProcessArgs.Select(x => new Text(x)).AsImmutable()));
+                        filePathTemplate: filePath,
+                        fileProcessArgsTemplate: rawStep.FileProcessArgs.Select(x => new Text(x)).AsImmutable()));
             }
 
             if (rawStep.Type == "download-file")
@@ -156,8 +156,8 @@ namespace TalteNo.Apps.Remote
 
                 return new AppRemoteActionStepInfo(
                     downloadFile: new AppRemoteActionDownloadFileStepInfo(
-                        fileUrls: rawStep.FileUrls.Select(x => new Text(x)).AsImmutable(),
-                        destinationPath: filePath));
+                        fileSources: rawStep.FileUrls.Select(x => new Text(x)).AsImmutable(),
+                        filePathTemplate: filePath));
             }
 
             if (rawStep.Type == "remove-registry-key")

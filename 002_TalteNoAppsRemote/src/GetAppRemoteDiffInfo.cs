@@ -11,6 +11,7 @@ using TalteNo.Core.CSharp;
 using TalteNo.Core.IO;
 using TalteNo.Core.IO.Hashing;
 using TalteNo.Network;
+using Timeout = TalteNo.Core.Timeout;
 
 namespace TalteNo.Apps.Remote
 {
@@ -137,12 +138,12 @@ namespace TalteNo.Apps.Remote
             // get no file info.
             IEnumerable<AppRemotePackageFileInfo> addedFiles = raw.AddedFiles
                 .Where(x => !string.IsNullOrEmpty(x) && !x.EndsWith("/"))
-                .Select(x => GetDataFileInfo(x, versionPatchLinkId));
+                .Select(x => (AppRemotePackageFileInfo) GetDataFileInfo(x, versionPatchLinkId));
 
             ImmutableArray<string> unchangedFiles = raw.UnchangedFiles;
             IEnumerable<AppRemotePackageFileInfo> modifiedFiles = raw.ModifiedFiles
                 .Where(x => !string.IsNullOrEmpty(x) && !x.EndsWith("/"))
-                .Select(x => GetPatchFileInfo(x, unchangedFiles.Contains(x), versionPatchLinkId));
+                .Select(x => (AppRemotePackageFileInfo) GetPatchFileInfo(x, unchangedFiles.Contains(x), versionPatchLinkId));
 
             var packageSize = new BytesCount(raw.Size);
 

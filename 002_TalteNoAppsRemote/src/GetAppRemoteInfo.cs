@@ -10,6 +10,8 @@ using TalteNo.Network;
 
 namespace TalteNo.Apps.Remote
 {
+    using App = TalteNo.Api.Models.App;
+
     /// <summary>
     /// Reads an app's remote details from the API and caches them on the AppRemote object.
     /// </summary>

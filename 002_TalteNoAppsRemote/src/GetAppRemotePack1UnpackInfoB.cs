@@ -1,3 +1,4 @@
+using Autofac;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
 using TalteNo.Network;

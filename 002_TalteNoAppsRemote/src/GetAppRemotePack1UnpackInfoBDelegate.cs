@@ -9,5 +9,5 @@ namespace TalteNo.Apps.Remote
     /// Downloads Pack1 meta from the listed URLs and builds the unpack info; authHeaderValue may be
     /// null, and auth key failures go to their handlers.
     /// </summary>
-    public delegate AppRemotePack1UnpackInfo GetAppRemotePack1UnpackInfoBDelegate(ImmutableArray<HttpAddress> metaUrls, AppRemotePack1UnpackPassword password, Text? authHeaderValue, CancellationToken cancellationToken, HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey, HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+    public delegate AppRemotePack1UnpackInfo GetAppRemotePack1UnpackInfoBDelegate(ImmutableArray<HttpAddress> metaUrls, AppRemotePack1UnpackPassword password, Text? authHeaderValue, CancellationToken cancellationToken, HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null, HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null);
 }

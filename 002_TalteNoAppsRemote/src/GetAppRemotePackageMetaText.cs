@@ -1,8 +1,10 @@
+using Autofac;
 using TalteNo.Network;
 using System;
 using System.Net;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
+using HttpRequestHeader = TalteNo.Network.HttpRequestHeader;
 
 namespace TalteNo.Apps.Remote
 {

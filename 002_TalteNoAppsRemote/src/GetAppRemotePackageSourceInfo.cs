@@ -1,3 +1,4 @@
+using Autofac;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using Autofac;
 using TalteNo.Api.Models;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;

@@ -13,5 +13,5 @@ namespace TalteNo.Apps.Remote
         AppVersionId versionId,
         AppPath path,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound);
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null);
 }

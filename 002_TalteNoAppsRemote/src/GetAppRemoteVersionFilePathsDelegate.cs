@@ -12,5 +12,5 @@ namespace TalteNo.Apps.Remote
         AppRemote appRemote,
         AppVersionId versionId,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound);
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null);
 }

@@ -7,6 +7,7 @@ namespace TalteNo.Apps.Remote
     using TalteNo.Api.Models;
     using TalteNo.Core;
     using TalteNo.Core.CSharp;
+    using Timeout = TalteNo.Core.Timeout;
 
     /// <summary>
     /// Reads label, changelog and start command for a remote version from the API and caches the
@@ -55,8 +56,8 @@ namespace TalteNo.Apps.Remote
             // @formatter:off
             var metaInfo = new AppRemoteVersionMetaInfo(
                 label: new Text(rawData.Label),
-                changelog: rawData.Changelog == null ? (Text?)null : new Text(rawData.Changelog),
-                appStartInfo: GetAppStartInfo(rawData));
+                changes: rawData.Changelog == null ? (Text?)null : new Text(rawData.Changelog),
+                startInfo: GetAppStartInfo(rawData));
             // @formatter:on
 
             cache[versionId] = metaInfo;

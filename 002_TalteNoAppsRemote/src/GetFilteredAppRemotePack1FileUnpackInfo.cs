@@ -1,5 +1,6 @@
 namespace TalteNo.Apps.Remote
 {
+    using Autofac;
     using System;
     using TalteNo.Api;
     using TalteNo.Network;

@@ -1,5 +1,6 @@
 namespace TalteNo.Apps.Remote
 {
+    using Autofac;
     using System;
     using System.Linq;
     using TalteNo.Api;

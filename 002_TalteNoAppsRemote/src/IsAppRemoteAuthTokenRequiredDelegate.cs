@@ -8,5 +8,5 @@ namespace TalteNo.Apps.Remote
     /// Tells whether the remote needs an auth token; an unknown remote is passed to the handler.
     /// </summary>
     public delegate bool IsAppRemoteAuthTokenRequiredDelegate(AppRemote appRemote, CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound);
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null);
 }

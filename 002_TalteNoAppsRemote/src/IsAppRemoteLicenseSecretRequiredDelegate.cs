@@ -9,5 +9,5 @@ namespace TalteNo.Apps.Remote
     /// decides the result.
     /// </summary>
     public delegate bool IsAppRemoteLicenseSecretRequiredDelegate(AppRemote appRemote, CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound);
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null);
 }

@@ -11,5 +11,5 @@ namespace TalteNo.Apps.Remote
     public delegate bool IsAppRemotePasswordRequiredDelegate(
         AppRemote appRemote,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound);
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null);
 }

@@ -1,3 +1,5 @@
+using Autofac;
+
 namespace TalteNo.Apps.Updating
 {
     /// <summary>
@@ -149,7 +151,7 @@ namespace TalteNo.Apps.Updating
         private void Execute(UpdateAppContext context, System.Threading.CancellationToken cancellationToken)
         {
             var appStartInfo = GetAppRemoteStartInfo.Invoke(context.AppRemote, context.TargetVersionId, cancellationToken);
-            SetAppStartInfo.Invoke(context.App, appStartInfo);
+            SetAppStartInfo.Invoke(context.App, appStartInfo, null);
         }
 
         public TalteNo.Apps.Remote.GetAppRemoteStartInfoDelegate GetAppRemoteStartInfo { get; }
@@ -292,8 +294,8 @@ namespace TalteNo.Apps.Updating
         {
             AppLicenseSecret licenseSecret = ValidateAppLicenseKeyB.Invoke(app, appSecret, licenseKey, cancellationToken);
 
-            SetAppLicenseKeyAndSecret.Invoke(app, licenseKey, licenseSecret);
-            WriteAppMetaDataCache.Invoke(app);
+            SetAppLicenseKeyAndSecret.Invoke(app, licenseKey, licenseSecret, null);
+            WriteAppMetaDataCache.Invoke(app, null);
 
             return licenseSecret;
         }

@@ -16,7 +16,7 @@ namespace TalteNo.Apps.Updating
             string filePathTemplate = appActionFilePathTemplate.Value;
 
             PlatformType platform = GetCurrentPlatformType();
-            if (platform == PlatformType.Windows32 || platform == PlatformType.Windows64)
+            if (platform == PlatformType.Win32 || platform == PlatformType.Win64)
             {
                 filePathTemplate = filePathTemplate.Replace("{%WINDIR%}", Environment.GetEnvironmentVariable("WINDIR"))
                     .Replace("{%CSIDL_SYSTEM%}", Environment.GetEnvironmentVariable("WINDIR") + "/System32");

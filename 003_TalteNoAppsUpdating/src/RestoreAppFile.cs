@@ -71,7 +71,7 @@ namespace TalteNo.Apps.Updating
             {
                 // The size is compared before hashing because it is cheap and rules out most
                 // mismatches without reading the whole file.
-                UInt64 size = GetFileSize.Invoke(filePath, null, e => throw new UnpredictedException(e));
+                BytesCount size = GetFileSize.Invoke(filePath, null, e => throw new UnpredictedException(e));
 
                 if (size != remoteVersionFileInfo.Value.Size.Value)
                 {

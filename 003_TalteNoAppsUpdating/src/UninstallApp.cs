@@ -42,9 +42,9 @@ namespace TalteNo.Apps.Updating
 
                     foreach (AppRemoteActionInfo actionInfo in remoteActionsInfo)
                     {
-                        // Only actions with at least one Uninstall trigger run; an action with no
+                        // Only actions with at least one AppUninstall trigger run; an action with no
                         // triggers is skipped.
-                        if (actionInfo.Triggers.Any(x => x.Type == AppRemoteActionTriggerType.Uninstall))
+                        if (actionInfo.Triggers.Any(x => x.Type == AppRemoteActionTriggerType.AppUninstall))
                         {
                             // Each action has its own catch so that one failing action does not
                             // stop the rest.

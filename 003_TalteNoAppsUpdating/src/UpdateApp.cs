@@ -178,7 +178,7 @@ namespace TalteNo.Apps.Updating
 
             // The remote secret is stored before any checks, because the later lookups of key,
             // password and licence are given the same secret.
-            SetAppSecret(app, appRemote.Secret, e => { throw new UnpredictedException(e); });
+            SetAppSecret(app, appRemote.Secret, e => { throw new UnpredictedException(e); }, null);
 
             bool licenceValidationRequired = IsAppRemoteLicenseSecretRequired(appRemote, cancellationToken);
             bool authRequired = IsAppRemoteAuthTokenRequired(appRemote, cancellationToken);
@@ -267,8 +267,8 @@ namespace TalteNo.Apps.Updating
             bool appRestored = false;
 
             // Each pass restores, plans and applies the update, and the loop ends only when a pass
-            // completes without UpdateAppFailure while the mode is no longer None or auto-repair
-            // is disabled. Example: a first pass in None that succeeds sets Hashes and runs a
+            // completes without UpdateAppFailure while the mode is no longer MetaData or auto-repair
+            // is disabled. Example: a first pass in MetaData that succeeds sets Hashes and runs a
             // second pass, which then ends the loop.
             do
             {
@@ -286,17 +286,17 @@ namespace TalteNo.Apps.Updating
                 AppVersionId? installedAppVersionId = GetAppInstalledVersionId(updateAppContext.App, e =>
                 {
                     throw new UnpredictedException(e);
-                });
+                }, null);
                 // The previous installed version is kept as the last installed version before it
                 // is cleared below. When nothing is installed yet, the last installed value is
                 // left unchanged.
                 if (installedAppVersionId != null) 
                 {
-                    SetAppLastInstalledVersionId(updateAppContext.App, installedAppVersionId, e => { throw new UnpredictedException(e); });
+                    SetAppLastInstalledVersionId(updateAppContext.App, installedAppVersionId, e => { throw new UnpredictedException(e); }, null);
                 }
 
                 // we overwrite installed version because the update progress can change it 
-                SetAppInstalledVersionId(updateAppContext.App, null, e => { throw new UnpredictedException(e); });
+                SetAppInstalledVersionId(updateAppContext.App, null, e => { throw new UnpredictedException(e); }, null);
 
                 // Persists the cleared installed version before files are touched, so a crash
                 // mid-update does not leave metadata claiming a complete version.
@@ -321,12 +321,12 @@ namespace TalteNo.Apps.Updating
                         updateStrategy.DirsToCreate, 
                         e => { throw new UnauthorizedAccessToAppRootDir(); });
 
-                    // A successful pass in None mode is not trusted on its own. Unless
+                    // A successful pass in MetaData mode is not trusted on its own. Unless
                     // PK_PATCHER_DISABLE_AUTOREPAIR is set to any value, the mode is raised to
                     // Hashes and the loop runs once more so files are checked against their
                     // hashes. Setting the variable, or starting in any other mode, ends the loop
                     // after the first successful pass.
-                    if (appValidationMode == AppValidationMode.None && System.Environment.GetEnvironmentVariable("PK_PATCHER_DISABLE_AUTOREPAIR") == null)
+                    if (appValidationMode == AppValidationMode.MetaData && System.Environment.GetEnvironmentVariable("PK_PATCHER_DISABLE_AUTOREPAIR") == null)
                     {
                         appValidationMode = AppValidationMode.Hashes;
                     }
@@ -337,10 +337,10 @@ namespace TalteNo.Apps.Updating
                 }
                 catch (UpdateAppFailure e)
                 {
-                    // On failure the mode steps up one level, None to FileSystem and FileSystem to
+                    // On failure the mode steps up one level, MetaData to FileSystem and FileSystem to
                     // Hashes. Hashes has no higher level, so it stays Hashes, and the next pass
                     // retries with the same mode.
-                    if (appValidationMode == AppValidationMode.None)
+                    if (appValidationMode == AppValidationMode.MetaData)
                     {
                         appValidationMode = AppValidationMode.FileSystem;
                     }
@@ -363,13 +363,13 @@ namespace TalteNo.Apps.Updating
                 }
             } while (!appRestored);
 
-            // Only actions with a PostPatch trigger run, and they run after the files are in place
+            // Only actions with an AppUpdated trigger run, and they run after the files are in place
             // but before the target version is recorded. A failing action therefore leaves no
             // installed version set.
             ImmutableArray<AppRemoteActionInfo> appRemoteActionsInfoArray = GetAppRemoteActionsInfo(appRemote, cancellationToken);
             foreach (AppRemoteActionInfo actionInfo in appRemoteActionsInfoArray)
             {
-                if (actionInfo.Triggers.Any(x => x.Type == AppRemoteActionTriggerType.PostPatch))
+                if (actionInfo.Triggers.Any(x => x.Type == AppRemoteActionTriggerType.AppUpdated))
                 {
                     ExecuteAppAction(updateAppContext.App, actionInfo, e =>
                     {
@@ -380,8 +380,8 @@ namespace TalteNo.Apps.Updating
 
             // The target version becomes both installed and last installed only after every
             // earlier step has succeeded.
-            SetAppInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); });
-            SetAppLastInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); });
+            SetAppInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); }, null);
+            SetAppLastInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); }, null);
 
             // Persists the new version before the launch information and file rights are
             // refreshed.

@@ -28,7 +28,7 @@ namespace TalteNo.Apps.Updating
             // All seven handler slots are passed as null so every failure of the inner update is
             // rethrown to this class instead of being swallowed by the inner step; the caller's
             // handlers are applied only once, at the outer level.
-            UpdateApp(app, appRemote, latestVersionId, licenseKey, validationMode, reportProgress, cancellationToken, null, null, null, null, null, null, null);
+            UpdateApp(app, appRemote, latestVersionId, licenseKey, null, validationMode, reportProgress, cancellationToken, null, null, null, null, null, null, null);
         }
 
         public GetAppRemoteLatestVersionIdDelegate GetAppRemoteLatestVersionId { get; }
@@ -262,7 +262,7 @@ namespace TalteNo.Apps.Updating
 
         private void LogInfo(string message, Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, Exception exception = null)

@@ -35,7 +35,7 @@ namespace TalteNo.Apps.Updating
 
             // Runs only after every step above has returned without throwing, so the recorded
             // version always follows a completed update.
-            SetAppInstalledVersionId(context.App, context.TargetVersionId, null);
+            SetAppInstalledVersionId(context.App, context.TargetVersionId, null, null);
         }
 
         public UpdateAppFilesDelegate UpdateAppFiles { get; }
@@ -222,7 +222,7 @@ namespace TalteNo.Apps.Updating
 
         private void LogInfo(string message, Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, Exception exception = null)

@@ -3,6 +3,7 @@ using TalteNo.Core.CSharp;
 using System.Collections.Generic;
 using System.Threading;
 using TalteNo.Core.IO;
+using Timeout = TalteNo.Core.Timeout;
 
 namespace TalteNo.Network
 {

@@ -36,14 +36,7 @@ namespace TalteNo.Network
 
             foreach (var header in requestInfo.Headers)
             {
-                // Headers go through the non-public AddWithoutValidate. WebHeaderCollection.Add
-                // throws for restricted headers such as Range or Content-Type; this call skips
-                // that check, so names and values are sent as given.
-                HttpWebRequestAddWithoutValidate.Invoke(request.Headers, new object[]
-                {
-                    (string) header.Name,
-                    (string) header.Value
-                });
+                request.Headers.Add((string) header.Name, (string) header.Value);
             }
 
             if (requestInfo.Content != null)
@@ -136,13 +129,7 @@ namespace TalteNo.Network
             var rangeStartText = range.Start.ToString();
             var rangeEndText = range.End?.ToString() ?? string.Empty;
 
-            Assert.IsNotNull(HttpWebRequestAddWithoutValidate);
-            // Range is a restricted header, so Add would refuse it.
-            HttpWebRequestAddWithoutValidate.Invoke(request.Headers, new object[]
-            {
-                "Range",
-                "bytes=" + rangeStartText + "-" + rangeEndText
-            });
+            request.Headers.Add("Range", "bytes=" + rangeStartText + "-" + rangeEndText);
         }
 
         /// <summary>
@@ -739,13 +726,5 @@ namespace TalteNo.Network
                         exception));
             }
         }
-
-        /// <summary>
-        /// Looked up once per type. This is null if the runtime's WebHeaderCollection has no such
-        /// method.
-        /// </summary>
-        private static readonly MethodInfo HttpWebRequestAddWithoutValidate = typeof(WebHeaderCollection).GetMethod(
-            "AddWithoutValidate", BindingFlags.Instance | BindingFlags.NonPublic
-        );
     }
 }

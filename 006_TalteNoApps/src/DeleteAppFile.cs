@@ -77,7 +77,7 @@ namespace TalteNo.Apps
 
             // A path that exists but is a directory also counts as a missing app file, so
             // directories are never deleted here.
-            if (entryInfo.HasValue && entryInfo.Value.Type == FileSystemEntry.File)
+            if (entryInfo.HasValue && entryInfo.Value.Type == AppEntryType.File)
             {
                 Path entryFilePath = GetAppEntryFullPath(
                     app,
@@ -220,7 +220,7 @@ namespace TalteNo.Apps
 
         private void LogInfo(string message, System.Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, System.Exception exception = null)

@@ -140,7 +140,7 @@ namespace TalteNo.Apps
 
         private void LogInfo(string message, System.Exception exception = null)
         {
-            Log(new LogMessage(message, LogMessageType.Information, exception));
+            Log(new LogMessage(message, LogMessageType.Info, exception));
         }
 
         private void LogWarning(string message, System.Exception exception = null)

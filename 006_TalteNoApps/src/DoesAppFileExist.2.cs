@@ -6,5 +6,5 @@ namespace TalteNo.Apps
     /// <summary>
     /// Checks whether an app file exists; access failures go to the handler.
     /// </summary>
-    public delegate bool DoesAppFileExistDelegate(App app, AppPath path, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+    public delegate bool DoesAppFileExistDelegate(App app, AppPath path, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 }

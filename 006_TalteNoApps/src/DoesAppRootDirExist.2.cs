@@ -6,5 +6,5 @@ namespace TalteNo.Apps
     /// <summary>
     /// Checks whether the app root dir exists; denied access goes to the handler.
     /// </summary>
-    public delegate bool DoesAppRootDirExistDelegate(App app, HandleExceptionAndReturnDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir);
+    public delegate bool DoesAppRootDirExistDelegate(App app, HandleExceptionAndReturnDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir = null);
 }

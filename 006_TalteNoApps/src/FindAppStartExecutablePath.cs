@@ -79,11 +79,11 @@ namespace TalteNo.Apps
             {
                 // The region must be closed on every exit path, so each catch below calls
                 // EndLogRegion before logging or rethrowing.
-                BeginLogRegion(exitMessageAsTrace: true);
+                BeginLogRegion(true);
 
                 AppPath? result = Execute(app);
 
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
 
                 LogTrace("result = " + result);
 
@@ -93,7 +93,7 @@ namespace TalteNo.Apps
             }
             catch (UnauthorizedAccess exception)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
 
                 LogInfo("FindAppStartExecutablePath finished: UnauthorizedAccess.");
 
@@ -106,19 +106,19 @@ namespace TalteNo.Apps
             }
             catch (System.OperationCanceledException)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogInfo("FindAppStartExecutablePath has been cancelled.");
                 throw;
             }
             catch (FunctionFatalError)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogError("FindAppStartExecutablePath failed due to other function failure.");
                 throw;
             }
             catch (System.Exception exception)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogError("FindAppStartExecutablePath finished with fatal error.", exception);
                 // Any other exception is wrapped, so callers only see UnauthorizedAccess,
                 // cancellation or FunctionFatalError.

@@ -18,7 +18,7 @@ namespace TalteNo.Apps
 
             // Only Linux x64 and macOS builds get the metadata argument; every other platform
             // always yields null.
-            if(platformType == PlatformType.LinuxX64 || platformType == PlatformType.OSXUniversal)
+            if(platformType == PlatformType.Linux64 || platformType == PlatformType.Osx64)
             {
                 string metaDataFilePath = null;
 
@@ -99,11 +99,11 @@ namespace TalteNo.Apps
             {
                 // Every catch below also closes the region, so Begin and End calls stay paired
                 // whatever happens.
-                BeginLogRegion(exitMessageAsTrace: true);
+                BeginLogRegion(true);
 
                 Text? result = Execute(app);
 
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
 
                 LogTrace("result = " + result);
 
@@ -113,7 +113,7 @@ namespace TalteNo.Apps
             }
             catch (UnauthorizedAccess exception)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
 
                 LogInfo("GenerateAppStartExecutableArgs finished: UnauthorizedAccess.");
 
@@ -125,19 +125,19 @@ namespace TalteNo.Apps
             }
             catch (System.OperationCanceledException)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogInfo("GenerateAppStartExecutableArgs has been cancelled.");
                 throw;
             }
             catch (FunctionFatalError)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogError("GenerateAppStartExecutableArgs failed due to other function failure.");
                 throw;
             }
             catch (System.Exception exception)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogError("GenerateAppStartExecutableArgs finished with fatal error.", exception);
                 // Other exceptions become FunctionFatalError, keeping the outcome set to success,
                 // UnauthorizedAccess, cancellation or fatal error.

@@ -74,11 +74,11 @@ namespace TalteNo.Apps
             {
                 // Nested functions open their own regions inside this one, so this region must be
                 // closed on every path below.
-                BeginLogRegion(exitMessageAsTrace: true);
+                BeginLogRegion(true);
 
                 AppStartInfo? result = Execute(app);
 
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
 
                 LogTrace("result = " + result);
 
@@ -88,7 +88,7 @@ namespace TalteNo.Apps
             }
             catch (UnauthorizedAccess exception)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
 
                 LogInfo("GenerateAppStartInfo finished: UnauthorizedAccess.");
 
@@ -99,19 +99,19 @@ namespace TalteNo.Apps
             }
             catch (System.OperationCanceledException)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogInfo("GenerateAppStartInfo has been cancelled.");
                 throw;
             }
             catch (FunctionFatalError)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogError("GenerateAppStartInfo failed due to other function failure.");
                 throw;
             }
             catch (System.Exception exception)
             {
-                EndLogRegion(exitMessageAsTrace: true);
+                EndLogRegion(true);
                 LogError("GenerateAppStartInfo finished with fatal error.", exception);
                 // Unexpected exceptions are wrapped so callers see a single fatal error type.
                 throw new FunctionFatalError(exception);

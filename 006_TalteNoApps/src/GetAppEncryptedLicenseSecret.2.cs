@@ -6,5 +6,5 @@ namespace TalteNo.Apps
     /// <summary>
     /// Returns null when no encrypted license secret is stored.
     /// </summary>
-    public delegate AppEncryptedLicenseSecret? GetAppEncryptedLicenseSecretDelegate(App app, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+    public delegate AppEncryptedLicenseSecret? GetAppEncryptedLicenseSecretDelegate(App app, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 }

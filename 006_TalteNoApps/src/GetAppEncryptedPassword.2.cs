@@ -6,5 +6,5 @@ namespace TalteNo.Apps
     /// <summary>
     /// Returns null when no encrypted password is stored.
     /// </summary>
-    public delegate AppEncryptedPassword? GetAppEncryptedPasswordDelegate(App app, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+    public delegate AppEncryptedPassword? GetAppEncryptedPasswordDelegate(App app, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 }

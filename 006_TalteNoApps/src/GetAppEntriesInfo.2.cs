@@ -7,5 +7,5 @@ namespace TalteNo.Apps
     /// Returns info for every app entry as an immutable array.
     /// </summary>
     public delegate Core.CSharp.ImmutableArray<AppEntryInfo> GetAppEntriesInfoDelegate(App app,
-        HandleExceptionAndReturnDelegate<Core.IO.UnauthorizedAccess> onUnauthorizedAccess);
+        HandleExceptionAndReturnDelegate<Core.IO.UnauthorizedAccess> onUnauthorizedAccess = null);
 }

@@ -6,5 +6,5 @@ namespace TalteNo.Apps
     /// <summary>
     /// Returns null when the entry has no info.
     /// </summary>
-    public delegate AppEntryInfo? GetAppEntryInfoDelegate(App app, AppPath path, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+    public delegate AppEntryInfo? GetAppEntryInfoDelegate(App app, AppPath path, HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 }

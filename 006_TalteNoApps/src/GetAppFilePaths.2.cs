@@ -7,5 +7,5 @@ namespace TalteNo.Apps
     /// Lists the app's file paths only, without directories.
     /// </summary>
     public delegate Core.CSharp.ImmutableArray<AppPath> GetAppFilePathsDelegate(App app,
-        HandleExceptionAndReturnDelegate<Core.IO.UnauthorizedAccess> onUnauthorizedAccess);
+        HandleExceptionAndReturnDelegate<Core.IO.UnauthorizedAccess> onUnauthorizedAccess = null);
 }

@@ -1,6 +1,7 @@
 namespace TalteNo.Apps
 {
     using System;
+    using Autofac;
     using TalteNo.Core.CSharp;
     using TalteNo.Core.IO;
 

@@ -101,7 +101,8 @@ namespace TalteNo.Apps
                 patchFilePath,
                 null,
                 (FilePatchingFailure e) => { throw new AppFilePatchingFailure(app, path, patchFilePath, e); },
-                (NotExistingFile e) => { throw new UnpredictedException(e); });
+                (NotExistingFile e) => { throw new UnpredictedException(e); },
+                null);
 
             // Only the target version of the patch is stored. The source version is not checked
             // against the file's current recorded version here.

@@ -3,11 +3,5 @@ using TalteNo.Core.IO;
 
 namespace TalteNo.Apps
 {
-    /// <summary>
-    /// Passing null clears the secret. A missing root dir or denied access each go to their own
-    /// handler.
-    /// </summary>
-    public delegate object SetAppSecretDelegate(App app, AppSecret? value,
-        HandleExceptionDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist,
-        HandleExceptionDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir);
+    // The delegate stands once, with its null-defaulting or fuller doc, in SetAppSecret.cs.
 }

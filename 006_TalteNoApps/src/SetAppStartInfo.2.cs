@@ -3,8 +3,5 @@ using TalteNo.Core.IO;
 
 namespace TalteNo.Apps
 {
-    /// <summary>
-    /// Passing null clears the stored start info.
-    /// </summary>
-    public delegate object SetAppStartInfoDelegate(App app, AppStartInfo? value, HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+    // The delegate stands once, with its null-defaulting or fuller doc, in SetAppStartInfo.cs.
 }

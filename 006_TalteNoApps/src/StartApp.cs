@@ -1,4 +1,5 @@
 using System;
+using Autofac;
 using JetBrains.Annotations;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;

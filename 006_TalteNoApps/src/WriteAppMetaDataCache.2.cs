@@ -3,8 +3,5 @@ using TalteNo.Core.IO;
 
 namespace TalteNo.Apps
 {
-    /// <summary>
-    /// Writes the app's metadata cache; access failures go to the handler.
-    /// </summary>
-    public delegate object WriteAppMetaDataCacheDelegate(App app, HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+    // The delegate stands once, with its null-defaulting or fuller doc, in WriteAppMetaDataCache.cs.
 }

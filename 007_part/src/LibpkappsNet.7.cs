@@ -604,11 +604,6 @@ public static partial class LibpkappsNet
         public int talteNoAppInstallTaskId;
     }
 
-    public struct StartTalteNoAppMoveTaskResult
-    {
-        public int talteNoAppMoveTaskId;
-    }
-
     public struct StartTalteNoAppRepairTaskResult
     {
         public int talteNoAppRepairTaskId;

@@ -16,7 +16,6 @@ public static partial class LibpkappsNet
     private static string _talteNoApiUrl;
     private static string _talteNoApiCacheUrl;
     private static string _talteNoKeysApiUrl;
-    private static AppTasksState _containerAppTasksState;
 
     /// <summary>
     /// Native entry point: returns null on success or an error code string, marshalled as a UTF-8

@@ -15,10 +15,10 @@ namespace TalteNo.Apps.Updating.Installation
         IPackageFile file,
         ReportProgressDelegate<object> reportProgress,
         CancellationToken cancellationToken,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace,
-        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace = null,
+        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -29,8 +29,8 @@ namespace TalteNo.Apps.Updating.Installation
         App app,
         InstallState installState,
         CancellationToken cancellationToken,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionDelegate<InconsistentInstallInfo> onInconsistentInstallInfo
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionDelegate<InconsistentInstallInfo> onInconsistentInstallInfo = null
     );
 
     /// <summary>
@@ -43,10 +43,10 @@ namespace TalteNo.Apps.Updating.Installation
         IPackagePatchFile file,
         ReportProgressDelegate<object> reportProgress,
         CancellationToken cancellationToken,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace,
-        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace = null,
+        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -58,12 +58,12 @@ namespace TalteNo.Apps.Updating.Installation
         Path filePath,
         ReportProgressDelegate<BytesCount> reportProgress,
         CancellationToken cancellationToken,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionDelegate<ConflictingFile> onConflictingFile,
-        HandleExceptionDelegate<ConflictingDir> onConflictingDir,
-        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace,
-        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionDelegate<ConflictingFile> onConflictingFile = null,
+        HandleExceptionDelegate<ConflictingDir> onConflictingDir = null,
+        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace = null,
+        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -75,9 +75,9 @@ namespace TalteNo.Apps.Updating.Installation
         IFileWriteStream fileStream,
         ReportProgressDelegate<BytesCount> reportProgress,
         CancellationToken cancellationToken,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace,
-        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionDelegate<OutOfFreeDiskSpace> onOutOfFreeDiskSpace = null,
+        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 }

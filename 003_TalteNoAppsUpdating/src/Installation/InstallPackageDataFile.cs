@@ -159,7 +159,7 @@ namespace TalteNo.Apps.Updating.Installation
             DeleteAppFileOrDir(app, file.Path, null);
 
             // Failures from creating the file are turned into UnpredictedException.
-            var stream = CreateAppFile(app, file.Path, null, e => new UnpredictedException(e), e => new UnpredictedException(e));
+            var stream = CreateAppFile(app, file.Path, null, e => throw new UnpredictedException(e), e => throw new UnpredictedException(e));
             Assert.IsNotNullFromDelegate(stream);
 
             var currentTask = new InstallPackageDataFileTask();

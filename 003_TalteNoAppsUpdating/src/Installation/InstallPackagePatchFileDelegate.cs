@@ -38,7 +38,7 @@ namespace TalteNo.Apps.Updating.Installation
                     // UnpredictedException. It therefore reaches DelegateExecute's general catch
                     // and comes out as FunctionFatalError rather than through a caller's handler.
                     WritePackageFileStreamToFile(file.Stream, packageFilePath,
-                        reportProgress, cancellationToken,
+                        bytesCount => reportProgress(bytesCount), cancellationToken,
                         null,
                         e => { throw new UnpredictedException(e); },
                         e => { throw new UnpredictedException(e); },

@@ -122,7 +122,7 @@ namespace TalteNo.Apps.Updating.Installation
 
                     // The app file must exist as a file to be patched. A missing entry or a
                     // directory means the recorded state does not match the disk.
-                    if (appFileInfo == null || appFileInfo.Value.Type == AppEntryType.Dir)
+                    if (appFileInfo == null || appFileInfo.Value.Type == AppEntryType.Directory)
                     {
                         // Update attempt failed
                         throw new InconsistentInstallInfo(null);

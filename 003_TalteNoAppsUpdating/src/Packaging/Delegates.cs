@@ -17,10 +17,10 @@ namespace TalteNo.Apps.Updating.Packaging
         AppPassword? password,
         ImmutableArray<FileUpdateStrategy> strategies,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound,
-        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null,
+        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -65,8 +65,8 @@ namespace TalteNo.Apps.Updating.Packaging
         /// </summary>
         IPackageFileDisposable GetNextFile(
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null);
 
         /// <summary>
         /// Bytes consumed so far; with TotalBytes of 1000 and 250 processed, progress is 25%.
@@ -127,8 +127,8 @@ namespace TalteNo.Apps.Updating.Packaging
         StreamReadResult Read(
             Buffer<byte> buffer,
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null);
     }
 
     /// <summary>
@@ -163,9 +163,9 @@ namespace TalteNo.Apps.Updating.Packaging
         AppRemotePack1CompressionMethod compressionMethod,
         AppRemotePack1UnpackPassword password,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<PackageFileSourceStreamOutOfRange> onPackageFileSourceStreamOutOfRange,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<PackageFileSourceStreamOutOfRange> onPackageFileSourceStreamOutOfRange = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -177,9 +177,9 @@ namespace TalteNo.Apps.Updating.Packaging
         BytesCount startPos,
         BytesCount length,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<PackageFileSourceStreamOutOfRange> onPackageFileSourceStreamOutOfRange,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<PackageFileSourceStreamOutOfRange> onPackageFileSourceStreamOutOfRange = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -247,9 +247,9 @@ namespace TalteNo.Apps.Updating.Packaging
         IPackageStream stream,
         BytesCount targetPos,
         CancellationToken cancellationToken,
-        HandleExceptionDelegate<PackageStreamPosOutOfRange> onPackageStreamPosOutOfRange,
-        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionDelegate<PackageStreamPosOutOfRange> onPackageStreamPosOutOfRange = null,
+        HandleExceptionDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -263,8 +263,8 @@ namespace TalteNo.Apps.Updating.Packaging
         StreamReadResult Read(
             Buffer<byte> buffer,
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null);
 
         /// <summary>
         /// Bytes already read from the source but not yet returned by Read.
@@ -283,8 +283,8 @@ namespace TalteNo.Apps.Updating.Packaging
         StreamReadResult Read(
             Buffer<byte> buffer,
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null);
 
         BytesCount GetBufferedBytes();
     }
@@ -301,9 +301,9 @@ namespace TalteNo.Apps.Updating.Packaging
         StreamReadResult Read(
             Buffer<byte> buffer,
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<PackageSourceStreamReadFailure> onPackageSourceStreamReadFailure,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+            HandleExceptionAndReturnDelegate<PackageSourceStreamReadFailure> onPackageSourceStreamReadFailure = null,
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
         );
 
         BytesCount GetBufferedBytes();
@@ -317,9 +317,9 @@ namespace TalteNo.Apps.Updating.Packaging
         StreamReadResult Read(
             Buffer<byte> buffer,
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<PackageSourceStreamReadFailure> onPackageSourceStreamReadFailure,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+            HandleExceptionAndReturnDelegate<PackageSourceStreamReadFailure> onPackageSourceStreamReadFailure = null,
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
         );
 
         BytesCount GetBufferedBytes();
@@ -338,7 +338,7 @@ namespace TalteNo.Apps.Updating.Packaging
         StreamReadResult Read(
             Buffer<byte> buffer,
             CancellationToken cancellationToken,
-            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey);
+            HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+            HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null);
     }
 }

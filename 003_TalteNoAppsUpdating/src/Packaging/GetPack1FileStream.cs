@@ -249,15 +249,15 @@ namespace TalteNo.Apps.Updating.Packaging
                 _cryptoStream = new CryptoStream(_pack1FileStreamAdapter, cryptoTransform,
                     CryptoStreamMode.Read);
 
-                // Any compression value other than Gzip or Lzma fails construction, so a
-                // Pack1FileStream always has a non-null _compressionStream. The Lzma case is
+                // Any compression value other than Gzip or Lzma2 fails construction, so a
+                // Pack1FileStream always has a non-null _compressionStream. The Lzma2 case is
                 // decoded as an XZ container.
                 switch (CompressionMethod)
                 {
                     case AppRemotePack1CompressionMethod.Gzip:
                         _compressionStream = new GZipStream(_cryptoStream, CompressionMode.Decompress);
                         break;
-                    case AppRemotePack1CompressionMethod.Lzma:
+                    case AppRemotePack1CompressionMethod.Lzma2:
                         _compressionStream = new XZStream(new CryptoStreamWrapper(_cryptoStream));
                         break;
                     default:

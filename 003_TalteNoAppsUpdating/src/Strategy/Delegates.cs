@@ -13,12 +13,12 @@ namespace TalteNo.Apps.Updating.Strategy
         UpdateAppContext context,
         AppValidationMode validationMode,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound,
-        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null,
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null,
+        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -27,7 +27,7 @@ namespace TalteNo.Apps.Updating.Strategy
     public delegate ImmutableArray<AppPath> GetDirsToCreateDelegate(
         UpdateAppContext context,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null
     );
 
     /// <summary>
@@ -36,7 +36,7 @@ namespace TalteNo.Apps.Updating.Strategy
     public delegate ImmutableArray<AppPath> GetEntriesToDeleteDelegate(
         UpdateAppContext context,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null
     );
 
     /// <summary>
@@ -46,12 +46,12 @@ namespace TalteNo.Apps.Updating.Strategy
         UpdateAppContext context,
         AppValidationMode validationMode,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound,
-        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null,
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null,
+        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -62,12 +62,12 @@ namespace TalteNo.Apps.Updating.Strategy
         AppValidationMode validationMode,
         AppPath path,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound,
-        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null,
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null,
+        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -77,7 +77,7 @@ namespace TalteNo.Apps.Updating.Strategy
         App app,
         AppPath path,
         AppValidationMode validationMode,
-        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+        HandleExceptionAndReturnDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 
     /// <summary>
     /// Decides whether patches can bring the file from its current state to the target version; a
@@ -90,12 +90,12 @@ namespace TalteNo.Apps.Updating.Strategy
         AppPassword? password,
         UpdateFileState state,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionPatchLinkNotFound> onAppRemoteVersionPatchLinkNotFound,
-        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword,
-        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey,
-        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey
+        HandleExceptionAndReturnDelegate<AppRemoteNotFound> onAppRemoteNotFound = null,
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null,
+        HandleExceptionAndReturnDelegate<AppRemoteVersionPatchLinkNotFound> onAppRemoteVersionPatchLinkNotFound = null,
+        HandleExceptionAndReturnDelegate<InvalidAppPassword> onInvalidAppPassword = null,
+        HandleExceptionAndReturnDelegate<InvalidAppAuthKey> onInvalidAppAuthKey = null,
+        HandleExceptionAndReturnDelegate<ExpiredAppAuthKey> onExpiredAppAuthKey = null
     );
 
     /// <summary>
@@ -105,6 +105,6 @@ namespace TalteNo.Apps.Updating.Strategy
         AppRemote appRemote,
         UpdateFileState state,
         CancellationToken cancellationToken,
-        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound
+        HandleExceptionAndReturnDelegate<AppRemoteVersionNotFound> onAppRemoteVersionNotFound = null
     );
 }

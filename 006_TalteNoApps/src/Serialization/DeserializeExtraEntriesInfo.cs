@@ -44,7 +44,7 @@ namespace TalteNo.Apps.Serialization
             {
                 // Every Json.NET error, malformed text or a type mismatch alike, becomes
                 // MetaDataDeserializeFailure so the caller's handler sees one failure kind.
-                throw new MetaDataDeserializeFailure(value, exception: e);
+                throw new MetaDataDeserializeFailure(value, inner: e);
             }
 #pragma warning restore 0168
 
@@ -52,7 +52,7 @@ namespace TalteNo.Apps.Serialization
             // bad data, not as an empty list; "[]" yields an empty list.
             if (result == null)
             {
-                throw new MetaDataDeserializeFailure(value, exception: null);
+                throw new MetaDataDeserializeFailure(value, inner: null);
             }
 
             // An entry with no "path" property leaves Path null, and that null is passed on to the

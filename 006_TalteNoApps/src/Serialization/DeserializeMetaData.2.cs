@@ -6,5 +6,5 @@ namespace TalteNo.Apps.Serialization
     /// Deserializes metadata text. A malformed document and an unsupported format version are
     /// reported through separate handlers.
     /// </summary>
-    public delegate AppMetaData DeserializeMetaDataDelegate(Core.Text value, HandleExceptionAndReturnDelegate<MetaDataDeserializeFailure> onMetaDataDeserializeFailure, HandleExceptionAndReturnDelegate<UnsupportedMetaDataFormatVersion> onUnsupportedMetaDataFormatVersion);
+    public delegate AppMetaData DeserializeMetaDataDelegate(Core.Text value, HandleExceptionAndReturnDelegate<MetaDataDeserializeFailure> onMetaDataDeserializeFailure = null, HandleExceptionAndReturnDelegate<UnsupportedMetaDataFormatVersion> onUnsupportedMetaDataFormatVersion = null);
 }

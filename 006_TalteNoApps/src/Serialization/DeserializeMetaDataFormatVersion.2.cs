@@ -5,5 +5,5 @@ namespace TalteNo.Apps.Serialization
     /// <summary>
     /// Returns null when the text carries no format version.
     /// </summary>
-    public delegate MetaDataFormatVersion? DeserializeMetaDataFormatVersionDelegate(Core.Text value, HandleExceptionAndReturnDelegate<MetaDataDeserializeFailure> onMetaDataDeserializeFailure);
+    public delegate MetaDataFormatVersion? DeserializeMetaDataFormatVersionDelegate(Core.Text value, HandleExceptionAndReturnDelegate<MetaDataDeserializeFailure> onMetaDataDeserializeFailure = null);
 }

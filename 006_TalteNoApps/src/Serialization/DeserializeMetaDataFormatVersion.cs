@@ -35,7 +35,7 @@ namespace TalteNo.Apps.Serialization
             }
             catch (Exception e)
             {
-                throw new MetaDataDeserializeFailure(value, exception: e);
+                throw new MetaDataDeserializeFailure(value, inner: e);
             }
 
             // The JSON "null", a missing field and an empty string all mean no version. This null
@@ -48,7 +48,7 @@ namespace TalteNo.Apps.Serialization
             // A present but unparsable version is turned into MetaDataDeserializeFailure carrying
             // the whole input text, not only the version string.
             return ParseMetaDataFormatVersion(new Text(serializationData.Version),
-                e => throw new MetaDataDeserializeFailure(value, exception: e));
+                e => throw new MetaDataDeserializeFailure(value, inner: e));
         }
 
         public ParseMetaDataFormatVersionDelegate ParseMetaDataFormatVersion { get; }

@@ -5,6 +5,7 @@ using TalteNo.Core.CSharp;
 using TalteNo.Core.IO;
 using TalteNo.Core;
 using System;
+using Autofac;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,0 +1,11 @@
+using System;
+
+namespace TalteNo.Network
+{
+    /// <summary>
+    /// A buffered streamed response that the caller owns; disposing it closes the connection.
+    /// </summary>
+    public interface IBufferedHttpStreamedResponseDisposable : IBufferedHttpStreamedResponse, IDisposable
+    {
+    }
+}
