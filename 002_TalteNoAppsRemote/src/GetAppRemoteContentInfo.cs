@@ -68,8 +68,9 @@ namespace TalteNo.Apps.Remote
                     cancellationToken);
 
                 // The projection is lazy. It is materialized only after unpack and chunk info are
-                // built, so an invalid path surfaces at that later point.
-                var filesInfo = rawApp.Value.Files.Select(
+                // built, so an invalid path surfaces at that later point. Entries ending in "/" are
+                // directories, not files in the package, so they get no file info.
+                var filesInfo = rawApp.Value.Files.Where(x => !x.Path.EndsWith("/")).Select(
                     x => (AppRemotePackageFileInfo) GetDataFileInfo(x.Path, versionId));
 
                 var size = new BytesCount(rawApp.Value.Size);

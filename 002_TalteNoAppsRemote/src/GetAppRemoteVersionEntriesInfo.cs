@@ -77,7 +77,7 @@ namespace TalteNo.Apps.Remote
         {
             Assert.IsNotNull(raw.Path);
 
-            var path = new AppPath(raw.Path);
+            var path = new AppPath(raw.Path.TrimEnd('/'));
 
             // A trailing slash marks a directory. Directories carry only a path, so hash and size
             // are read only for files.
@@ -97,7 +97,7 @@ namespace TalteNo.Apps.Remote
         {
             Assert.IsNotNull(raw);
 
-            var path = new AppPath(raw);
+            var path = new AppPath(raw.TrimEnd('/'));
 
             if (raw.EndsWith("/"))
             {

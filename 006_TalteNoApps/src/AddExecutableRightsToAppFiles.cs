@@ -3,5 +3,5 @@ using TalteNo.Core.IO;
 
 namespace TalteNo.Apps
 {
-    // The delegate stands once, with its null-defaulting or fuller doc, in AddExecutableRightsToAppFilesDelegate.cs.
+    // The delegate is defined once, in AddExecutableRightsToAppFilesDelegate.cs (the fuller copy).
 }

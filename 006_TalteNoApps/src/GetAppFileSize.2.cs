@@ -8,6 +8,6 @@ namespace TalteNo.Apps
     /// returning a size.
     /// </summary>
     public delegate BytesCount GetAppFileSizeDelegate(App app, AppPath path,
-        HandleExceptionAndReturnDelegate<Core.IO.UnauthorizedAccess> onUnauthorizedAccess,
-        HandleExceptionAndReturnDelegate<NotExistingAppFile> onNotExistingAppFile);
+        HandleExceptionAndReturnDelegate<Core.IO.UnauthorizedAccess> onUnauthorizedAccess = null,
+        HandleExceptionAndReturnDelegate<NotExistingAppFile> onNotExistingAppFile = null);
 }

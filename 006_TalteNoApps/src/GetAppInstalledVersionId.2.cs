@@ -8,6 +8,6 @@ namespace TalteNo.Apps
     /// rather than returned as null.
     /// </summary>
     public delegate AppVersionId? GetAppInstalledVersionIdDelegate(App app,
-        HandleExceptionAndReturnDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist,
-        HandleExceptionAndReturnDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir);
+        HandleExceptionAndReturnDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist = null,
+        HandleExceptionAndReturnDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir = null);
 }

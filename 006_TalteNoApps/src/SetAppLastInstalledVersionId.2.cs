@@ -7,5 +7,5 @@ namespace TalteNo.Apps
     /// Passing null clears the last installed version. A missing root dir or denied access each go
     /// to their own handler.
     /// </summary>
-    public delegate object SetAppLastInstalledVersionIdDelegate(App app, AppVersionId? value, HandleExceptionDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist, HandleExceptionDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir);
+    public delegate object SetAppLastInstalledVersionIdDelegate(App app, AppVersionId? value, HandleExceptionDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist = null, HandleExceptionDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir = null);
 }

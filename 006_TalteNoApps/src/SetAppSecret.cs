@@ -13,8 +13,8 @@ namespace TalteNo.Apps
     public delegate object SetAppSecretDelegate(
         App app,
         AppSecret? value,
-        HandleExceptionDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist,
-        HandleExceptionDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir);
+        HandleExceptionDelegate<AppRootDirDoesNotExist> onAppRootDirDoesNotExist = null,
+        HandleExceptionDelegate<UnauthorizedAccessToAppRootDir> onUnauthorizedAccessToAppRootDir = null);
 
     /// <summary>
     /// Sets app secret.

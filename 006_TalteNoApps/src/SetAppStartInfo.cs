@@ -13,7 +13,7 @@ namespace TalteNo.Apps
     public delegate object SetAppStartInfoDelegate(
         App app,
         AppStartInfo? value,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 
     /// <summary>
     /// Sets app start info.

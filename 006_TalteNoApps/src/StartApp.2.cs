@@ -3,5 +3,5 @@ using TalteNo.Core.IO;
 
 namespace TalteNo.Apps
 {
-    // The delegate stands once, with its null-defaulting or fuller doc, in StartApp.cs.
+    // The delegate is defined once, in StartApp.cs (the fuller copy).
 }

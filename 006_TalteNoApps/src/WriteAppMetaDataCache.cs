@@ -14,7 +14,7 @@ namespace TalteNo.Apps
     /// </summary>
     public delegate object WriteAppMetaDataCacheDelegate(
         App app,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess);
+        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
 
     /// <summary>
     /// Writes app meta data cache to file.

@@ -40,7 +40,7 @@ public static partial class LibpkappsNet
             var appDirPath = new Path(talteNoAppDirPath);
             // A null metadata file name from the host stays null rather than becoming empty Text;
             // it is passed through as "no override".
-            var app = new App(appPath: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
+            var app = new App(path: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
             var appSecret = new AppSecret(talteNoAppSecret);
             var appTargetVersionId = new AppVersionId(talteNoAppTargetVersionId);
             // License key, auth key and password are optional: a null pointer from the host maps
@@ -64,14 +64,14 @@ public static partial class LibpkappsNet
             // The space check runs only on an installation that does not need repair. Errors
             // reported through the callback are rethrown as UnpredictedException, so the general
             // handler reports them as fatal_error.
-            if (context.ContainerResolve<DoesAppNeedRepairDelegate>()(app, e => throw new UnpredictedException(e)))
+            if (context.ContainerResolve<DoesAppNeedRepairDelegate>()(app, e => throw new UnpredictedException(e), null))
             {
                 throw new AppNeedsRepair(null);
             }
 
             // Uses checksum validation and a fresh token that is never cancelled, so the host
             // cannot abort this call once it starts.
-            result = context.ContainerResolve<DoesDirHaveFreeSpaceForUpdatingAppDelegate>()(app, appRemote, appTargetVersionId, appLicenseKey, appPassword, AppValidationMode.ChecksumCheck, new CancellationToken(), e => throw new UnpredictedException(e));
+            result = context.ContainerResolve<DoesDirHaveFreeSpaceForUpdatingAppDelegate>()(app, appRemote, appTargetVersionId, appLicenseKey, appPassword, AppValidationMode.Hashes, new CancellationToken(), e => throw new UnpredictedException(e));
             
             return null;
         }
@@ -155,11 +155,11 @@ public static partial class LibpkappsNet
         try
         {
             var appDirPath = new Path(talteNoAppDirPath);
-            var app = new App(appPath: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
+            var app = new App(path: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
 
             // Called without an error callback, unlike the update check, so failures reach the
             // handlers below as exceptions.
-            result = context.ContainerResolve<DoesAppNeedRepairDelegate>()(app);
+            result = context.ContainerResolve<DoesAppNeedRepairDelegate>()(app, null, null);
             
             return null;
         }
@@ -195,9 +195,9 @@ public static partial class LibpkappsNet
         try
         {
             var appDirPath = new Path(talteNoAppDirPath);
-            var app = new App(appPath: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
+            var app = new App(path: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
 
-            var appInstalledVersionId = context.ContainerResolve<GetAppInstalledVersionIdDelegate>()(app);
+            var appInstalledVersionId = context.ContainerResolve<GetAppInstalledVersionIdDelegate>()(app, null, null);
             // Flattens the nullable version id into a flag plus value for the native struct; when
             // there is no installed version, value is 0 and hasValueField is false, so the host
             // must check the flag first.
@@ -250,7 +250,7 @@ public static partial class LibpkappsNet
             result = new TalteNoAppInstallTaskState
             {
                 id = appInstallTaskState.Id,
-                status = appInstallTaskState.Status,
+                status = (TalteNoAppInstallTaskStatus) appInstallTaskState.Status,
                 hasProgressField = appInstallTaskState.Progress != null,
                 progress = appInstallTaskState.Progress != null ? new TalteNoAppFilesOperationTaskProgress
                 {
@@ -284,9 +284,9 @@ public static partial class LibpkappsNet
         try
         {
             var appDirPath = new Path(talteNoAppDirPath);
-            var app = new App(appPath: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
+            var app = new App(path: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
 
-            var appLastFilesOperationTaskState = context.ContainerResolve<GetAppLastFilesOperationTaskStateDelegate>()(app);
+            var appLastFilesOperationTaskState = context.ContainerResolve<GetAppLastFilesOperationTaskStateDelegate>()(app, null, null);
 
             // Each of the three last-task states may be absent independently, and the whole state
             // may be absent too. The ?. operators keep every case null-safe.

@@ -109,7 +109,7 @@ public static partial class LibpkappsNet
             result = new TalteNoAppRepairTaskState
             {
                 id = appRepairTaskState.Id,
-                status = appRepairTaskState.Status,
+                status = (TalteNoAppRepairTaskStatus) appRepairTaskState.Status,
                 hasProgressField = appRepairTaskState.Progress.HasValue,
                 progress = !appRepairTaskState.Progress.HasValue ? new TalteNoAppFilesOperationTaskProgress() : new TalteNoAppFilesOperationTaskProgress
                 {
@@ -310,7 +310,7 @@ public static partial class LibpkappsNet
             result = new TalteNoAppUpdateTaskState
             {
                 id = appUpdateTaskState.Id,
-                status = appUpdateTaskState.Status,
+                status = (TalteNoAppUpdateTaskStatus) appUpdateTaskState.Status,
                 hasProgressField = appUpdateTaskState.Progress.HasValue,
                 progress = !appUpdateTaskState.Progress.HasValue ? new TalteNoAppFilesOperationTaskProgress() : new TalteNoAppFilesOperationTaskProgress
                 {

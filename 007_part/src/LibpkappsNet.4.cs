@@ -33,7 +33,7 @@ public static partial class LibpkappsNet
         try
         {
             App containerApp = new App(new Path(talteNoAppDirPath), talteNoAppOverrideMetaDataFileName != null ? new TalteNo.Core.Text(talteNoAppOverrideMetaDataFileName) : null);
-            TalteNo.Apps.Remote.AppRemote containerAppRemote = new TalteNo.Apps.Remote.AppRemote(appSecret: new AppSecret(talteNoAppSecret), appAuthKey: talteNoAppAuthKey != null ? new AppAuthKey(talteNoAppAuthKey) : null);
+            TalteNo.Apps.Remote.AppRemote containerAppRemote = new TalteNo.Apps.Remote.AppRemote(secret: new AppSecret(talteNoAppSecret), authKey: talteNoAppAuthKey != null ? new AppAuthKey(talteNoAppAuthKey) : null);
             AppVersionId containerAppTargetVersionId = new AppVersionId(talteNoAppTargetVersionId);
             AppLicenseKey? containerAppLicenseKey = talteNoAppLicenseKey != null ? new AppLicenseKey(talteNoAppLicenseKey) : null;
             AppPassword? containerAppPassword = talteNoAppPassword != null ? new AppPassword(talteNoAppPassword) : null;
@@ -74,7 +74,7 @@ public static partial class LibpkappsNet
             AppInstallTaskState containerAppInstallTaskState = new AppInstallTaskState
             {
                 Id = ++_containerAppTasksState.LastAppTaskId,
-                Status = AppInstallTaskStatus.Queued,
+                Status = AppInstallTaskStatus.Initializing,
                 CancellationTokenSource = new CancellationTokenSource(),
                 Progress = containerHasAppLastFilesOperationTaskFailed ? containerAppLastInstallTaskStateProgress : null
             };
@@ -101,10 +101,10 @@ public static partial class LibpkappsNet
 
                         try
                         {
-                            updateApp(containerApp, containerAppRemote, containerAppTargetVersionId, containerAppLicenseKey, containerAppPassword, AppValidationMode.MetaOnly, updateAppProgress =>
+                            updateApp(containerApp, containerAppRemote, containerAppTargetVersionId, containerAppLicenseKey, containerAppPassword, AppValidationMode.MetaData, updateAppProgress =>
                             {
                                 // The status stays Queued until the first progress report arrives.
-                                containerAppInstallTaskState.Status = AppInstallTaskStatus.Performing;
+                                containerAppInstallTaskState.Status = AppInstallTaskStatus.Processing;
                                 AppFilesOperationTaskProgress appFilesOperationTaskProgress = new AppFilesOperationTaskProgress(packagesProcessedBytesCount: updateAppProgress.PackagesProcessedBytesCount, packagesTotalBytesCount: updateAppProgress.PackagesTotalBytesCount, packagesProcessedBytesCountPerSecond: updateAppProgress.PackagesProcessedBytesCountPerSecond, filesProcessedBytesCount: updateAppProgress.FilesProcessedBytesCount, filesTotalBytesCount: updateAppProgress.FilesTotalBytesCount, filesProcessedBytesCountPerSecond: updateAppProgress.FilesProcessedBytesCountPerSecond);
                                 // Resumed figures apply only when an earlier failure left install
                                 // progress for this exact target version. A different version
@@ -139,7 +139,7 @@ public static partial class LibpkappsNet
                         catch (TalteNo.Apps.Remote.AppRemoteVersionNotFound)
                         {
                             // talteno version is desynced, wait 30 sec and fetch new version for target version
-                            containerAppInstallTaskState.Status = AppInstallTaskStatus.WaitingForRetry;
+                            containerAppInstallTaskState.Status = AppInstallTaskStatus.WaitingForTargetVersionToBePublished;
                             // The remote lacks the requested version. Wait 30 seconds, then drop
                             // every remote cache so the next attempt fetches fresh data instead of
                             // the stale listing.
@@ -157,35 +157,35 @@ public static partial class LibpkappsNet
                 }
                 catch (UnauthorizedAccessToAppRootDir)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.UnauthorizedAccessToAppRootDir;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.UnauthorizedAccessToAppDir;
                 }
                 catch (InvalidAppAuthKey)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.InvalidAppAuthKeyProvided;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.InvalidAppAuthKey;
                 }
                 catch (ExpiredAppAuthKey)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.ExpiredAppAuthKeyProvided;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.ExpiredAppAuthKey;
                 }
                 catch (AppLicenseKeyRequired)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.AppLicenseKeyRequired;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.RequiredAppLicenseKey;
                 }
                 catch (InvalidAppLicenseKey)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.InvalidAppLicenseKeyProvided;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.InvalidAppLicenseKey;
                 }
                 catch (BlockedAppLicenseKey)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.BlockedAppLicenseKeyProvided;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.BlockedAppLicenseKey;
                 }
                 catch (InvalidAppPassword)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.InvalidAppPasswordProvided;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.InvalidAppPassword;
                 }
                 catch (OutOfAppRootDirFreeSpace)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.OutOfFreeSpace;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.OutOfAppDirFreeSpace;
                 }
                 catch (OperationCanceledException)
                 {
@@ -194,14 +194,14 @@ public static partial class LibpkappsNet
                 }
                 catch (FunctionFatalError ffe)
                 {
-                    // Any failure outside the mapped cases becomes LocalFatalError. The exception
+                    // Any failure outside the mapped cases becomes Fatal. The exception
                     // is kept on the context for later inspection.
-                    containerAppInstallTaskState.Error = AppInstallTaskError.LocalFatalError;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(ffe);
                 }
                 catch (Exception e)
                 {
-                    containerAppInstallTaskState.Error = AppInstallTaskError.LocalFatalError;
+                    containerAppInstallTaskState.Error = AppInstallTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(new FunctionFatalError(e));
                 }
                 finally
@@ -219,7 +219,7 @@ public static partial class LibpkappsNet
                     }
                     // Completed is set only after Error, so a caller that sees Completed also sees
                     // the final error value, which is null on success.
-                    containerAppInstallTaskState.Status = AppInstallTaskStatus.Completed;
+                    containerAppInstallTaskState.Status = AppInstallTaskStatus.Finished;
                     libpkappsNetContext.Dispose();
                 }
             });

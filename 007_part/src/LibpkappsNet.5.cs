@@ -78,7 +78,7 @@ public static partial class LibpkappsNet
             AppRepairTaskState containerAppRepairTaskState = new()
             {
                 Id = ++_containerAppTasksState.LastAppTaskId,
-                Status = AppRepairTaskStatus.Pending,
+                Status = AppRepairTaskStatus.Initializing,
                 CancellationTokenSource = new CancellationTokenSource(),
                 Progress = containerHasAppLastFilesOperationTaskFailed ? containerAppLastRepairTaskStateProgress : null,
             };
@@ -112,9 +112,9 @@ public static partial class LibpkappsNet
                         {
                             containerUpdateApp(containerApp, containerAppRemote, containerAppTargetVersionId,
                                 containerAppLicenseKey, containerAppPassword,
-                                AppValidationMode.FilesExistenceAndHashes, updateAppProgress =>
+                                AppValidationMode.Hashes, updateAppProgress =>
                                 {
-                                    containerAppRepairTaskState.Status = AppRepairTaskStatus.Downloading;
+                                    containerAppRepairTaskState.Status = AppRepairTaskStatus.Processing;
 
                                     AppFilesOperationTaskProgress progress = new(
                                         updateAppProgress.PackagesProcessedBytesCount,
@@ -162,14 +162,14 @@ public static partial class LibpkappsNet
                                             (updateAppProgress.PackagesCurrentFileProcessedBytesCount?.Value ?? 0L)));
 
                                     // Progress is saved on every report with the error already set
-                                    // to UpdateCancelled. If the process dies mid-run, the next
+                                    // to Cancelled. If the process dies mid-run, the next
                                     // start sees a failed repair and resumes from here. The
                                     // finally block overwrites this with the real outcome.
                                     containerSetAppLastFilesOperationTaskState(containerApp,
                                         new AppLastFilesOperationTaskState(null, null,
                                             new AppLastRepairTaskState(containerAppTargetVersionId,
                                                 containerAppLastFilesOperationTaskProgress,
-                                                AppRepairTaskError.UpdateCancelled)),
+                                                AppRepairTaskError.Cancelled)),
                                         _ =>
                                         {
                                         }, _ =>
@@ -181,8 +181,8 @@ public static partial class LibpkappsNet
                         }
                         catch (AppRemoteVersionNotFound)
                         {
-                            containerAppRepairTaskState.Status = AppRepairTaskStatus.Error;
-                            // When the remote version is not found, the status is set to Error and
+                            containerAppRepairTaskState.Status = AppRepairTaskStatus.WaitingForTargetVersionToBePublished;
+                            // When the remote version is not found, the status is set to waiting and
                             // the thread waits 30 seconds. Then every remote cache is dropped so
                             // the next attempt fetches fresh data. The loop repeats for as long as
                             // this exception keeps coming, and other exceptions leave the loop.
@@ -202,7 +202,7 @@ public static partial class LibpkappsNet
                 }
                 catch (UnauthorizedAccessToAppRootDir)
                 {
-                    containerAppRepairTaskState.Error = AppRepairTaskError.UnauthorizedAccessToAppRootDir;
+                    containerAppRepairTaskState.Error = AppRepairTaskError.UnauthorizedAccessToAppDir;
                 }
                 catch (InvalidAppAuthKey)
                 {
@@ -214,7 +214,7 @@ public static partial class LibpkappsNet
                 }
                 catch (AppLicenseKeyRequired)
                 {
-                    containerAppRepairTaskState.Error = AppRepairTaskError.AppLicenseKeyRequired;
+                    containerAppRepairTaskState.Error = AppRepairTaskError.RequiredAppLicenseKey;
                 }
                 catch (InvalidAppLicenseKey)
                 {
@@ -230,24 +230,24 @@ public static partial class LibpkappsNet
                 }
                 catch (OutOfAppRootDirFreeSpace)
                 {
-                    containerAppRepairTaskState.Error = AppRepairTaskError.OutOfAppRootDirFreeSpace;
+                    containerAppRepairTaskState.Error = AppRepairTaskError.OutOfAppDirFreeSpace;
                 }
                 catch (OperationCanceledException)
                 {
                     // Cancelling through the task's token ends up here, and so does the
                     // provisional marker's meaning.
-                    containerAppRepairTaskState.Error = AppRepairTaskError.UpdateCancelled;
+                    containerAppRepairTaskState.Error = AppRepairTaskError.Cancelled;
                 }
                 catch (FunctionFatalError e)
                 {
                     // Only fatal and unexpected errors are handed to the context. Known errors
                     // become task error codes.
-                    containerAppRepairTaskState.Error = AppRepairTaskError.Unknown;
+                    containerAppRepairTaskState.Error = AppRepairTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(e);
                 }
                 catch (Exception e)
                 {
-                    containerAppRepairTaskState.Error = AppRepairTaskError.Unknown;
+                    containerAppRepairTaskState.Error = AppRepairTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(new FunctionFatalError(e));
                 }
                 finally
@@ -257,7 +257,7 @@ public static partial class LibpkappsNet
                     try
                     {
                         // This records the final outcome, replacing the provisional
-                        // UpdateCancelled marker. Error is null on success, so the next start will
+                        // Cancelled marker. Error is null on success, so the next start will
                         // not treat this run as failed. The progress saved is the last whole-file
                         // figure, or null if no progress was ever reported.
                         containerSetAppLastFilesOperationTaskState(containerApp,
@@ -365,7 +365,7 @@ public static partial class LibpkappsNet
                 catch (UnauthorizedAccessToAppRootDir)
                 {
                     containerAppUninstallTaskState.Error =
-                        AppUninstallTaskError.UnauthorizedAccessToTalteNoAppRootDir;
+                        AppUninstallTaskError.UnauthorizedAccessToAppDir;
                 }
                 catch (OperationCanceledException)
                 {
@@ -373,12 +373,12 @@ public static partial class LibpkappsNet
                 }
                 catch (FunctionFatalError e)
                 {
-                    containerAppUninstallTaskState.Error = AppUninstallTaskError.Unknown;
+                    containerAppUninstallTaskState.Error = AppUninstallTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(e);
                 }
                 catch (Exception e)
                 {
-                    containerAppUninstallTaskState.Error = AppUninstallTaskError.Unknown;
+                    containerAppUninstallTaskState.Error = AppUninstallTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(new FunctionFatalError(e));
                 }
                 finally

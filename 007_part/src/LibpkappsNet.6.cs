@@ -95,7 +95,7 @@ public static partial class LibpkappsNet
                 containerAppUpdateTaskState = new AppUpdateTaskState
                 {
                     Id = ++_containerAppTasksState.LastAppTaskId,
-                    Status = AppUpdateTaskStatus.Queued,
+                    Status = AppUpdateTaskStatus.Initializing,
                     CancellationTokenSource = new CancellationTokenSource(),
                     Progress = containerHasAppLastFilesOperationTaskFailed ? containerAppLastUpdateTaskStateProgress : null
                 };
@@ -130,10 +130,10 @@ public static partial class LibpkappsNet
                                 containerAppTargetVersionId,
                                 containerAppLicenseKey,
                                 containerAppPassword,
-                                AppValidationMode.EveryFile,
+                                AppValidationMode.FileSystem,
                                 updateAppProgress =>
                                 {
-                                    containerAppUpdateTaskState.Status = AppUpdateTaskStatus.Started;
+                                    containerAppUpdateTaskState.Status = AppUpdateTaskStatus.Processing;
 
                                     var newProgress = new AppFilesOperationTaskProgress(
                                         packagesProcessedBytesCount: updateAppProgress.PackagesProcessedBytesCount,
@@ -185,7 +185,7 @@ public static partial class LibpkappsNet
                                             new AppLastUpdateTaskState(
                                                 containerAppTargetVersionId,
                                                 containerAppLastFilesOperationTaskProgress,
-                                                AppUpdateTaskError.Canceled),
+                                                AppUpdateTaskError.Cancelled),
                                             null), e => { }, e => { });
 
                                 },
@@ -210,7 +210,7 @@ public static partial class LibpkappsNet
                             // and then tries again, with no limit on the number of tries.
                             // Cancelling the token does not interrupt the sleep; it takes effect
                             // in the next update attempt.
-                            containerAppUpdateTaskState.Status = AppUpdateTaskStatus.WaitingForRemote;
+                            containerAppUpdateTaskState.Status = AppUpdateTaskStatus.WaitingForTargetVersionToBePublished;
 
                             Thread.Sleep(TimeSpan.FromSeconds(30));
                                     
@@ -230,19 +230,19 @@ public static partial class LibpkappsNet
                 }
                 catch (UnauthorizedAccessToAppRootDir)
                 {
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.UnauthorizedAppRootDir;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.UnauthorizedAccessToAppDir;
                 }
                 catch (InvalidAppAuthKey)
                 {
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.InvalidAuthKey;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.InvalidAppAuthKey;
                 }
                 catch (ExpiredAppAuthKey)
                 {
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.ExpiredAuthKey;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.ExpiredAppAuthKey;
                 }
                 catch (AppLicenseKeyRequired)
                 {
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.AppLicenseKeyRequired;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.RequiredAppLicenseKey;
                 }
                 catch (InvalidAppLicenseKey)
                 {
@@ -258,25 +258,25 @@ public static partial class LibpkappsNet
                 }
                 catch (OutOfAppRootDirFreeSpace)
                 {
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.OutOfFreeSpace;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.OutOfAppDirFreeSpace;
                 }
                 catch (OperationCanceledException)
                 {
                     // Cancellation through the task's token ends up here and is recorded as an
                     // error value. The host can then tell a cancelled run apart from a completed
                     // one, where Error stays null.
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.Canceled;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.Cancelled;
                 }
                 catch (FunctionFatalError e)
                 {
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.TalteNoLibraryError;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(e);
                 }
                 catch (Exception e)
                 {
                     // Anything not mapped above becomes a library error and is kept on the context
                     // as the fatal error.
-                    containerAppUpdateTaskState.Error = AppUpdateTaskError.TalteNoLibraryError;
+                    containerAppUpdateTaskState.Error = AppUpdateTaskError.Fatal;
                     libpkappsNetContext.SetContainerFuncFatalError(new FunctionFatalError(e));
                 }
                 finally
@@ -302,9 +302,9 @@ public static partial class LibpkappsNet
                     {
                     }
 
-                    // Stopped is set only after the state has been persisted. A host that sees
-                    // Stopped can therefore rely on the stored last state.
-                    containerAppUpdateTaskState.Status = AppUpdateTaskStatus.Stopped;
+                    // Finished is set only after the state has been persisted. A host that sees
+                    // Finished can therefore rely on the stored last state.
+                    containerAppUpdateTaskState.Status = AppUpdateTaskStatus.Finished;
 
                     libpkappsNetContext.Dispose();
                 }

@@ -63,13 +63,13 @@ public static partial class LibpkappsNet
             switch (_operatingSystemType)
             {
                 case OperatingSystemType.Linux64Bit:
-                    platformType = PlatformType.Linux64Bit;
+                    platformType = PlatformType.Linux64;
                     break;
                 case OperatingSystemType.MacOs64Bit:
-                    platformType = PlatformType.MacOs64Bit;
+                    platformType = PlatformType.Osx64;
                     break;
                 case OperatingSystemType.Windows64Bit:
-                    platformType = PlatformType.Windows64Bit;
+                    platformType = PlatformType.Win64;
                     break;
                 default:
                     throw new InvalidOperationException($"Invalid operating system type - {_operatingSystemType}");

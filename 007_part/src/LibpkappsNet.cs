@@ -274,7 +274,7 @@ public static partial class LibpkappsNet
                 libpkappsNetContext.ContainerResolve<DoesDirHaveFreeSpaceForUpdatingAppDelegate>();
 
             // The validation mode is left at its default here. The repair variant passes
-            // AppValidationMode.Full instead.
+            // AppValidationMode.Hashes instead.
             bool result2 = doesDirHaveFreeSpaceForUpdatingApp(
                 talteNoApp,
                 talteNoAppRemote,
@@ -402,7 +402,7 @@ public static partial class LibpkappsNet
                 talteNoAppTargetVersion2,
                 talteNoAppLicenseKey2,
                 talteNoAppPassword2,
-                AppValidationMode.Full,
+                AppValidationMode.Hashes,
                 default,
                 e => throw new UnpredictedException(e),
                 null,

@@ -129,15 +129,15 @@ public static partial class LibpkappsNet
                 }
                 catch (UnauthorizedAccessToAppRootDir)
                 {
-                    appMoveTaskState.Error = AppMoveTaskError.UnauthorizedAccessToAppRootDir;
+                    appMoveTaskState.Error = AppMoveTaskError.UnauthorizedAccessToAppDir;
                 }
                 catch (UnauthorizedAccessToAppNewRootDir)
                 {
-                    appMoveTaskState.Error = AppMoveTaskError.UnauthorizedAccessToAppNewRootDir;
+                    appMoveTaskState.Error = AppMoveTaskError.UnauthorizedAccessToAppNewDir;
                 }
                 catch (OutOfAppNewRootDirFreeSpace)
                 {
-                    appMoveTaskState.Error = AppMoveTaskError.OutOfSpace;
+                    appMoveTaskState.Error = AppMoveTaskError.OutOfAppDirFreeSpace;
                 }
                 catch (OperationCanceledException)
                 {
@@ -147,13 +147,13 @@ public static partial class LibpkappsNet
                 {
                     // Fatal errors are also stored on the context, as on the synchronous path,
                     // besides marking the task.
-                    appMoveTaskState.Error = AppMoveTaskError.UnpredictedError;
+                    appMoveTaskState.Error = AppMoveTaskError.Fatal;
 
                     ctx.SetContainerFuncFatalError(e);
                 }
                 catch (Exception exception)
                 {
-                    appMoveTaskState.Error = AppMoveTaskError.UnpredictedError;
+                    appMoveTaskState.Error = AppMoveTaskError.Fatal;
 
                     ctx.SetContainerFuncFatalError(new Core.CSharp.FunctionFatalError(exception));
                 }

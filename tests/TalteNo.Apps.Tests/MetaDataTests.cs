@@ -82,7 +82,7 @@ namespace TalteNo.Apps.Tests
         {
             Exception handled = null;
 
-            Get<DeserializeMetaDataDelegate>()(new Text(json), e => handled = e, e => handled = e);
+            Get<DeserializeMetaDataDelegate>()(new Text(json), e => { handled = e; return null; }, e => { handled = e; return null; });
 
             Assert.IsType(expected, handled);
         }

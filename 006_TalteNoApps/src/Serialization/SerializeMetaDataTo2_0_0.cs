@@ -17,14 +17,13 @@ namespace TalteNo.Apps.Serialization
         
         private Text Execute(AppMetaData value)
         {
-            // InstalledVersionId is never set here, so "installedVersionId" is always written as
-            // null.
             var data = new SerializationData
             {
                 Version = FormatVersion,
                 LicenseKey = value.Info.LicenseKey?.Value,
                 EncryptedLicenseSecret = value.Info.EncryptedLicenseSecret?.Value,
                 HashedSecret = value.Info.HashedSecret?.Value,
+                InstalledVersionId = value.Info.InstalledVersionId?.Value,
                 Entries = value.Entries.Select(e => new SerializationData.Entry
                 {
                     Path = (string) e.Path,
