@@ -308,6 +308,12 @@ namespace TalteNo.Apps.Updating
                         updateStrategy.EntriesToDelete, 
                         e => { throw new UnauthorizedAccessToAppRootDir(); });
 
+                    // The dirs are made before the files, so no file written into them is replaced.
+                    CreateAppDirs(updateAppContext.App, 
+                        updateAppContext.TargetVersionId, 
+                        updateStrategy.DirsToCreate, 
+                        e => { throw new UnauthorizedAccessToAppRootDir(); });
+
                     UpdateAppFiles(updateAppContext, 
                         updateStrategy.FileStrategies, 
                         reportProgress, 
@@ -315,11 +321,6 @@ namespace TalteNo.Apps.Updating
                         e => { throw new UnauthorizedAccessToAppRootDir(); }, 
                         null, 
                         e => { throw new OutOfAppRootDirFreeSpace(); });
-
-                    CreateAppDirs(updateAppContext.App, 
-                        updateAppContext.TargetVersionId, 
-                        updateStrategy.DirsToCreate, 
-                        e => { throw new UnauthorizedAccessToAppRootDir(); });
 
                     // A successful pass in MetaData mode is not trusted on its own. Unless
                     // PK_PATCHER_DISABLE_AUTOREPAIR is set to any value, the mode is raised to

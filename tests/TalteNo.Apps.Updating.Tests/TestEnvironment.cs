@@ -32,6 +32,7 @@ namespace TalteNo.Apps.Updating.Tests
         {
             Directory.CreateDirectory(DataDir);
             Directory.CreateDirectory(CacheDir);
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(Root, true);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint) listener.LocalEndpoint).Port;

@@ -74,7 +74,8 @@ namespace TalteNo.Apps.Updating.Tests
             string secret = WriteApp(compression, 0, false,
                 Files("a.txt", "the first text of a, long enough to patch", "old.txt", "old", "olddir/c.txt", "c"),
                 Files("a.txt", "the second text of a, long enough to patch", "new.txt", "new"));
-            using IContainer container = CreateContainer();
+            var log = new ConcurrentQueue<LogMessage>();
+            using IContainer container = CreateContainer(log);
             App app = CreateAppDir(container);
             Update(container, app, secret, 1);
 
@@ -85,6 +86,8 @@ namespace TalteNo.Apps.Updating.Tests
             Assert.Null(ReadAppFile(app, "old.txt"));
             Assert.False(Directory.Exists(Path.Combine(app.Path.Value, "olddir")));
             Assert.Equal(2, container.Resolve<GetAppInstalledVersionIdDelegate>()(app, null, null).Value.Value);
+            // No pass failed and fell back to a higher validation mode.
+            Assert.DoesNotContain(log, x => x.Type == LogMessageType.Warning && x.Message.StartsWith("Update has failed."));
         }
 
         [Fact]

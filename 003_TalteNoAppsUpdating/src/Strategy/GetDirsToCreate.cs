@@ -1,3 +1,4 @@
+using System.Linq;
 using Autofac;
 using JetBrains.Annotations;
 using TalteNo.Apps.Remote;
@@ -8,8 +9,8 @@ using TalteNo.Core.IO;
 namespace TalteNo.Apps.Updating.Strategy
 {
     /// <summary>
-    /// Lists the directories of the target version on the server. The result is taken unchanged
-    /// from the remote listing.
+    /// Lists the directories of the target version on the server that the app does not already
+    /// hold as registered directories.
     /// </summary>
     public class GetDirsToCreate
     {
@@ -17,22 +18,26 @@ namespace TalteNo.Apps.Updating.Strategy
         {
             // Passing null as the handler lets AppRemoteVersionNotFound reach DelegateExecute,
             // where the caller's handler decides what happens.
-            return GetAppRemoteVersionDirPaths.Invoke(context.AppRemote, context.TargetVersionId, cancellationToken, null);
+            return GetAppRemoteVersionDirPaths.Invoke(context.AppRemote, context.TargetVersionId, cancellationToken, null)
+                .Where(x => GetAppEntryInfo(context.App, x)?.Type != AppEntryType.Directory).AsImmutable();
         }
         
         public GetAppRemoteVersionDirPathsDelegate GetAppRemoteVersionDirPaths { get; }
+        public GetAppEntryInfoDelegate GetAppEntryInfo { get; }
         public LogDelegate Log{ get; }
         public BeginLogRegionDelegate BeginLogRegion { get; }
         public EndLogRegionDelegate EndLogRegion { get; }
 
-        public GetDirsToCreate([NotNull] GetAppRemoteVersionDirPathsDelegate getAppRemoteVersionDirPaths, [NotNull] LogDelegate log, [NotNull] BeginLogRegionDelegate beginLogRegion, [NotNull] EndLogRegionDelegate endLogRegion)
+        public GetDirsToCreate([NotNull] GetAppRemoteVersionDirPathsDelegate getAppRemoteVersionDirPaths, [NotNull] GetAppEntryInfoDelegate getAppEntryInfo, [NotNull] LogDelegate log, [NotNull] BeginLogRegionDelegate beginLogRegion, [NotNull] EndLogRegionDelegate endLogRegion)
         {
             Assert.IsNotNull(getAppRemoteVersionDirPaths);
+            Assert.IsNotNull(getAppEntryInfo);
             Assert.IsNotNull(log);
             Assert.IsNotNull(beginLogRegion);
             Assert.IsNotNull(endLogRegion);
 
             GetAppRemoteVersionDirPaths = getAppRemoteVersionDirPaths;
+            GetAppEntryInfo = getAppEntryInfo;
             Log = log;
             BeginLogRegion = beginLogRegion;
             EndLogRegion = endLogRegion;
@@ -94,7 +99,7 @@ namespace TalteNo.Apps.Updating.Strategy
         
         public static void RegisterInContainer(ContainerBuilder builder)
         {
-            builder.Register(context => new GetDirsToCreate(context.Resolve<GetAppRemoteVersionDirPathsDelegate>(), context.Resolve<LogDelegate>(), context.Resolve<BeginLogRegionDelegate>(), context.Resolve<EndLogRegionDelegate>()).GetDelegate());
+            builder.Register(context => new GetDirsToCreate(context.Resolve<GetAppRemoteVersionDirPathsDelegate>(), context.Resolve<GetAppEntryInfoDelegate>(), context.Resolve<LogDelegate>(), context.Resolve<BeginLogRegionDelegate>(), context.Resolve<EndLogRegionDelegate>()).GetDelegate());
         }
 
         private void LogTrace(string message, System.Exception exception = null)
