@@ -225,16 +225,17 @@ public static partial class LibpkappsNet
             {
                 WriteToConsole("Disposing libpkapps.NET context...");
 
-                // The fatal error text goes into the log before it is closed. The streams are then
-                // disposed from the outside in, writer, gzip and file, so the gzip footer is
-                // written before the file closes. Each field is set to null so a second Dispose
-                // skips this block.
+                // The fatal error text goes into the log before it is closed, creating the log
+                // when nothing was logged before. The streams are then disposed from the outside
+                // in, writer, gzip and file, so the gzip footer is written before the file closes.
+                // Each field is set to null so a second Dispose skips this block.
+                if (_containerFuncFatalError != null)
+                {
+                    WriteToLibpkappsNetLogFile(_containerFuncFatalError.ToString());
+                }
+
                 if (_libpkappsNetLogFileWriter != null)
                 {
-                    if (_containerFuncFatalError != null)
-                    {
-                        WriteToLibpkappsNetLogFile(_containerFuncFatalError.ToString());
-                    }
                     _libpkappsNetLogFileWriter.Flush();
                     _libpkappsNetLogFileWriter.Dispose();
                     _libpkappsNetLogFileWriter = null;
@@ -262,14 +263,15 @@ public static partial class LibpkappsNet
                                 || !File.Exists(_libpkappsNetLogFilePath))
                             {
                                 WriteToConsole("libpkapps.NET log doesn't exist, it won't be uploaded.");
-                                return;
                             }
+                            else
+                            {
+                                // Each upload gets a new random GUID as its name. The call blocks
+                                // until the upload finishes.
+                                libpkappsNetLogUrl = _uploadLibpkappsNetLogAsync(_libpkappsNetLogFilePath, Guid.NewGuid().ToString()).Result;
 
-                            // Each upload gets a new random GUID as its name. The call blocks
-                            // until the upload finishes.
-                            libpkappsNetLogUrl = _uploadLibpkappsNetLogAsync(_libpkappsNetLogFilePath, Guid.NewGuid().ToString()).Result;
-
-                            WriteToConsole("libpkapps.NET log has been uploaded and is available at " + libpkappsNetLogUrl);
+                                WriteToConsole("libpkapps.NET log has been uploaded and is available at " + libpkappsNetLogUrl);
+                            }
                         }
                         catch (Exception ex)
                         {
