@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -42,8 +44,8 @@ namespace LibpkappsNetTests
 
         /// <summary>
         /// Publishes an app with versions 1 and 2 (or the given ids): a copy of /bin/sh as its main
-        /// executable, a large binary that v2 changes, an unchanged file, old.txt that v2 removes
-        /// and new/new.txt that v2 adds. Returns its secret.
+        /// executable, a large binary and a one-byte file that v2 changes, an unchanged file, old.txt
+        /// that v2 removes and new.txt that v2 adds. Returns its secret.
         /// </summary>
         public static string Publish(string compression, string password = null, bool useKeys = false, int first = 1, int second = 2)
         {
@@ -60,6 +62,7 @@ namespace LibpkappsNetTests
                 big[1000] = (byte) version;
                 File.WriteAllBytes(Path.Combine(files, "data", "big.bin"), big);
                 File.WriteAllText(Path.Combine(files, "data", "same.txt"), "same");
+                File.WriteAllText(Path.Combine(files, "data", "small.txt"), version.ToString());
                 File.WriteAllText(Path.Combine(files, version == first ? "old.txt" : "new.txt"), "v" + version);
                 File.WriteAllText(Path.Combine(app, version.ToString(), "version.json"),
                     "{\"label\":\"" + version + ".0\",\"mainExecutable\":\"bin/app\",\"mainExecutableArgs\":\"-c \\\"echo v" + version + " $* $FOO > ran.txt\\\" app\"}");
@@ -107,6 +110,21 @@ namespace LibpkappsNetTests
                 Assert.Null(LibpkappsNet.getTalteNoAppUpdateTaskState(started.talteNoAppUpdateTaskId, ref state));
                 return (state, state.status == LibpkappsNet.TalteNoAppUpdateTaskStatus.Finished);
             });
+        }
+
+        /// <summary>
+        /// Fails with the text of the entry point's newest log when it returned an error code.
+        /// </summary>
+        public static void AssertNoError(string error, string contextName)
+        {
+            if (error == null)
+            {
+                return;
+            }
+
+            string log = Directory.GetFiles(LogsDir, "libpkapps_" + contextName + ".*.log.gz").OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
+            using var reader = log == null ? null : new StreamReader(new GZipStream(File.OpenRead(log), CompressionMode.Decompress));
+            Assert.Fail(error + Environment.NewLine + reader?.ReadToEnd());
         }
 
         public static T Poll<T>(Func<(T state, bool finished)> getState)

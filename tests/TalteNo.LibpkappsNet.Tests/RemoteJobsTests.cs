@@ -59,7 +59,7 @@ namespace LibpkappsNetTests
             Assert.True(state.hasProgressField);
             Assert.Equal(PublishedSize(secret, 1, "content_summary"), state.progress.packagesTotalBytesCount);
             Assert.Equal(state.progress.packagesTotalBytesCount, state.progress.packagesProcessedBytesCount);
-            AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "old.txt");
+            AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "old.txt");
             Assert.Equal(1, InstalledVersion(dir));
             var lastInstalled = new LibpkappsNet.GetTalteNoAppLastInstalledVersionIdResult();
             Assert.Null(LibpkappsNet.getTalteNoAppLastInstalledVersionId(dir, null, ref lastInstalled));
@@ -84,15 +84,19 @@ namespace LibpkappsNetTests
             Assert.Equal(LibpkappsNet.TalteNoAppInstallTaskError.Cancelled, last.value.talteNoAppLastInstallTaskState.error);
         }
 
+        /// <summary>
+        /// big.bin comes as an rdiff delta from the diff package; small.txt, whose delta would be
+        /// larger than the file, comes whole from the content package.
+        /// </summary>
         [Fact]
-        public void UpdateTaskByPatches()
+        public void UpdateTaskByPatchesAndFullFiles()
         {
             string secret = Publish("pack1");
             string dir = CreateDir();
             Install(dir, secret, 1);
             long estimate = 0;
             Assert.Null(LibpkappsNet.getTalteNoAppUpdateTaskPackagesEstimatedTotalBytesCount(dir, null, secret, 2, null, null, null, ref estimate));
-            Assert.Equal(PublishedSize(secret, 2, "diff_summary"), estimate);
+            Assert.True(estimate > PublishedSize(secret, 2, "diff_summary"));
             bool hasSpace = false;
             Assert.Null(LibpkappsNet.getDoesTalteNoAppDirHasFreeSpaceForUpdateTask(dir, null, secret, 2, null, null, null, ref hasSpace));
             Assert.True(hasSpace);
@@ -100,7 +104,7 @@ namespace LibpkappsNetTests
             var state = Update(dir, secret, 2);
             Assert.False(state.hasErrorField);
             Assert.Equal(estimate, state.progress.packagesTotalBytesCount);
-            AssertFilesOf(dir, secret, 2, "bin/app", "data/big.bin", "data/same.txt", "new.txt");
+            AssertFilesOf(dir, secret, 2, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "new.txt");
             Assert.Equal(2, InstalledVersion(dir));
             var last = new LibpkappsNet.GetTalteNoAppLastFilesOperationTaskStateResult();
             Assert.Null(LibpkappsNet.getTalteNoAppLastFilesOperationTaskState(dir, null, ref last));
@@ -118,7 +122,7 @@ namespace LibpkappsNetTests
             var state = Update(dir, secret, 3);
             Assert.False(state.hasErrorField);
             Assert.Equal(PublishedSize(secret, 3, "content_summary"), state.progress.packagesTotalBytesCount);
-            AssertFilesOf(dir, secret, 3, "bin/app", "data/big.bin", "data/same.txt", "new.txt");
+            AssertFilesOf(dir, secret, 3, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "new.txt");
             Assert.Equal(3, InstalledVersion(dir));
         }
 
@@ -146,7 +150,7 @@ namespace LibpkappsNetTests
                 return (state, state.status == LibpkappsNet.TalteNoAppRepairTaskStatus.Finished);
             });
             Assert.False(state.hasErrorField);
-            AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "old.txt");
+            AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "old.txt");
             Assert.Null(LibpkappsNet.getDoesTalteNoAppNeedRepair(dir, null, ref needsRepair));
             Assert.False(needsRepair);
         }
@@ -162,7 +166,7 @@ namespace LibpkappsNetTests
 
             state = Install(dir, secret, 1, password: "right");
             Assert.False(state.hasErrorField);
-            AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "old.txt");
+            AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "old.txt");
         }
 
         [Fact]
@@ -208,8 +212,8 @@ namespace LibpkappsNetTests
             string dir = CreateDir();
             Install(dir, secret, 1);
             var result = new LibpkappsNet.StartTalteNoAppResult();
-            Assert.Null(LibpkappsNet.startTalteNoApp(dir, null, "a b",
-                "FOO=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=bar", ref result));
+            AssertNoError(LibpkappsNet.startTalteNoApp(dir, null, "a b",
+                "FOO=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=bar", ref result), "startTalteNoApp");
             Assert.True(result.talteNoAppProcessId > 0);
             string ran = Path.Combine(dir, "bin", "ran.txt");
             Poll(() => (0, File.Exists(ran) && File.ReadAllText(ran).EndsWith("\n")));
@@ -224,6 +228,10 @@ namespace LibpkappsNetTests
             Install(dir, secret, 1);
             string newDir = Path.Combine(Root, "moved", Path.GetFileName(dir));
             var move = new LibpkappsNet.StartTalteNoAppMoveTaskResult();
+            Directory.CreateDirectory(newDir);
+            File.WriteAllText(Path.Combine(newDir, "file"), "x");
+            Assert.Equal("talteno_app_new_dir_is_not_empty", LibpkappsNet.startTalteNoAppMoveTask(dir, null, newDir, null, ref move));
+            File.Delete(Path.Combine(newDir, "file"));
             Assert.Null(LibpkappsNet.startTalteNoAppMoveTask(dir, null, newDir, null, ref move));
             var moveState = new LibpkappsNet.TalteNoAppMoveTaskState();
             Poll(() =>
@@ -233,7 +241,7 @@ namespace LibpkappsNetTests
             });
             Assert.False(moveState.hasErrorField);
             Assert.False(Directory.Exists(dir));
-            AssertFilesOf(newDir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "old.txt");
+            AssertFilesOf(newDir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "old.txt");
             Assert.Equal(1, InstalledVersion(newDir));
 
             var uninstall = new LibpkappsNet.StartTalteNoAppUninstallTaskResult();
