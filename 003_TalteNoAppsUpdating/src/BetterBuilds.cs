@@ -151,7 +151,7 @@ namespace TalteNo.Apps.Updating
         private void Execute(UpdateAppContext context, System.Threading.CancellationToken cancellationToken)
         {
             var appStartInfo = GetAppRemoteStartInfo.Invoke(context.AppRemote, context.TargetVersionId, cancellationToken);
-            SetAppStartInfo.Invoke(context.App, appStartInfo, null);
+            SetAppStartInfo.Invoke(context.App, appStartInfo);
         }
 
         public TalteNo.Apps.Remote.GetAppRemoteStartInfoDelegate GetAppRemoteStartInfo { get; }
@@ -294,8 +294,8 @@ namespace TalteNo.Apps.Updating
         {
             AppLicenseSecret licenseSecret = ValidateAppLicenseKeyB.Invoke(app, appSecret, licenseKey, cancellationToken);
 
-            SetAppLicenseKeyAndSecret.Invoke(app, licenseKey, licenseSecret, null);
-            WriteAppMetaDataCache.Invoke(app, null);
+            SetAppLicenseKeyAndSecret.Invoke(app, licenseKey, licenseSecret);
+            WriteAppMetaDataCache.Invoke(app);
 
             return licenseSecret;
         }

@@ -178,7 +178,7 @@ namespace TalteNo.Apps.Updating
 
             // The remote secret is stored before any checks, because the later lookups of key,
             // password and licence are given the same secret.
-            SetAppSecret(app, appRemote.Secret, e => { throw new UnpredictedException(e); }, null);
+            SetAppSecret(app, appRemote.Secret, e => { throw new UnpredictedException(e); });
 
             bool licenceValidationRequired = IsAppRemoteLicenseSecretRequired(appRemote, cancellationToken);
             bool authRequired = IsAppRemoteAuthTokenRequired(appRemote, cancellationToken);
@@ -286,17 +286,17 @@ namespace TalteNo.Apps.Updating
                 AppVersionId? installedAppVersionId = GetAppInstalledVersionId(updateAppContext.App, e =>
                 {
                     throw new UnpredictedException(e);
-                }, null);
+                });
                 // The previous installed version is kept as the last installed version before it
                 // is cleared below. When nothing is installed yet, the last installed value is
                 // left unchanged.
                 if (installedAppVersionId != null) 
                 {
-                    SetAppLastInstalledVersionId(updateAppContext.App, installedAppVersionId, e => { throw new UnpredictedException(e); }, null);
+                    SetAppLastInstalledVersionId(updateAppContext.App, installedAppVersionId, e => { throw new UnpredictedException(e); });
                 }
 
                 // we overwrite installed version because the update progress can change it 
-                SetAppInstalledVersionId(updateAppContext.App, null, e => { throw new UnpredictedException(e); }, null);
+                SetAppInstalledVersionId(updateAppContext.App, null, e => { throw new UnpredictedException(e); });
 
                 // Persists the cleared installed version before files are touched, so a crash
                 // mid-update does not leave metadata claiming a complete version.
@@ -381,8 +381,8 @@ namespace TalteNo.Apps.Updating
 
             // The target version becomes both installed and last installed only after every
             // earlier step has succeeded.
-            SetAppInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); }, null);
-            SetAppLastInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); }, null);
+            SetAppInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); });
+            SetAppLastInstalledVersionId(updateAppContext.App, updateAppContext.TargetVersionId, e => { throw new UnpredictedException(e); });
 
             // Persists the new version before the launch information and file rights are
             // refreshed.

@@ -288,7 +288,7 @@ namespace TalteNo.Apps.Updating
                             // The state is saved only on reports that pass the one-second
                             // throttle, so a resumed install may repeat up to about a second of
                             // work.
-                            WriteAppMetaDataCache(context.App, null); // Save current installation state
+                            WriteAppMetaDataCache(context.App); // Save current installation state
                         }
 
                         try
@@ -313,7 +313,7 @@ namespace TalteNo.Apps.Updating
 
                         // The state is saved once more after each package, whatever the throttle
                         // skipped.
-                        WriteAppMetaDataCache(context.App, null); // Save current installation state
+                        WriteAppMetaDataCache(context.App); // Save current installation state
                     }
 
                     // After a package finishes, its declared size is added in full, whatever

@@ -35,7 +35,7 @@ namespace TalteNo.Apps.Updating
 
             // Runs only after every step above has returned without throwing, so the recorded
             // version always follows a completed update.
-            SetAppInstalledVersionId(context.App, context.TargetVersionId, null, null);
+            SetAppInstalledVersionId(context.App, context.TargetVersionId, null);
         }
 
         public UpdateAppFilesDelegate UpdateAppFiles { get; }

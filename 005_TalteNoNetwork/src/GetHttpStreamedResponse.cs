@@ -36,7 +36,14 @@ namespace TalteNo.Network
 
             foreach (var header in requestInfo.Headers)
             {
-                request.Headers.Add((string) header.Name, (string) header.Value);
+                // Headers go through the non-public AddWithoutValidate. WebHeaderCollection.Add
+                // throws for restricted headers such as Range or Content-Type; this call skips
+                // that check, so names and values are sent as given.
+                HttpWebRequestAddWithoutValidate.Invoke(request.Headers, new object[]
+                {
+                    (string) header.Name,
+                    (string) header.Value
+                });
             }
 
             if (requestInfo.Content != null)
@@ -129,7 +136,13 @@ namespace TalteNo.Network
             var rangeStartText = range.Start.ToString();
             var rangeEndText = range.End?.ToString() ?? string.Empty;
 
-            request.Headers.Add("Range", "bytes=" + rangeStartText + "-" + rangeEndText);
+            Assert.IsNotNull(HttpWebRequestAddWithoutValidate);
+            // Range is a restricted header, so Add would refuse it.
+            HttpWebRequestAddWithoutValidate.Invoke(request.Headers, new object[]
+            {
+                "Range",
+                "bytes=" + rangeStartText + "-" + rangeEndText
+            });
         }
 
         /// <summary>
@@ -726,5 +739,13 @@ namespace TalteNo.Network
                         exception));
             }
         }
+
+        /// <summary>
+        /// Looked up once per type. This is null if the runtime's WebHeaderCollection has no such
+        /// method.
+        /// </summary>
+        private static readonly MethodInfo HttpWebRequestAddWithoutValidate = typeof(WebHeaderCollection).GetMethod(
+            "AddWithoutValidate", BindingFlags.Instance | BindingFlags.NonPublic
+        );
     }
 }

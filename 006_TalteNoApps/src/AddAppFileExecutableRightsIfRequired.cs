@@ -6,7 +6,9 @@ using TalteNo.Core.IO;
 namespace TalteNo.Apps
 {
     /// <summary>
-    /// The delegate that describes the function AddAppFileExecutableRightsIfRequired.
+    /// The delegate that describes the function AddAppFileExecutableRightsIfRequired. It grants
+    /// executable rights to one app file when needed; a missing file goes to the not-existing
+    /// handler.
     /// </summary>
     public delegate object AddAppFileExecutableRightsIfRequiredDelegate(
         App app,

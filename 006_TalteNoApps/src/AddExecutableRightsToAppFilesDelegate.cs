@@ -6,13 +6,6 @@ using TalteNo.Core.IO;
 namespace TalteNo.Apps
 {
     /// <summary>
-    /// The delegate that describes the function AddExecutableRightsToAppFiles.
-    /// </summary>
-    public delegate object AddExecutableRightsToAppFilesDelegate(
-        App app,
-        HandleExceptionDelegate<UnauthorizedAccess> onUnauthorizedAccess = null);
-
-    /// <summary>
     /// Represents a function that adds executable rights to all app files where required.
     /// </summary>
     public class AddExecutableRightsToAppFiles

@@ -7,8 +7,9 @@ using TalteNo.Core.IO;
 namespace TalteNo.Apps
 {
     /// <summary>
-    /// Handler delegates may be null, and then the matching exception propagates to the caller. The
-    /// result is always null.
+    /// Passing null clears the secret. A missing root dir or denied access each go to their own
+    /// handler; handler delegates may be null, and then the matching exception propagates to the
+    /// caller. The result is always null.
     /// </summary>
     public delegate object SetAppSecretDelegate(
         App app,

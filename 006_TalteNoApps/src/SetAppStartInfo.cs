@@ -7,8 +7,8 @@ using TalteNo.Core.IO;
 namespace TalteNo.Apps
 {
     /// <summary>
-    /// The only expected failure here is UnauthorizedAccess. With a null handler that exception
-    /// propagates.
+    /// Passing null clears the stored start info. The only expected failure here is
+    /// UnauthorizedAccess. With a null handler that exception propagates.
     /// </summary>
     public delegate object SetAppStartInfoDelegate(
         App app,

@@ -8,7 +8,9 @@ using TalteNo.Core.IO;
 namespace TalteNo.Apps
 {
     /// <summary>
-    /// Each handler returns an object that becomes the result. A null from a handler gives
+    /// Starts the app and returns its process id. The app must be installed and not need repair; a
+    /// missing root dir, denied access, not-installed and needs-repair each go to their own
+    /// handler, whose returned object becomes the result. A null from a handler gives
     /// default(ProcessId).
     /// </summary>
     public delegate ProcessId StartAppDelegate(

@@ -9,8 +9,8 @@ using TalteNo.Apps.Serialization;
 namespace TalteNo.Apps
 {
     /// <summary>
-    /// The only expected failure is UnauthorizedAccess. When no handler is given it propagates. The
-    /// result is always null.
+    /// Writes the app's metadata cache. The only expected failure is UnauthorizedAccess; it goes to
+    /// the handler, or propagates when no handler is given. The result is always null.
     /// </summary>
     public delegate object WriteAppMetaDataCacheDelegate(
         App app,

@@ -197,7 +197,7 @@ public static partial class LibpkappsNet
             var appDirPath = new Path(talteNoAppDirPath);
             var app = new App(path: appDirPath, overrideMetaDataFileName: talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : null);
 
-            var appInstalledVersionId = context.ContainerResolve<GetAppInstalledVersionIdDelegate>()(app, null, null);
+            var appInstalledVersionId = context.ContainerResolve<GetAppInstalledVersionIdDelegate>()(app);
             // Flattens the nullable version id into a flag plus value for the native struct; when
             // there is no installed version, value is 0 and hasValueField is false, so the host
             // must check the flag first.

@@ -442,7 +442,7 @@ public static partial class LibpkappsNet
             ProcessId containerOperationProcessId = libpkappsNetContext.ContainerResolve<StartAppDelegate>()(
                 parsedTalteNoApp,
                 parsedTalteNoAppProcessExtraArgsAsText,
-                talteNoAppProcessOverrideEnvVarsInfoAsText.Split(new[] { "=TALTENO_APP_PROCESS_ENV_VARS_INFO_ARRAY_SEPARATOR=" }, StringSplitOptions.RemoveEmptyEntries).Select(talteNoAppProcessEnvVarInfoAsText =>
+                (talteNoAppProcessOverrideEnvVarsInfoAsText ?? string.Empty).Split(new[] { "=TALTENO_APP_PROCESS_ENV_VARS_INFO_ARRAY_SEPARATOR=" }, StringSplitOptions.RemoveEmptyEntries).Select(talteNoAppProcessEnvVarInfoAsText =>
                 {
                     // The first field becomes the variable name and the second becomes its value.
                     // Any further fields are ignored.

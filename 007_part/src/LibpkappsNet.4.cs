@@ -103,7 +103,7 @@ public static partial class LibpkappsNet
                         {
                             updateApp(containerApp, containerAppRemote, containerAppTargetVersionId, containerAppLicenseKey, containerAppPassword, AppValidationMode.MetaData, updateAppProgress =>
                             {
-                                // The status stays Queued until the first progress report arrives.
+                                // The status stays Initializing until the first progress report arrives.
                                 containerAppInstallTaskState.Status = AppInstallTaskStatus.Processing;
                                 AppFilesOperationTaskProgress appFilesOperationTaskProgress = new AppFilesOperationTaskProgress(packagesProcessedBytesCount: updateAppProgress.PackagesProcessedBytesCount, packagesTotalBytesCount: updateAppProgress.PackagesTotalBytesCount, packagesProcessedBytesCountPerSecond: updateAppProgress.PackagesProcessedBytesCountPerSecond, filesProcessedBytesCount: updateAppProgress.FilesProcessedBytesCount, filesTotalBytesCount: updateAppProgress.FilesTotalBytesCount, filesProcessedBytesCountPerSecond: updateAppProgress.FilesProcessedBytesCountPerSecond);
                                 // Resumed figures apply only when an earlier failure left install
@@ -209,7 +209,7 @@ public static partial class LibpkappsNet
                     try
                     {
                         // The outcome and last progress are saved even when the install failed.
-                        // Errors while saving are swallowed so the Completed status and disposal
+                        // Errors while saving are swallowed so the Finished status and disposal
                         // below always happen.
                         containerSetAppLastFilesOperationTaskState(containerApp, new AppLastFilesOperationTaskState(appLastInstallTaskState: new AppLastInstallTaskState(versionId: containerAppTargetVersionId, progress: containerAppLastFilesOperationTaskProgress, error: containerAppInstallTaskState.Error), appLastUpdateTaskState: null, appLastRepairTaskState: null), _ => { }, _ => { });
                         containerWriteAppMetaDataCache(containerApp, _ => { });
@@ -217,7 +217,7 @@ public static partial class LibpkappsNet
                     catch
                     {
                     }
-                    // Completed is set only after Error, so a caller that sees Completed also sees
+                    // Finished is set only after Error, so a caller that sees Finished also sees
                     // the final error value, which is null on success.
                     containerAppInstallTaskState.Status = AppInstallTaskStatus.Finished;
                     libpkappsNetContext.Dispose();

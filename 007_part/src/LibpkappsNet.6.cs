@@ -173,7 +173,7 @@ public static partial class LibpkappsNet
                                             (updateAppProgress.PackagesCurrentFileProcessedBytesCount?.Value
                                             ?? 0L)));
 
-                                    // The state is saved as Canceled on every progress tick, so a
+                                    // The state is saved as Cancelled on every progress tick, so a
                                     // crash or kill mid-update still leaves a failed record with
                                     // usable progress. The finally block overwrites it with the
                                     // real error on a normal exit. Errors from saving are
@@ -282,11 +282,11 @@ public static partial class LibpkappsNet
                 finally
                 {
                     // Writing the final state must not replace the task's own outcome, so any
-                    // failure here is ignored. The status is still set to Stopped and the context
+                    // failure here is ignored. The status is still set to Finished and the context
                     // is still disposed.
                     try
                     {
-                        // The real outcome replaces the Canceled placeholder. A null error marks
+                        // The real outcome replaces the Cancelled placeholder. A null error marks
                         // success, so the next start will not resume from this progress.
                         containerSetAppLastFilesOperationTaskState(containerApp,
                             new AppLastFilesOperationTaskState(

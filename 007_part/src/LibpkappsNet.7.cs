@@ -228,7 +228,8 @@ public static partial class LibpkappsNet
                 // The fatal error text goes into the log before it is closed, creating the log
                 // when nothing was logged before. The streams are then disposed from the outside
                 // in, writer, gzip and file, so the gzip footer is written before the file closes.
-                // Each field is set to null so a second Dispose skips this block.
+                // Each field is set to null, and the fatal error once reported, so a second
+                // Dispose skips these blocks.
                 if (_containerFuncFatalError != null)
                 {
                     WriteToLibpkappsNetLogFile(_containerFuncFatalError.ToString());
@@ -302,6 +303,8 @@ public static partial class LibpkappsNet
                             WriteToConsole("Failed to send libpkapps.NET Sentry event.");
                             WriteToConsole(ex.ToString());
                         }
+
+                        _containerFuncFatalError = null;
                     }
 
                     WriteToConsole("libpkapps.NET context disposed.");

@@ -3,7 +3,7 @@ using TalteNo.Core.CSharp;
 namespace TalteNo.Core.IO
 {
     /// <summary>
-    /// An environment variable given to a started process; its name can't be empty.
+    /// An environment variable given to a started process.
     /// </summary>
     public struct EnvVarInfo : IValidatedStruct
     {
@@ -17,11 +17,6 @@ namespace TalteNo.Core.IO
         {
             Arg.IsValid(name, nameof(name));
             Arg.IsValid(value, nameof(value));
-            if (name.IsEmpty)
-            {
-                throw new ValidationFailed("Name cannot be empty.");
-            }
-
             Name = name;
             Value = value;
             IsValid = true;

@@ -6,7 +6,7 @@ using TalteNo.Core.CSharp;
 namespace TalteNo.Core.IO
 {
     /// <summary>
-    /// Locks a file against every other opening, creating it when it is missing, until the lock is disposed.
+    /// Locks an existing file against every other opening until the lock is disposed.
     /// </summary>
     public class GetFileLock
     {
@@ -57,11 +57,15 @@ namespace TalteNo.Core.IO
         {
             try
             {
-                return new FileLock(new System.IO.FileStream(path, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None));
+                return new FileLock(new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None));
             }
             catch (System.UnauthorizedAccessException e)
             {
                 throw new UnauthorizedAccess(e);
+            }
+            catch (System.IO.FileNotFoundException e)
+            {
+                throw new NotExistingFile(path, e);
             }
             catch (System.IO.DirectoryNotFoundException e)
             {

@@ -1,13 +1,12 @@
 using System;
-using System.Collections;
 using Newtonsoft.Json;
 using TalteNo.Core.CSharp;
 
 namespace TalteNo.Api
 {
     /// <summary>
-    /// Reads a JSON array into an ImmutableArray of its element type and writes it back as one; a
-    /// JSON null or a missing property gives the default (empty) array.
+    /// Reads a JSON array into an ImmutableArray of its element type; a JSON null or a missing
+    /// property gives the default (empty) array. The client only reads.
     /// </summary>
     internal class ImmutableArrayJsonConverter : JsonConverter
     {
@@ -30,12 +29,7 @@ namespace TalteNo.Api
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            writer.WriteStartArray();
-            foreach (var item in (IEnumerable) value)
-            {
-                serializer.Serialize(writer, item);
-            }
-            writer.WriteEndArray();
+            throw new NotSupportedException();
         }
     }
 }

@@ -26,8 +26,6 @@ namespace ApiServer
 
         public bool UsePassword => !string.IsNullOrEmpty(Password);
 
-        public int LatestVersionId => Versions.Count == 0 ? 0 : Versions.Keys.Max();
-
         /// <summary>The lowest version whose previous version exists (so it has a diff), 0 when none.</summary>
         public int LowestVersionWithDiff => Versions.Keys.Where(v => Versions.ContainsKey(v - 1)).DefaultIfEmpty(0).Min();
 

@@ -8,13 +8,14 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <librsync.h>
 
 #define TP_MAGIC "TURBOPATCH"
 #define TP_MAGIC_LENGTH 10
 
 /* Patches basis in place with delta. The result goes to "<basis>.tp_tmp" first and replaces
- * basis only on success. Returns 0 on success, RS_BAD_MAGIC when delta lacks the header, else a
+ * basis, keeping its mode, only on success. Returns 0 on success, RS_BAD_MAGIC when delta lacks the header, else a
  * librsync rs_result code. */
 int tp_patch(const char *basis, const char *delta)
 {
@@ -42,7 +43,13 @@ int tp_patch(const char *basis, const char *delta)
         else if ((outFile = fopen(tempPath, "wb")) != NULL)
         {
             /* The delta stream is read on from just after the header. */
+            struct stat basisStat;
+
             result = rs_patch_file(basisFile, deltaFile, outFile, &stats);
+            if (result == RS_DONE && fstat(fileno(basisFile), &basisStat) == 0)
+            {
+                fchmod(fileno(outFile), basisStat.st_mode);
+            }
 
             if (fclose(outFile) != 0 && result == RS_DONE)
             {

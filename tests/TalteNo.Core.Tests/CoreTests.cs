@@ -101,7 +101,8 @@ namespace TalteNo.Core.Tests
         public void SecondLockOnALockedFileIsRefused()
         {
             var getLock = Get<GetFileLockDelegate>();
-            Path path = new Path(System.IO.Path.Combine(_dir, "lock"));
+            Path path = FilePath("lock", 1);
+            Assert.Throws<NotExistingFile>(() => getLock(new Path(_dir + "/none")));
             using (getLock(path))
             {
                 Assert.Throws<FileAlreadyInUse>(() => getLock(path));

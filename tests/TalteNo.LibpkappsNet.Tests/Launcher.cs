@@ -65,7 +65,7 @@ namespace LibpkappsNetTests
                 File.WriteAllText(Path.Combine(files, "data", "small.txt"), version.ToString());
                 File.WriteAllText(Path.Combine(files, version == first ? "old.txt" : "new.txt"), "v" + version);
                 File.WriteAllText(Path.Combine(app, version.ToString(), "version.json"),
-                    "{\"label\":\"" + version + ".0\",\"mainExecutable\":\"bin/app\",\"mainExecutableArgs\":\"-c \\\"echo v" + version + " $* $FOO > ran.txt\\\" app\"}");
+                    "{\"label\":\"" + version + ".0\",\"mainExecutable\":\"bin/app\",\"mainExecutableArgs\":\"-c \\\"echo v" + version + " $* $FOO > ran.txt; sleep 1\\\" app\"}");
             }
 
             File.WriteAllText(Path.Combine(app, "app.json"), "{\"compression\":\"" + compression + "\",\"useKeys\":" + (useKeys ? "true" : "false") +
@@ -100,10 +100,15 @@ namespace LibpkappsNetTests
             });
         }
 
-        public static LibpkappsNet.TalteNoAppUpdateTaskState Update(string dir, string secret, int version, string password = null)
+        public static LibpkappsNet.TalteNoAppUpdateTaskState Update(string dir, string secret, int version, bool cancel = false)
         {
             var started = new LibpkappsNet.StartTalteNoAppUpdateTaskResult();
-            Assert.Null(LibpkappsNet.startTalteNoAppUpdateTask(dir, null, secret, version, null, null, password, ref started));
+            Assert.Null(LibpkappsNet.startTalteNoAppUpdateTask(dir, null, secret, version, null, null, null, ref started));
+            if (cancel)
+            {
+                Assert.Null(LibpkappsNet.cancelTalteNoAppUpdateTask(started.talteNoAppUpdateTaskId));
+            }
+
             var state = new LibpkappsNet.TalteNoAppUpdateTaskState();
             return Poll(() =>
             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 using Xunit;
@@ -90,15 +91,19 @@ namespace LibpkappsNetTests
             Assert.Equal("talteno_app_dir_does_not_exist", LibpkappsNet.startTalteNoAppUninstallTask(missing, null, ref uninstall));
         }
 
+        /// <summary>
+        /// This entry point disposes its context twice (in the catch and at the end of its using):
+        /// the fatal error still makes one log.
+        /// </summary>
         [Fact]
-        public void FatalErrorIsWrittenToTheLog()
+        public void FatalErrorIsWrittenToOneLog()
         {
-            Assert.Equal("fatal_error", LibpkappsNet.createTalteNoAppDir(Path.Combine(Root, "a//b"), null, false, false));
-            Assert.Contains(Directory.GetFiles(LogsDir, "libpkapps_createAppDir.*.log.gz"), log =>
-            {
-                using var reader = new StreamReader(new GZipStream(File.OpenRead(log), CompressionMode.Decompress));
-                return reader.ReadToEnd().Contains("ValidationFailed: Value cannot contain multiple forward slashes");
-            });
+            string[] before = Directory.Exists(LogsDir) ? Directory.GetFiles(LogsDir) : new string[0];
+            bool hasSpace = false;
+            Assert.Equal("fatal_error", LibpkappsNet.getDoesTalteNoAppDirHasFreeSpaceForRepairTask(Path.Combine(Root, "a//b"), null, "secret", 1, null, null, null, ref hasSpace));
+            string log = Assert.Single(Directory.GetFiles(LogsDir).Except(before));
+            using var reader = new StreamReader(new GZipStream(File.OpenRead(log), CompressionMode.Decompress));
+            Assert.Contains("ValidationFailed: Value cannot contain multiple forward slashes", reader.ReadToEnd());
         }
     }
 }

@@ -101,6 +101,9 @@ namespace LibpkappsNetTests
             Assert.Null(LibpkappsNet.getDoesTalteNoAppDirHasFreeSpaceForUpdateTask(dir, null, secret, 2, null, null, null, ref hasSpace));
             Assert.True(hasSpace);
 
+            Assert.Equal(LibpkappsNet.TalteNoAppUpdateTaskError.Cancelled, Update(dir, secret, 2, cancel: true).error);
+            Assert.Equal(1, InstalledVersion(dir));
+
             var state = Update(dir, secret, 2);
             Assert.False(state.hasErrorField);
             Assert.Equal(estimate, state.progress.packagesTotalBytesCount);
@@ -141,15 +144,26 @@ namespace LibpkappsNetTests
             Assert.Null(LibpkappsNet.getDoesTalteNoAppDirHasFreeSpaceForRepairTask(dir, null, secret, 1, null, null, null, ref hasSpace));
             Assert.True(hasSpace);
 
-            var started = new LibpkappsNet.StartTalteNoAppRepairTaskResult();
-            Assert.Null(LibpkappsNet.startTalteNoAppRepairTask(dir, null, secret, 1, null, null, null, ref started));
-            var state = new LibpkappsNet.TalteNoAppRepairTaskState();
-            Poll(() =>
+            LibpkappsNet.TalteNoAppRepairTaskState Repair(bool cancel)
             {
-                Assert.Null(LibpkappsNet.getTalteNoAppRepairTaskState(started.talteNoAppRepairTaskId, ref state));
-                return (state, state.status == LibpkappsNet.TalteNoAppRepairTaskStatus.Finished);
-            });
-            Assert.False(state.hasErrorField);
+                var started = new LibpkappsNet.StartTalteNoAppRepairTaskResult();
+                Assert.Null(LibpkappsNet.startTalteNoAppRepairTask(dir, null, secret, 1, null, null, null, ref started));
+                if (cancel)
+                {
+                    Assert.Null(LibpkappsNet.cancelTalteNoAppRepairTask(started.talteNoAppRepairTaskId));
+                }
+
+                var state = new LibpkappsNet.TalteNoAppRepairTaskState();
+                return Poll(() =>
+                {
+                    Assert.Null(LibpkappsNet.getTalteNoAppRepairTaskState(started.talteNoAppRepairTaskId, ref state));
+                    return (state, state.status == LibpkappsNet.TalteNoAppRepairTaskStatus.Finished);
+                });
+            }
+
+            Assert.Equal(LibpkappsNet.TalteNoAppRepairTaskError.Cancelled, Repair(cancel: true).error);
+            Assert.False(File.Exists(Path.Combine(dir, "old.txt")));
+            Assert.False(Repair(cancel: false).hasErrorField);
             AssertFilesOf(dir, secret, 1, "bin/app", "data/big.bin", "data/same.txt", "data/small.txt", "old.txt");
             Assert.Null(LibpkappsNet.getDoesTalteNoAppNeedRepair(dir, null, ref needsRepair));
             Assert.False(needsRepair);

@@ -83,7 +83,7 @@ namespace TalteNo.Apps.Updating.Strategy
                 // The entry info has already said a file exists here, so a missing file at this
                 // point is treated as unpredicted. The catch-all below then turns it into a
                 // FunctionFatalError rather than a null result.
-                BytesCount size = GetAppFileSize(app, path, null, onNotExistingAppFile:
+                BytesCount size = GetAppFileSize(app, path, onNotExistingAppFile:
                     (NotExistingAppFile e) =>
                     {
                         throw new UnpredictedException(e);
@@ -95,7 +95,7 @@ namespace TalteNo.Apps.Updating.Strategy
                 // non-MetaData mode reports the size with a null hash.
                 if (validationMode == AppValidationMode.Hashes)
                 {
-                    filexxHash = GetAppFilexxHash(app, path, null, onNotExistingAppFile:
+                    filexxHash = GetAppFilexxHash(app, path, onNotExistingAppFile:
                         (NotExistingAppFile e) =>
                         {
                             throw new UnpredictedException(e);

@@ -10,9 +10,6 @@ namespace TalteNo.Api.Models
         [JsonProperty("displayName")]
         public string DisplayName;
 
-        [JsonProperty("latestVersion")]
-        public int LatestVersion;
-
         /// <summary>
         /// 0 when no version has a diff.
         /// </summary>
