@@ -271,7 +271,9 @@ public static partial class LibpkappsNet
                                 // until the upload finishes.
                                 libpkappsNetLogUrl = _uploadLibpkappsNetLogAsync(_libpkappsNetLogFilePath, Guid.NewGuid().ToString()).Result;
 
-                                WriteToConsole("libpkapps.NET log has been uploaded and is available at " + libpkappsNetLogUrl);
+                                WriteToConsole(libpkappsNetLogUrl != null
+                                    ? "libpkapps.NET log has been uploaded and is available at " + libpkappsNetLogUrl
+                                    : "Failed to upload libpkapps.NET log.");
                             }
                         }
                         catch (Exception ex)
