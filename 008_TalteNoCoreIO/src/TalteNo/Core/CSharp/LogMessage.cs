@@ -19,10 +19,5 @@ namespace TalteNo.Core.CSharp
             Type = type;
             Exception = exception;
         }
-
-        public override string ToString()
-        {
-            return "[" + Type + "] " + Message + (Exception != null ? Environment.NewLine + Exception : "");
-        }
     }
 }
