@@ -1,20 +1,16 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Threading;
 using Autofac;
 using TalteNo.Api;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
+using TalteNo.Tests;
 
 namespace TalteNo.Apps.Remote.Tests
 {
     /// <summary>
     /// Writes a data folder with one app of two versions (pack1, chunks of 64 bytes, package parts
-    /// of 100 bytes, password "pw"), starts stubs/ApiServer on a free loopback port and builds the
+    /// of 100 bytes, password "pw"), starts stubs/ApiServer on loopback in this process and builds the
     /// container of the Core, Network, Api and Apps.Remote modules against it.
     /// </summary>
     public class ApiServerFixture : IDisposable
@@ -24,7 +20,7 @@ namespace TalteNo.Apps.Remote.Tests
         public const long ChunkSize = 64;
         public const long PartSize = 100;
 
-        private readonly Process _server;
+        private readonly string _cacheDir = Directory.CreateTempSubdirectory("apps-remote-cache").FullName;
 
         public string DataDir { get; }
         public int Port { get; }
@@ -48,19 +44,7 @@ namespace TalteNo.Apps.Remote.Tests
             Write(Secret + "/2/files/new.txt", "new");
             Write(Secret + "/2/files/newdir/d.txt", "d");
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var startInfo = new ProcessStartInfo("dotnet") {RedirectStandardOutput = true};
-            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ApiServer.dll"));
-            startInfo.ArgumentList.Add(Port.ToString());
-            startInfo.ArgumentList.Add(DataDir);
-            _server = Process.Start(startInfo);
-            _server.OutputDataReceived += (sender, e) => { };
-            _server.BeginOutputReadLine();
-            WaitUntilListening();
+            Port = ApiServerOnLoopback.Start(DataDir, _cacheDir);
 
             var core = new TalteNo.Core.Properties.AssemblyModule(PlatformType.Linux64);
             var network = new TalteNo.Network.Properties.AssemblyModule(core);
@@ -84,38 +68,10 @@ namespace TalteNo.Apps.Remote.Tests
             File.WriteAllText(fullPath, text);
         }
 
-        private void WaitUntilListening()
-        {
-            using (var client = new HttpClient())
-            {
-                for (int i = 0; ; i++)
-                {
-                    try
-                    {
-                        client.GetAsync("http://127.0.0.1:" + Port + "/").Result.Dispose();
-                        return;
-                    }
-                    catch (AggregateException) when (i < 100 && !_server.HasExited)
-                    {
-                        Thread.Sleep(200);
-                    }
-                }
-            }
-        }
-
         public void Dispose()
         {
             Container.Dispose();
-            _server.Kill();
-            _server.WaitForExit();
-            // A killed stand-in leaves its package cache folder (see its Program.cs) behind.
-            string cacheDir = Path.Combine(Path.GetTempPath(), "talteno-apiserver-" + _server.Id);
-            if (Directory.Exists(cacheDir))
-            {
-                Directory.Delete(cacheDir, true);
-            }
-
-            _server.Dispose();
+            Directory.Delete(_cacheDir, true);
             Directory.Delete(DataDir, true);
         }
     }

@@ -3,14 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Autofac;
 using TalteNo.Api;
 using TalteNo.Apps.Remote;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
+using TalteNo.Tests;
 
 namespace TalteNo.Apps.Updating.Tests
 {
@@ -30,36 +29,8 @@ namespace TalteNo.Apps.Updating.Tests
 
         private static int StartServer()
         {
-            Directory.CreateDirectory(DataDir);
-            Directory.CreateDirectory(CacheDir);
             AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(Root, true);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var thread = new Thread(() => new ApiServer.Server(port, DataDir, new ApiServer.PackageBuilder(CacheDir)).Run())
-            {
-                IsBackground = true
-            };
-            thread.Start();
-
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port))
-                    {
-                        return port;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(50);
-                }
-            }
-
-            throw new InvalidOperationException("ApiServer did not start.");
+            return ApiServerOnLoopback.Start(DataDir, CacheDir);
         }
 
         /// <summary>

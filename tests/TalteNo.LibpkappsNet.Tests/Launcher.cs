@@ -3,9 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
+using TalteNo.Tests;
 using Xunit;
 
 namespace LibpkappsNetTests
@@ -27,16 +26,8 @@ namespace LibpkappsNetTests
 
         private static int Start()
         {
-            Directory.CreateDirectory(DataDir);
             AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(Root, true);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-            new Thread(() => new ApiServer.Server(port, DataDir, new ApiServer.PackageBuilder(Path.Combine(Root, "cache"))).Run())
-            {
-                IsBackground = true
-            }.Start();
+            int port = ApiServerOnLoopback.Start(DataDir, Path.Combine(Root, "cache"));
             string url = "http://127.0.0.1:" + port;
             LibpkappsNet.initLibpkappsNet(LogsDir, LibpkappsNet.OperatingSystemType.Linux64Bit, "tests", url, null, url);
             return port;
