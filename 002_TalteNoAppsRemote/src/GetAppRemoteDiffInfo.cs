@@ -225,9 +225,9 @@ namespace TalteNo.Apps.Remote
             int? patchLinkId, CancellationToken cancellationToken)
         {
             AppDiffSummary? rawResponse = null;
-            // Loops until a summary arrives: connection errors and non-404 response errors are
-            // swallowed and the request is repeated with no delay or attempt limit, so only
-            // cancellation or a 404 ends it early.
+            // Loops until a summary arrives: connection errors are swallowed and the request is
+            // repeated after a short pause, with no attempt limit; cancellation, a 404 or any other
+            // response error ends it early.
             while (!rawResponse.HasValue)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -241,6 +241,7 @@ namespace TalteNo.Apps.Remote
                 }
                 catch (ApiConnectionException)
                 {
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException e)
                 {
@@ -250,6 +251,8 @@ namespace TalteNo.Apps.Remote
                         // into AppRemoteVersionPatchLinkNotFound.
                         return null;
                     }
+
+                    throw;
                 }
             }
 
@@ -281,6 +284,7 @@ namespace TalteNo.Apps.Remote
                 }
                 catch (ApiConnectionException)
                 {
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException e)
                 {
@@ -296,6 +300,8 @@ namespace TalteNo.Apps.Remote
                         // AppRemoteVersionPatchLinkNotFound.
                         return rawResponse;
                     }
+
+                    throw;
                 }
             }
 
