@@ -11,9 +11,10 @@ namespace TalteNo.Apps.Remote
     public class GetAppRemotePackageMetaText
     {
         /// <summary>
-        /// Tries the mirrors in turn until one returns a 2xx body. Only a ConnectionFailure moves
-        /// to the next mirror, wrapping round to the first after the last. The loop has no attempt
-        /// limit and ends only on success, cancellation, or a non-connection exception.
+        /// Tries the mirrors in turn until one returns a 2xx body. A ConnectionFailure or another
+        /// non-2xx status moves to the next mirror a second later, wrapping round to the first
+        /// after the last. The loop has no attempt limit and ends only on success, cancellation,
+        /// or a non-connection exception.
         /// </summary>
         private Text Execute(ImmutableArray<HttpAddress> urls, Text? authHeaderValue, System.Threading.CancellationToken cancellationToken)
         {
@@ -52,10 +53,15 @@ namespace TalteNo.Apps.Remote
                     }
                     
                     // Any other non-2xx status leaves result null and repeats the loop against the
-                    // same mirror, because indexUrl advances only on ConnectionFailure.
+                    // next mirror.
                     if ((int) response.StatusCode >= 200 && (int) response.StatusCode <= 299)
                     {
                         result = response.Body;
+                    }
+                    else
+                    {
+                        indexUrl = (indexUrl + 1) % urls.Length;
+                        cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                     }
                 }
                 catch (ConnectionFailure connectionFailure)
@@ -67,6 +73,8 @@ namespace TalteNo.Apps.Remote
                     {
                         indexUrl = 0;
                     }
+
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
             }
             // The loop exits only once result is set, so Value is always present here.
