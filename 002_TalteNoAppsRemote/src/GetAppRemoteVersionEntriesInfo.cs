@@ -113,8 +113,8 @@ namespace TalteNo.Apps.Remote
         {
             AppContentSummary? content = null;
 
-            // Connection failures retry with no limit and no delay. The loop ends only on success,
-            // cancellation, a 404, or an exception type not caught here.
+            // Connection failures retry with no limit, a second apart. The loop ends on success,
+            // cancellation, any response error, or an exception type not caught here.
             while (!content.HasValue)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -126,16 +126,18 @@ namespace TalteNo.Apps.Remote
                 catch (ApiConnectionException)
                 {
                     // retry
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException exception)
                 {
                     // A 404 becomes AppRemoteVersionNotFound, which GetValue uses to choose the
-                    // fallback format. Any other status is swallowed and retried just like a
-                    // connection failure.
+                    // fallback format. Any other status is rethrown to the caller.
                     if (exception.StatusCode == 404)
                     {
                         throw new AppRemoteVersionNotFound(secret, versionId, null);
                     }
+
+                    throw;
                 }
             }
 
@@ -159,6 +161,7 @@ namespace TalteNo.Apps.Remote
                 catch (ApiConnectionException)
                 {
                     // retry
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException exception)
                 {
@@ -166,6 +169,8 @@ namespace TalteNo.Apps.Remote
                     {
                         throw new AppRemoteVersionNotFound(secret, versionId, null);
                     }
+
+                    throw;
                 }
             }
 
