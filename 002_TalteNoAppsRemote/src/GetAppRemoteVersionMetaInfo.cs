@@ -89,9 +89,9 @@ namespace TalteNo.Apps.Remote
         }
 
         /// <summary>
-        /// Retries until a response arrives. Connection errors and API responses other than 404
-        /// loop again with no delay or retry limit; only cancellation, a 404 or an unexpected
-        /// exception leaves the loop.
+        /// Retries until a response arrives. Connection errors loop again a second later, with no
+        /// retry limit; only cancellation, an API error response or an unexpected exception leaves
+        /// the loop.
         /// </summary>
         private AppVersion GetRawValue(AppSecret secret, AppVersionId versionId, CancellationToken cancellationToken)
         {
@@ -112,6 +112,7 @@ namespace TalteNo.Apps.Remote
                 catch (ApiConnectionException)
                 {
                     // NOTE: just try again
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException ex)
                 {
@@ -121,6 +122,8 @@ namespace TalteNo.Apps.Remote
                             // A 404 means the version does not exist and is turned into
                             // AppRemoteVersionNotFound, which the caller's handler may absorb.
                             throw new AppRemoteVersionNotFound(secret, versionId, null);
+                        default:
+                            throw;
                     }
                 }
             }
