@@ -6,8 +6,8 @@ using Autofac;
 namespace TalteNo.Apps.Remote
 {
     /// <summary>
-    /// Turns remote hash text into a Hash, read as up to eight hex digits and stored with the last
-    /// digit pair first.
+    /// Turns remote hash text into a Hash, read as hex digits padded to at least eight and stored with
+    /// the last digit pair first.
     /// </summary>
     public class ParseAppRemoteHash
     {
@@ -33,9 +33,8 @@ namespace TalteNo.Apps.Remote
         {
             var valueStr = value.Value;
 
-            // Left-pads with zeros to eight digits; text longer than eight never shortens, so the
-            // loop never ends for it.
-            while (valueStr.Length != 8)
+            // Left-pads with zeros to eight digits; text longer than eight is kept as it is.
+            while (valueStr.Length < 8)
             {
                 valueStr = "0" + valueStr;
             }
