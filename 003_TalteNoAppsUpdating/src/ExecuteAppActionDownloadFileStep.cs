@@ -18,6 +18,8 @@ namespace TalteNo.Apps.Updating
             var filePath = EvaluateAppActionStepFilePathTemplate(app, appActionTempDirPath,
                 appActionDownloadFileStepInfo.FilePathTemplate);
 
+            Exception lastDownloadException = null;
+
             foreach (var fileSource in appActionDownloadFileStepInfo.FileSources)
             {
                 try
@@ -35,12 +37,28 @@ namespace TalteNo.Apps.Updating
                     }
                 }
 
-                using (WebClient webClient = new WebClient())
+                try
                 {
-                    webClient.DownloadFile((string) fileSource, (string) filePath);
+                    using (WebClient webClient = new WebClient())
+                    {
+                        webClient.DownloadFile((string) fileSource, (string) filePath);
+                    }
+
+                    lastDownloadException = null;
+                }
+                catch (WebException e)
+                {
+                    LogWarning($"Downloading file from source {fileSource} failed.", e);
+                    lastDownloadException = e;
+                    continue;
                 }
 
                 break;
+            }
+
+            if (lastDownloadException != null)
+            {
+                throw lastDownloadException;
             }
         }
 
