@@ -16,7 +16,7 @@ namespace TalteNo.Apps.Updating
             var filePath = EvaluateAppActionStepFilePathTemplate(app, appActionTempDirPath, appActionExecuteFileStepInfo.FilePathTemplate);
 
             var fileProcessArgs = appActionExecuteFileStepInfo.FileProcessArgsTemplate.Select(
-                fileProcessArgTemplate => fileProcessArgTemplate);
+                fileProcessArgTemplate => fileProcessArgTemplate.Value.Replace(@"{tempDirPath}", (string) appActionTempDirPath));
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo((string) filePath,
                 string.Join(" ", fileProcessArgs));
