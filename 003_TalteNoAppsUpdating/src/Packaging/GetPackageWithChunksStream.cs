@@ -100,6 +100,12 @@ namespace TalteNo.Apps.Updating.Packaging
                         var readResult = _currentStream.Read(new Buffer<byte>(_chunkBuffer, new BufferOffset(readChunkBufferLength),
                             new BufferLength(length)), cancellationToken, null, null);
 
+                        if ((int) readResult.Length == 0)
+                        {
+                            throw new System.IO.EndOfStreamException("Source stream ended before chunk " +
+                                                                     _currentChunkIndex + " was fully read.");
+                        }
+
                         readChunkBufferLength += (int) readResult.Length;
                     }
 
