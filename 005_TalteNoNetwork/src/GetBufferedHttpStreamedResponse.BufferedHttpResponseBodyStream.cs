@@ -195,7 +195,7 @@ namespace TalteNo.Network
                                     var readResult = SourceStream.Read(
                                         new Buffer<byte>(_readBuffer, new BufferOffset(0), new BufferLength(ReadBufferCapacity)),
                                         CancellationToken.None,
-                                        e => null);
+                                        null);
 
                                     if (readResult.IsEndOfStream)
                                     {
@@ -206,9 +206,10 @@ namespace TalteNo.Network
                                         WriteToCircleBuffer(_readBuffer, (int)readResult.Length);
                                     }
                                 }
-                                catch (UsageOfDisposedObject)
+                                catch (UsageOfDisposedObject exception)
                                 {
                                     //program has been finished
+                                    _fillCircleBufferThreadException = exception;
                                     break;
                                 }
                             }
@@ -253,6 +254,7 @@ namespace TalteNo.Network
                 do
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    _disposalHandler.ThrowIfDisposed();
 
                     if (_fillCircleBufferThreadException != null)
                     {
