@@ -188,16 +188,19 @@ namespace TalteNo.Network
                 throw new ConnectionFailure(exception);
             }
 
-            // 4 * 1024 * 1024 = 4,194,304 bytes per copy step.
-            var buffer = Buffer<byte>.CreateOfLength(new BufferLength(4 * 1024 * 1024));
-            var readResult = content.Stream.Read(buffer);
-
-            while (readResult.IsNotEndOfStream)
+            using (requestStream)
             {
-                // Only the bytes actually read are written, so a final short chunk is not padded
-                // with stale buffer contents.
-                requestStream.Write(buffer.Array, 0, (int) readResult.Length);
-                readResult = content.Stream.Read(buffer);
+                // 4 * 1024 * 1024 = 4,194,304 bytes per copy step.
+                var buffer = Buffer<byte>.CreateOfLength(new BufferLength(4 * 1024 * 1024));
+                var readResult = content.Stream.Read(buffer);
+
+                while (readResult.IsNotEndOfStream)
+                {
+                    // Only the bytes actually read are written, so a final short chunk is not padded
+                    // with stale buffer contents.
+                    requestStream.Write(buffer.Array, 0, (int) readResult.Length);
+                    readResult = content.Stream.Read(buffer);
+                }
             }
         }
 
