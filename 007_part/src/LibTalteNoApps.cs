@@ -939,6 +939,8 @@ public static class LibTalteNoApps
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                context.ContainerContext.SetFunctionFatalError(new FunctionFatalError(e));
+                context.Error = LibTalteNoAppsUpdateAppError.InternalError;
             }
         }
         finally
