@@ -53,6 +53,10 @@ namespace TalteNo.Core.IO
             process.Start();
             // Blocks until chmod exits so the mode change is complete when Execute returns.
             process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException(string.Format("chmod exited with code {0}.", process.ExitCode));
+            }
         }
 
         public IsFileUnixExecutableDelegate IsFileUnixExecutable { get; }
