@@ -7,8 +7,8 @@ namespace TalteNo.Core.IO
     public class GetParentPath
     {
         /// <summary>
-        /// Returns the parent folder with forward slashes and no trailing slash, or null for a root
-        /// or a bare name. For example, "C:\a\b.txt" gives "C:/a".
+        /// Returns the parent folder with forward slashes and no trailing slash, or null for a root,
+        /// a path right under a root or a bare name. For example, "C:\a\b.txt" gives "C:/a".
         /// </summary>
         private Path? Execute(Path path)
         {
@@ -24,8 +24,13 @@ namespace TalteNo.Core.IO
             // Separators are normalised so that the Path values produced here compare alike on
             // every platform.
             parentDir = parentDir.Replace('\\', '/');
-            // Trimming a root such as "/" would leave an empty string. That case is already
-            // excluded above, because GetDirectoryName gives no parent for a root.
+            // A root such as "/" or "C:/" is no valid Path, and trimming it would leave an empty
+            // string or a bare drive name, so a path right under a root has no parent either.
+            if (parentDir == System.IO.Path.GetPathRoot(parentDir))
+            {
+                return null;
+            }
+
             parentDir = parentDir.TrimEnd('/');
 
             return new Path(parentDir);
