@@ -12,14 +12,13 @@ namespace TalteNo.Core.IO
     {
         // ReSharper disable StaticMemberInGenericType
         static readonly MagicBytes MachO32 = new MagicBytes(
-            new byte[] {0xFE, 0xED, 0xFA, 0xCE}.AsImmutable(), new BytesCount(0x1000));
+            new byte[] {0xFE, 0xED, 0xFA, 0xCE}.AsImmutable(), new BytesCount(0));
 
         /// <summary>
-        /// The two forward-order signatures are matched at offset 0x1000 (4096 bytes), while the
-        /// reversed and CAFEBABE forms are matched at offset 0.
+        /// The forward-order, reversed and CAFEBABE signatures are all matched at offset 0.
         /// </summary>
         static readonly MagicBytes MachO64 = new MagicBytes(
-            new byte[] {0xFE, 0xED, 0xFA, 0xCF}.AsImmutable(), new BytesCount(0x1000));
+            new byte[] {0xFE, 0xED, 0xFA, 0xCF}.AsImmutable(), new BytesCount(0));
 
         static readonly MagicBytes MachO32Reverse = new MagicBytes(
             new byte[] {0xCE, 0xFA, 0xED, 0xFE}.AsImmutable(), new BytesCount(0));
