@@ -44,9 +44,10 @@ namespace TalteNo.Core.IO
             }
 
             bool retry = true;
+            bool copyStarted = false;
 
-            // Retries without limit on IOException, waiting one second between attempts; every
-            // check runs again on each attempt.
+            // Retries without limit on IOException, waiting one second between attempts; the
+            // target directory checks run again only until copying has begun.
             do
             {
                 try
@@ -63,7 +64,7 @@ namespace TalteNo.Core.IO
                         throw new ConflictingFile(newPath);
                     }
 
-                    if (DoesDirExist(newPath))
+                    if (!copyStarted && DoesDirExist(newPath))
                     {
                         // The target was just seen to exist, so a NotExistingDir here means it
                         // vanished in between and is treated as unexpected.
@@ -86,6 +87,7 @@ namespace TalteNo.Core.IO
                         });
                     }
 
+                    copyStarted = true;
                     MoveDirInternal(path, newPath);
 
                     retry = false;
