@@ -21,7 +21,9 @@ namespace TalteNo.Core.IO {
                         if (new DirectoryInfo(newPath).Exists) {
                             throw new ConflictingDir(newPath);
                         }
-                        if (new FileInfo(newPath).Exists) {
+                        bool samePath = string.Equals(System.IO.Path.GetFullPath(path),
+                            System.IO.Path.GetFullPath(newPath), StringComparison.Ordinal);
+                        if (!samePath && new FileInfo(newPath).Exists) {
                             // The target is deleted before the move. If the move then fails, the
                             // old target is already gone and the next pass just moves the file.
                             File.Delete(newPath);
