@@ -176,9 +176,9 @@ namespace TalteNo.Apps.Remote
         {
             AppActions? response = null;
 
-            // The loop ends only on a response, a 404 or cancellation. Connection failures retry
-            // at once with no delay and no attempt limit, so the cancellation token is the only
-            // way to stop a server that stays unreachable.
+            // The loop ends only on a response, a response error or cancellation. Connection
+            // failures retry a second apart with no attempt limit, so the cancellation token is
+            // the only way to stop a server that stays unreachable.
             while (response == null)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -197,15 +197,17 @@ namespace TalteNo.Apps.Remote
                     /*
                      * Retry to get app actions from remote.
                      */
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException exception)
                 {
-                    // Response errors with any status other than 404 are swallowed here as well
-                    // and lead to another attempt.
+                    // Response errors with any status other than 404 are rethrown.
                     if (exception.StatusCode == 404)
                     {
                         throw new AppRemoteNotFound(secret);
                     }
+
+                    throw;
                 }
             }
 

@@ -20,8 +20,8 @@ namespace TalteNo.Apps.Remote
     {
         /// <summary>
         /// Builds the content description of one version, caching both successes and not-found
-        /// results per versionId in the remote's own cache. Apart from cancellation and status
-        /// codes 403 and 404, it retries until the service answers.
+        /// results per versionId in the remote's own cache. Apart from cancellation and response
+        /// errors, it retries until the service answers.
         /// </summary>
         private AppRemotePackageInfo Execute(
             AppRemote appRemote,
@@ -165,9 +165,9 @@ namespace TalteNo.Apps.Remote
             CancellationToken cancellationToken)
         {
             AppContentSummary? appContentSummary = null;
-            // Retries with no limit and no delay. Connection errors, and any response status other
-            // than 404, go straight into another attempt. Only cancellation, checked before each
-            // attempt, or a 404 ends the loop without a result.
+            // Retries with no limit, a second apart. Connection errors go into another attempt.
+            // Only cancellation, checked before each attempt, or a response error ends the loop
+            // without a result.
             while (!appContentSummary.HasValue)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -184,6 +184,7 @@ namespace TalteNo.Apps.Remote
                 }
                 catch (ApiConnectionException)
                 {
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException exception)
                 {
@@ -191,6 +192,8 @@ namespace TalteNo.Apps.Remote
                     {
                         throw new AppRemoteVersionNotFound(secret, versionId);
                     }
+
+                    throw;
                 }
             }
 
@@ -227,6 +230,7 @@ namespace TalteNo.Apps.Remote
                 }
                 catch (ApiConnectionException)
                 {
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException exception)
                 {
@@ -236,11 +240,13 @@ namespace TalteNo.Apps.Remote
                     {
                         throw new InvalidAppPassword();
                     }
-                    // As in the summary loop, other status codes are retried without limit.
+                    // As in the summary loop, other status codes are rethrown.
                     if(exception.StatusCode == 404)
                     {
                         throw new AppRemoteVersionNotFound(secret, versionId);
                     }
+
+                    throw;
                 }
             }
 

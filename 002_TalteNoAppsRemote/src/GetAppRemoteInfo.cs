@@ -56,8 +56,8 @@ namespace TalteNo.Apps.Remote
         private App GetRawValue([NotNull] AppSecret secret, CancellationToken cancellationToken)
         {
             App? result = null;
-            // Retries until a response arrives, with a 15 second timeout per request and no limit
-            // on attempts; only cancellation or a 404 ends the loop early.
+            // Retries connection failures a second apart, with a 15 second timeout per request and no
+            // limit on attempts; only cancellation or a response error ends the loop early.
             while (!result.HasValue)
             {
                 // Checked at the top of each pass so that a cancelled token stops the retries
@@ -72,15 +72,17 @@ namespace TalteNo.Apps.Remote
                 catch (ApiConnectionException)
                 {
                     // ignored
+                    cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
                 catch (ApiResponseException exception)
                 {
-                    // Only 404 is final and becomes AppRemoteNotFound; any other status code falls
-                    // through and the request is sent again.
+                    // A 404 becomes AppRemoteNotFound; any other status code is rethrown.
                     if (exception.StatusCode == 404)
                     {
                         throw new AppRemoteNotFound(secret);
                     }
+
+                    throw;
                 }
             }
             return result.Value;

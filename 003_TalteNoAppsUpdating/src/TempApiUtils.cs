@@ -8,8 +8,8 @@ namespace TalteNo.Apps.Updating
     public static class TempApiUtils
     {
         /// <summary>
-        /// Retries with no limit and no delay until func succeeds, so a server that never answers
-        /// blocks the caller indefinitely. Only connection failures are retried; any other
+        /// Retries with no limit, a second apart, until func succeeds, so a server that never
+        /// answers blocks the caller indefinitely. Only connection failures are retried; any other
         /// exception propagates on the first attempt.
         /// </summary>
         public static T MakeApiCall<T>(Func<Timeout, T> func)
@@ -30,10 +30,12 @@ namespace TalteNo.Apps.Updating
                 catch (ApiServerConnectionException ex)
                 {
                     Console.WriteLine(ex);
+                    System.Threading.Thread.Sleep(1000);
                 }
                 catch (ConnectionFailure ex)
                 {
                     Console.WriteLine(ex);
+                    System.Threading.Thread.Sleep(1000);
                 }
             }
             while (!resultObtained);
