@@ -67,6 +67,13 @@ namespace LibpkappsNetTests
 
             var again = new LibpkappsNet.StartTalteNoAppInstallTaskResult();
             Assert.Equal("talteno_app_is_already_installed", LibpkappsNet.startTalteNoAppInstallTask(dir, null, secret, 1, null, null, null, ref again));
+
+            // A version the server fails on (500) ends the task with an error, not an endless retry.
+            string broken = Publish("zip");
+            File.WriteAllText(Path.Combine(DataDir, broken, "1", "version.json"), "{");
+            var failed = Install(CreateDir(), broken, 1);
+            Assert.True(failed.hasErrorField);
+            Assert.Equal(LibpkappsNet.TalteNoAppInstallTaskError.Fatal, failed.error);
         }
 
         [Fact]
