@@ -8,10 +8,4 @@ namespace TalteNo.Network
         Get,
         Post
     }
-
-    public enum HttpRequestContentType
-    {
-        ApplicationXWWWFormUrlEncoded,
-        MultipartFormData,
-    }
 }

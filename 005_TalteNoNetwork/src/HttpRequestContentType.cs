@@ -1,0 +1,8 @@
+namespace TalteNo.Network
+{
+    public enum HttpRequestContentType
+    {
+        ApplicationXWWWFormUrlEncoded,
+        MultipartFormData,
+    }
+}
