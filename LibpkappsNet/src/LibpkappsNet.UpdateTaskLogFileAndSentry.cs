@@ -47,11 +47,11 @@ public static partial class LibpkappsNet
         {
             // Null optional strings from the native side become null wrappers instead of empty
             // values.
-            containerApp = new App(new Path((string)talteNoAppDirPath), talteNoAppOverrideMetaDataFileName==null ? (TalteNo.Core.Text?)null : new TalteNo.Core.Text((string)talteNoAppOverrideMetaDataFileName));
-            containerAppRemote = new AppRemote(new AppSecret((string)talteNoAppSecret), talteNoAppAuthKey==null ? (AppAuthKey?)null : new AppAuthKey((string)talteNoAppAuthKey));
-            containerAppTargetVersionId = new AppVersionId((int)talteNoAppTargetVersionId);
-            containerAppLicenseKey = talteNoAppLicenseKey==null ? (AppLicenseKey?)null : new AppLicenseKey((string)talteNoAppLicenseKey);
-            containerAppPassword = talteNoAppPassword==null ? (AppPassword?)null : new AppPassword((string)talteNoAppPassword);
+            containerApp = new App(new Path(talteNoAppDirPath), talteNoAppOverrideMetaDataFileName==null ? (TalteNo.Core.Text?)null : new TalteNo.Core.Text(talteNoAppOverrideMetaDataFileName));
+            containerAppRemote = new AppRemote(new AppSecret(talteNoAppSecret), talteNoAppAuthKey==null ? (AppAuthKey?)null : new AppAuthKey(talteNoAppAuthKey));
+            containerAppTargetVersionId = new AppVersionId(talteNoAppTargetVersionId);
+            containerAppLicenseKey = talteNoAppLicenseKey==null ? (AppLicenseKey?)null : new AppLicenseKey(talteNoAppLicenseKey);
+            containerAppPassword = talteNoAppPassword==null ? (AppPassword?)null : new AppPassword(talteNoAppPassword);
             // These checks run on the calling thread, so a missing or broken app dir is reported
             // through the return code, not through the task's error.
             if(!libpkappsNetContext.ContainerResolve<DoesAppRootDirExistDelegate>()(containerApp, null))

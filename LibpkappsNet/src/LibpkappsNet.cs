@@ -208,9 +208,7 @@ public static partial class LibpkappsNet
 
             DoesAppRootDirExistDelegate doesAppRootDirExists = libpkappsNetContext.ContainerResolve<DoesAppRootDirExistDelegate>();
             // Only an access failure gets its own code. Any other failure reports "fatal_error".
-            bool result2 = doesAppRootDirExists(talteNoApp, null);
-
-            result = result2;
+            result = doesAppRootDirExists(talteNoApp, null);
 
             return null;
         }
@@ -275,7 +273,7 @@ public static partial class LibpkappsNet
 
             // The validation mode is left at its default here. The repair variant passes
             // AppValidationMode.Hashes instead.
-            bool result2 = doesDirHaveFreeSpaceForUpdatingApp(
+            result = doesDirHaveFreeSpaceForUpdatingApp(
                 talteNoApp,
                 talteNoAppRemote,
                 talteNoAppTargetVersion2,
@@ -293,8 +291,6 @@ public static partial class LibpkappsNet
                 null,
                 null,
                 null);
-
-            result = result2;
 
             return null;
         }
@@ -396,7 +392,7 @@ public static partial class LibpkappsNet
             DoesDirHaveFreeSpaceForUpdatingAppDelegate doesDirHaveFreeSpaceForUpdatingApp =
                 libpkappsNetContext.ContainerResolve<DoesDirHaveFreeSpaceForUpdatingAppDelegate>();
 
-            bool result2 = doesDirHaveFreeSpaceForUpdatingApp(
+            result = doesDirHaveFreeSpaceForUpdatingApp(
                 talteNoApp,
                 talteNoAppRemote,
                 talteNoAppTargetVersion2,
@@ -414,8 +410,6 @@ public static partial class LibpkappsNet
                 null,
                 null,
                 null);
-
-            result = result2;
 
             return null;
         }

@@ -142,7 +142,6 @@ namespace TalteNo.Apps.Remote
             if (rawStep.Type == "execute-file")
             {
                 var filePath = new Text(rawStep.FilePath);
-                var processArgs = rawStep.FileProcessArgs;
 
                 return new AppRemoteActionStepInfo(
                     executeFile: new AppRemoteActionExecuteFileStepInfo(

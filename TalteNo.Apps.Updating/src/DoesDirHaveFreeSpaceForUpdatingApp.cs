@@ -133,7 +133,7 @@ namespace TalteNo.Apps.Updating
                     // A key passed in by the caller wins. The stored key is read only when none
                     // was given. A failure to read it surfaces as UnauthorizedAccessToAppRootDir.
                     appLicenseKey = GetAppLicenseKey(app,
-                        e => throw new UnauthorizedAccessToAppRootDir((Exception)null));
+                        e => throw new UnauthorizedAccessToAppRootDir(null));
                 }
 
                 // There is still no key after the lookup, so the update cannot go on without one.
@@ -146,7 +146,7 @@ namespace TalteNo.Apps.Updating
                 // failures propagate as their own exception types.
                 licenseSecret = ValidateAppLicenseKeyB(app, appRemote.Secret, appLicenseKey.Value, cancellationToken,
                     null, null,
-                    e => throw new UnauthorizedAccessToAppRootDir((Exception)null));
+                    e => throw new UnauthorizedAccessToAppRootDir(null));
 
                 // When a token is required, the licence secret is traded for a token here. The
                 // secret is then dropped.
@@ -172,18 +172,18 @@ namespace TalteNo.Apps.Updating
             // held.
             if (isAuthTokenRequired && !appRemote.AuthKey.HasValue)
             {
-                throw new InvalidAppAuthKey((Exception)null);
+                throw new InvalidAppAuthKey(null);
             }
 
             if (isPasswordRequired)
             {
                 // A password given by the caller is used as is. Otherwise the stored one is read.
                 appPassword = appPassword ?? GetAppPassword(app, appRemote.Secret,
-                    e => throw new UnauthorizedAccessToAppRootDir((Exception)null));
+                    e => throw new UnauthorizedAccessToAppRootDir(null));
 
                 if (!appPassword.HasValue)
                 {
-                    throw new InvalidAppPassword((Exception)null);
+                    throw new InvalidAppPassword(null);
                 }
             }
 
@@ -194,7 +194,7 @@ namespace TalteNo.Apps.Updating
             // Only a failure to reach the app folder is mapped to an exception here. The null
             // handlers leave other failures to propagate.
             var updateStrategy = GetUpdateStrategy(context, appValidationMode, cancellationToken,
-                e => throw new UnauthorizedAccessToAppRootDir((Exception)null),
+                e => throw new UnauthorizedAccessToAppRootDir(null),
                 null, null, null, null, null);
 
             var packagesInfo = GetFileUpdateStrategiesPackagesInfo(

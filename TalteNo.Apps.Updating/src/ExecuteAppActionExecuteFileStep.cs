@@ -53,8 +53,6 @@ namespace TalteNo.Apps.Updating
             }
 
             executeAppActionProcess.WaitForExit();
-
-            int exitCode = executeAppActionProcess.ExitCode;
         }
 
         public EvaluateAppActionStepFilePathTemplateDelegate EvaluateAppActionStepFilePathTemplate { get; }

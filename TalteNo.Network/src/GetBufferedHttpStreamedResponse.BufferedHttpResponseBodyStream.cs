@@ -166,7 +166,7 @@ namespace TalteNo.Network
                             array, offset,
                             firstPartLength);
                         Array.Copy(_circleBuffer, 0,
-                            array, (int)offset + firstPartLength,
+                            array, offset + firstPartLength,
                             secondPartLength);
 
                         _circleBufferStartIndex = secondPartLength;

@@ -573,8 +573,7 @@ namespace TalteNo.Network
 
                     if (value == null)
                     {
-                        // ReSharper disable once RedundantCast
-                        return (StreamReadResult) default;
+                        return default;
                     }
 
                     return (StreamReadResult) value;

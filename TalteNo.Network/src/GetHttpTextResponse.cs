@@ -76,8 +76,7 @@ namespace TalteNo.Network
 
                 if (value == null)
                 {
-                    // ReSharper disable once RedundantCast
-                    return (HttpTextResponse) default;
+                    return default;
                 }
 
                 return (HttpTextResponse) value;

@@ -386,12 +386,12 @@ namespace TalteNo.Apps.Updating.Packaging
                     // key errors rather than as source failures that would trigger failover.
                     if (_response.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        throw new InvalidAppAuthKey((Exception) null);
+                        throw new InvalidAppAuthKey(null);
                     }
 
                     if (_response.StatusCode == HttpStatusCode.Gone)
                     {
-                        throw new ExpiredAppAuthKey((Exception) null);
+                        throw new ExpiredAppAuthKey(null);
                     }
 
                     if (!IsStatusCodeOk(_response.StatusCode))

@@ -89,7 +89,7 @@ namespace TalteNo.Apps.Updating.Packaging
                     // is read at full size.
                     _chunkBufferLength = isLastChunk
                         ? _lastChunkBufferLength
-                        : (int) (long) ChunksInfo.Size;
+                        : (int) ChunksInfo.Size.Value;
 
                     // A single Read may return fewer bytes than asked, so keep reading until the
                     // whole chunk is in the buffer before hashing it.
@@ -100,7 +100,7 @@ namespace TalteNo.Apps.Updating.Packaging
                         var readResult = _currentStream.Read(new Buffer<byte>(_chunkBuffer, new BufferOffset(readChunkBufferLength),
                             new BufferLength(length)), cancellationToken, null, null);
 
-                        if ((int) readResult.Length == 0)
+                        if (readResult.IsEndOfStream)
                         {
                             throw new System.IO.EndOfStreamException("Source stream ended before chunk " +
                                                                      _currentChunkIndex + " was fully read.");

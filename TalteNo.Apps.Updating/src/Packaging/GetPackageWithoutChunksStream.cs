@@ -13,10 +13,7 @@ namespace TalteNo.Apps.Updating.Packaging
         private IPackageStreamDisposable Execute(ImmutableArray<AppRemotePackageSourceInfo> sourcesInfo,
             BytesCount size)
         {
-            // The local copy does not change behaviour; the array passes through unchanged to the
-            // stream.
-            ImmutableArray<AppRemotePackageSourceInfo> tmpSourcesInfo = sourcesInfo;
-            return NewPackageWithoutChunksStream(size, tmpSourcesInfo);
+            return NewPackageWithoutChunksStream(size, sourcesInfo);
         }
         
         public GetPackageMultisourceStreamDelegate GetPackageMultisourceStream { get; }

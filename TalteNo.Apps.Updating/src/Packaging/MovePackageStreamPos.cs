@@ -40,7 +40,7 @@ namespace TalteNo.Apps.Updating.Packaging
             {
                 // Never reads past the target. With 10 MiB still to go, this reads 4 MiB, then 4
                 // MiB, then 2 MiB.
-                int maxRead = (int)Math.Min((long)(targetPos - oldStreamPos), (long)(int)bufferLength);
+                int maxRead = (int)Math.Min((long)(targetPos - oldStreamPos), (int)bufferLength);
                 var buffer = new Buffer<byte>(readBuffer, new BufferOffset(0), new BufferLength(maxRead));
 
                 // A read that hits end of stream before the target is a failure. Length was

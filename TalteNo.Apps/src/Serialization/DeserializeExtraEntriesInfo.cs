@@ -57,7 +57,7 @@ namespace TalteNo.Apps.Serialization
 
             // An entry with no "path" property leaves Path null, and that null is passed on to the
             // Path constructor unchecked here.
-            return result.Select(x => new AppExtraEntryInfo(new Path((string) x.Path))).AsImmutable();
+            return result.Select(x => new AppExtraEntryInfo(new Path(x.Path))).AsImmutable();
         }
 
         public LogDelegate Log { get; }
