@@ -78,12 +78,12 @@ public static partial class LibpkappsNet
             int libpkappsNetLogIndentLevel = 0;
             string libpkappsNetLogIndent = "";
             int libpkappsNetLogDisabledLevel = 0;
-            bool isLibpkappsNetLogDisbled = false;
+            bool isLibpkappsNetLogDisabled = false;
             TalteNo.Core.Properties.AssemblyModule coreModule = new TalteNo.Core.Properties.AssemblyModule(platformType, (message) =>
             {
                 // While any scope that disabled logging is still open, only errors reach the file.
                 // Errors are always written, even inside a disabled scope.
-                if (isLibpkappsNetLogDisbled
+                if (isLibpkappsNetLogDisabled
                     && message.Type != LogMessageType.Error)
                 {
                     return;
@@ -115,7 +115,7 @@ public static partial class LibpkappsNet
                 {
                     libpkappsNetLogIndent += "    ";
                 }
-                isLibpkappsNetLogDisbled = libpkappsNetLogDisabledLevel > 0;
+                isLibpkappsNetLogDisabled = libpkappsNetLogDisabledLevel > 0;
             }, (enabled) =>
             {
                 // Called when a scope closes, and it must pass the same enabled flag as the
@@ -131,7 +131,7 @@ public static partial class LibpkappsNet
                 {
                     libpkappsNetLogIndent += "    ";
                 }
-                isLibpkappsNetLogDisbled = libpkappsNetLogDisabledLevel > 0;
+                isLibpkappsNetLogDisabled = libpkappsNetLogDisabledLevel > 0;
             });
             TalteNo.Network.Properties.AssemblyModule networkModule = new TalteNo.Network.Properties.AssemblyModule(coreModule);
             ApiConnectionSettings apiConnectionSettings = TalteNo.Api.Properties.AssemblyModule.DefaultApiConnectionSettings;

@@ -221,7 +221,7 @@ namespace TalteNo.Apps.Remote
                 versionPatchLinkId.SourceVersionId, versionPatchLinkId.TargetVersionId, isPatchEmpty);
         }
 
-        private AppDiffSummary? GetRawValue(AppSecret secret, AppVersionId targetVerisonId,
+        private AppDiffSummary? GetRawValue(AppSecret secret, AppVersionId targetVersionId,
             int? patchLinkId, CancellationToken cancellationToken)
         {
             AppDiffSummary? rawResponse = null;
@@ -234,9 +234,9 @@ namespace TalteNo.Apps.Remote
                 try
                 {
                     rawResponse = patchLinkId.HasValue
-                        ? ApiConnection.GetAppVersionPatchLinkDiffSummary(secret, targetVerisonId, patchLinkId.Value,
+                        ? ApiConnection.GetAppVersionPatchLinkDiffSummary(secret, targetVersionId, patchLinkId.Value,
                             new Timeout(TimeSpan.FromSeconds(15)), cancellationToken)
-                        : ApiConnection.GetAppVersionDiffSummary(secret, targetVerisonId,
+                        : ApiConnection.GetAppVersionDiffSummary(secret, targetVersionId,
                             new Timeout(TimeSpan.FromSeconds(15)), cancellationToken);
                 }
                 catch (ApiConnectionException)
@@ -260,7 +260,7 @@ namespace TalteNo.Apps.Remote
         }
 
         private ImmutableArray<ResourceUrl>? GetRawUrlsValue(AppSecret secret,
-            AppVersionId targetVerisonId, int? patchLinkId, AppLicenseSecret? licenseSecret,
+            AppVersionId targetVersionId, int? patchLinkId, AppLicenseSecret? licenseSecret,
             AppPassword? password, CancellationToken cancellationToken)
         {
             ImmutableArray<ResourceUrl>? rawResponse = null;
@@ -275,10 +275,10 @@ namespace TalteNo.Apps.Remote
                 try
                 {
                     rawResponse = patchLinkId.HasValue
-                        ? ApiConnection.GetAppVersionPatchLinkDiffUrls(secret, targetVerisonId, patchLinkId.Value,
+                        ? ApiConnection.GetAppVersionPatchLinkDiffUrls(secret, targetVersionId, patchLinkId.Value,
                             countryCode, licenseSecret, password,
                             new Timeout(TimeSpan.FromSeconds(15)), cancellationToken)
-                        : ApiConnection.GetAppVersionDiffUrls(secret, targetVerisonId,
+                        : ApiConnection.GetAppVersionDiffUrls(secret, targetVersionId,
                             countryCode, licenseSecret, password,
                             new Timeout(TimeSpan.FromSeconds(15)), cancellationToken);
                 }

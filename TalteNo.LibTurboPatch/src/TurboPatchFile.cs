@@ -30,10 +30,10 @@ namespace TalteNo.LibTurboPatch
         private delegate int NativePatchDelegate(string basisFile, string deltaFile);
 
         [DllImport("libturbopatch_linux_x64", EntryPoint = "tp_patch")]
-        private static extern int turbopatch_linux_x64_tb_patch(string basisFile, string deltaFile);
+        private static extern int turbopatch_linux_x64_tp_patch(string basisFile, string deltaFile);
 
         [DllImport("turbopatch_win_x64", EntryPoint = "tp_patch")]
-        private static extern int turbopatch_win_x64_tb_patch(string basisFile, string deltaFile);
+        private static extern int turbopatch_win_x64_tp_patch(string basisFile, string deltaFile);
 
         /// <summary>
         /// The target is checked before the diff, so when both are missing only NotExistingFile is
@@ -59,11 +59,11 @@ namespace TalteNo.LibTurboPatch
             {
                 case PlatformType.Linux64:
                 case PlatformType.Linux32:
-                    nativePatch = GetNativePatchDelegate(turbopatch_linux_x64_tb_patch);
+                    nativePatch = GetNativePatchDelegate(turbopatch_linux_x64_tp_patch);
                     break;
                 case PlatformType.Win64:
                 case PlatformType.Win32:
-                    nativePatch = GetNativePatchDelegate(turbopatch_win_x64_tb_patch);
+                    nativePatch = GetNativePatchDelegate(turbopatch_win_x64_tp_patch);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
