@@ -102,12 +102,12 @@ public static partial class LibpkappsNet
                 {
                     UpdateAppDelegate containerUpdateApp = libpkappsNetContext.ContainerResolve<UpdateAppDelegate>();
 
-                    bool isRepairTaskStarted = true;
-                    while (isRepairTaskStarted)
+                    bool restarting = true;
+                    while (restarting)
                     {
                         // Only the AppRemoteVersionNotFound handler sets this back to true. Any
                         // other outcome ends the loop.
-                        isRepairTaskStarted = false;
+                        restarting = false;
                         try
                         {
                             containerUpdateApp(containerApp, containerAppRemote, containerAppTargetVersionId,
@@ -196,7 +196,7 @@ public static partial class LibpkappsNet
                             containerAppRemote.VersionFilesInfoCache.Clear();
                             containerAppRemote.VersionEntriesInfoCache.Clear();
 
-                            isRepairTaskStarted = true;
+                            restarting = true;
                         }
                     }
                 }

@@ -32,18 +32,18 @@ public static partial class LibpkappsNet
             #region Prepare parameters that need to be used from a different thread
 
             Path talteNoAppDir = new(talteNoAppDirPath);
-            Text? newTalteNoAppOverrideMetaDataFileName =
+            Text? parsedTalteNoAppOverrideMetaDataFileName =
                 talteNoAppOverrideMetaDataFileName == null ? null : new(talteNoAppOverrideMetaDataFileName);
             Path talteNoAppNewDir = new(talteNoAppNewDirPath);
-            Text? talteNoNewAppOverrideMetaDataFileName =
+            Text? parsedTalteNoAppNewOverrideMetaDataFileName =
                 talteNoAppNewOverrideMetaDataFileName == null ? null : new(talteNoAppNewOverrideMetaDataFileName);
 
             // Both override names are parsed before this check, so a malformed value fails as a
             // fatal error rather than as unsupported.
-            if (newTalteNoAppOverrideMetaDataFileName != null)
+            if (parsedTalteNoAppOverrideMetaDataFileName != null)
                 throw new NotSupportedException(); // App override meta data file name is not supported
 
-            if (talteNoNewAppOverrideMetaDataFileName != null)
+            if (parsedTalteNoAppNewOverrideMetaDataFileName != null)
                 throw new NotSupportedException(); // App override meta data file name is not supported
 
             // Rejects a new folder nested inside the source folder, e.g. "/a/app" to "/a/app/sub",
@@ -54,7 +54,7 @@ public static partial class LibpkappsNet
 
             #endregion
 
-            App talteNoApp = new(talteNoAppDir, newTalteNoAppOverrideMetaDataFileName);
+            App talteNoApp = new(talteNoAppDir, parsedTalteNoAppOverrideMetaDataFileName);
 
             #region Validate parameters before start a move task
 
@@ -114,15 +114,15 @@ public static partial class LibpkappsNet
                     ctx.ContainerResolve<MoveAppDelegate>()(
                         talteNoApp,
                         talteNoAppNewDir,
-                        by =>
+                        e =>
                         {
-                            throw new Core.CSharp.UnpredictedException(by);
+                            throw new Core.CSharp.UnpredictedException(e);
                         },
                         null,
                         null,
-                        by =>
+                        e =>
                         {
-                            throw new Core.CSharp.UnpredictedException(by);
+                            throw new Core.CSharp.UnpredictedException(e);
                         },
                         null
                     );

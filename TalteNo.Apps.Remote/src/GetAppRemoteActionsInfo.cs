@@ -257,17 +257,17 @@ namespace TalteNo.Apps.Remote
                     throw;
                 }
 
-                var dynamicRedirectArgs =
+                var handlerResult =
                     onAppRemoteNotFound(exception);
 
                 // A handler returning null yields a default (uninitialized) ImmutableArray, not an
                 // empty one, so callers must check IsDefault before enumerating.
-                if (dynamicRedirectArgs == null)
+                if (handlerResult == null)
                     return default(ImmutableArray<AppRemoteActionInfo>);
 
                 // The handler's result must actually be an ImmutableArray<AppRemoteActionInfo>, or
                 // this cast throws inside the catch block.
-                return (ImmutableArray<AppRemoteActionInfo>)dynamicRedirectArgs;
+                return (ImmutableArray<AppRemoteActionInfo>)handlerResult;
             }
             catch (OperationCanceledException)
             {

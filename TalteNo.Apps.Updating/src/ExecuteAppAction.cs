@@ -213,7 +213,7 @@ namespace TalteNo.Apps.Updating
         private enum MessageBoxButtons : int
         {
             AbortRetryIgnore = 0x00000002,
-            CancelTryIgnore = 0x00000006,
+            CancelTryContinue = 0x00000006,
             Help = 0x00004000,
             Ok = 0x00000000,
             OkCancel = 0x00000001,
@@ -253,7 +253,7 @@ namespace TalteNo.Apps.Updating
             Ignore = 5,
             No = 7,
             Ok = 1,
-            Retry = 10,
+            TryAgain = 10,
             Yes = 6
         }
     }

@@ -15,34 +15,34 @@ namespace TalteNo.Apps.Updating
             Path appActionTempDirPath,
             AppRemoteActionRemoveRegistryKeyStepInfo appActionRemoveRegistryKeyStepInfo)
         {
-            RegistryKey priorRegistryKey = null;
+            RegistryKey baseRegistryKey = null;
 
             if ((string) appActionRemoveRegistryKeyStepInfo.RegistryKeyBaseName == "HKEY_CLASSES_ROOT")
             {
-                priorRegistryKey = Registry.ClassesRoot;
+                baseRegistryKey = Registry.ClassesRoot;
             }
             else if ((string) appActionRemoveRegistryKeyStepInfo.RegistryKeyBaseName == "HKEY_CURRENT_CONFIG")
             {
-                priorRegistryKey = Registry.CurrentConfig;
+                baseRegistryKey = Registry.CurrentConfig;
             }
             else if ((string) appActionRemoveRegistryKeyStepInfo.RegistryKeyBaseName == "HKEY_CURRENT_USER")
             {
-                priorRegistryKey = Registry.CurrentUser;
+                baseRegistryKey = Registry.CurrentUser;
             }
             else if ((string) appActionRemoveRegistryKeyStepInfo.RegistryKeyBaseName == "HKEY_LOCAL_MACHINE")
             {
-                priorRegistryKey = Registry.LocalMachine;
+                baseRegistryKey = Registry.LocalMachine;
             }
             else if ((string) appActionRemoveRegistryKeyStepInfo.RegistryKeyBaseName == "HKEY_PERFORMANCE_DATA")
             {
-                priorRegistryKey = Registry.PerformanceData;
+                baseRegistryKey = Registry.PerformanceData;
             }
             else if ((string) appActionRemoveRegistryKeyStepInfo.RegistryKeyBaseName == "HKEY_USERS")
             {
-                priorRegistryKey = Registry.Users;
+                baseRegistryKey = Registry.Users;
             }
 
-            if (priorRegistryKey == null)
+            if (baseRegistryKey == null)
             {
                 return;
             }
@@ -53,7 +53,7 @@ namespace TalteNo.Apps.Updating
             }
 
             Text registryKeyName = appActionRemoveRegistryKeyStepInfo.RegistryKeyPathElements[appActionRemoveRegistryKeyStepInfo.RegistryKeyPathElements.Length - 1];
-            RegistryKey currentRegistryKey = priorRegistryKey;
+            RegistryKey currentRegistryKey = baseRegistryKey;
 
             for (int i = 0; i < appActionRemoveRegistryKeyStepInfo.RegistryKeyPathElements.Length - 1; ++i)
             {

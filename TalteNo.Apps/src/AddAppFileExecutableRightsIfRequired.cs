@@ -91,7 +91,7 @@ namespace TalteNo.Apps
                 // successful call always returns null.
                 return null;
             }
-            catch (UnauthorizedAccess invalidAccessException)
+            catch (UnauthorizedAccess unauthorizedAccessException)
             {
                 // With no handler, the exception is rethrown as it is, so the caller gets the
                 // original exception rather than a FunctionFatalError.
@@ -102,7 +102,7 @@ namespace TalteNo.Apps
 
                 // Once the handler has been called, the failure counts as handled and the call
                 // returns null as if it had succeeded.
-                onUnauthorizedAccess(invalidAccessException);
+                onUnauthorizedAccess(unauthorizedAccessException);
                 return null;
             }
             catch (NotExistingAppFile notExistingAppFileException)

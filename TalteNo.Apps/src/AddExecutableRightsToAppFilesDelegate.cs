@@ -80,7 +80,7 @@ namespace TalteNo.Apps
 
                 return null;
             }
-            catch (UnauthorizedAccess invalidAccessException)
+            catch (UnauthorizedAccess unauthorizedAccessException)
             {
                 // With no handler, the exception is rethrown as it is; with a handler, the
                 // remaining files are skipped and null is returned.
@@ -89,7 +89,7 @@ namespace TalteNo.Apps
                     throw;
                 }
 
-                onUnauthorizedAccess(invalidAccessException);
+                onUnauthorizedAccess(unauthorizedAccessException);
                 return null;
             }
             // IMPORTANT: Keep below catch clauses.

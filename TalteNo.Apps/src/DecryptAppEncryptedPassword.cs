@@ -19,7 +19,7 @@ namespace TalteNo.Apps
     {
         private static readonly byte[] KeyHashSalt = new byte[32];
 
-        private static readonly byte[] EncodingIv = new byte[16];
+        private static readonly byte[] EncryptionIv = new byte[16];
 
         private const int KeySize = 256;
 
@@ -58,7 +58,7 @@ namespace TalteNo.Apps
                         symmetricKey.Mode = CipherMode.CBC;
                         symmetricKey.Padding = PaddingMode.PKCS7;
 
-                        using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, EncodingIv))
+                        using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, EncryptionIv))
                         using (var memoryStream = new MemoryStream(cipherText))
                         using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                         using (var reader = new StreamReader(cryptoStream, Encoding.UTF8))

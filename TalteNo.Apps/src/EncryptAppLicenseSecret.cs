@@ -11,7 +11,7 @@ namespace TalteNo.Apps
     {
         private static readonly byte[] KeyHashSalt = new byte[32];
 
-        private static readonly byte[] EncodingIv = new byte[16];
+        private static readonly byte[] EncryptionIv = new byte[16];
 
         private const int KeySize = 256;
 
@@ -88,7 +88,7 @@ namespace TalteNo.Apps
                     symmetricKey.Mode = CipherMode.CBC;
                     symmetricKey.Padding = PaddingMode.PKCS7;
 
-                    using (var encryptor = symmetricKey.CreateEncryptor(keyBytes, EncodingIv))
+                    using (var encryptor = symmetricKey.CreateEncryptor(keyBytes, EncryptionIv))
                     {
                         using (var memoryStream = new MemoryStream())
                         {
