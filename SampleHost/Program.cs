@@ -84,9 +84,9 @@ commands:
         return error;
     }
 
-    private static string Run(string command, string[] a)
+    private static string Run(string command, string[] commandArgs)
     {
-        string dir = a[0], meta = Option("--meta"), key = Option("--key"), auth = Option("--auth"), password = Option("--password");
+        string dir = commandArgs[0], meta = Option("--meta"), key = Option("--key"), auth = Option("--auth"), password = Option("--password");
         switch (command)
         {
             case "create-dir":
@@ -128,10 +128,10 @@ commands:
             }
             case "free-space":
             {
-                string kind = a[0];
-                dir = a[1];
-                string secret = a[2];
-                int version = int.Parse(a[3]);
+                string kind = commandArgs[0];
+                dir = commandArgs[1];
+                string secret = commandArgs[2];
+                int version = int.Parse(commandArgs[3]);
                 bool result = false;
                 string error = kind switch
                 {
@@ -146,12 +146,12 @@ commands:
             {
                 long result = 0;
                 return Print("getTalteNoAppUpdateTaskPackagesEstimatedTotalBytesCount", LibpkappsNet.getTalteNoAppUpdateTaskPackagesEstimatedTotalBytesCount(
-                    dir, meta, a[1], int.Parse(a[2]), key, auth, password, ref result), result.ToString());
+                    dir, meta, commandArgs[1], int.Parse(commandArgs[2]), key, auth, password, ref result), result.ToString());
             }
             case "install":
             {
                 var started = new LibpkappsNet.StartTalteNoAppInstallTaskResult();
-                string error = Print("startTalteNoAppInstallTask", LibpkappsNet.startTalteNoAppInstallTask(dir, meta, a[1], int.Parse(a[2]), key, auth, password, ref started),
+                string error = Print("startTalteNoAppInstallTask", LibpkappsNet.startTalteNoAppInstallTask(dir, meta, commandArgs[1], int.Parse(commandArgs[2]), key, auth, password, ref started),
                     started.talteNoAppInstallTaskId.ToString());
                 return error ?? Poll("getTalteNoAppInstallTaskState", () =>
                 {
@@ -164,7 +164,7 @@ commands:
             case "update":
             {
                 var started = new LibpkappsNet.StartTalteNoAppUpdateTaskResult();
-                string error = Print("startTalteNoAppUpdateTask", LibpkappsNet.startTalteNoAppUpdateTask(dir, meta, a[1], int.Parse(a[2]), key, auth, password, ref started),
+                string error = Print("startTalteNoAppUpdateTask", LibpkappsNet.startTalteNoAppUpdateTask(dir, meta, commandArgs[1], int.Parse(commandArgs[2]), key, auth, password, ref started),
                     started.talteNoAppUpdateTaskId.ToString());
                 return error ?? Poll("getTalteNoAppUpdateTaskState", () =>
                 {
@@ -177,7 +177,7 @@ commands:
             case "repair":
             {
                 var started = new LibpkappsNet.StartTalteNoAppRepairTaskResult();
-                string error = Print("startTalteNoAppRepairTask", LibpkappsNet.startTalteNoAppRepairTask(dir, meta, a[1], int.Parse(a[2]), key, auth, password, ref started),
+                string error = Print("startTalteNoAppRepairTask", LibpkappsNet.startTalteNoAppRepairTask(dir, meta, commandArgs[1], int.Parse(commandArgs[2]), key, auth, password, ref started),
                     started.talteNoAppRepairTaskId.ToString());
                 return error ?? Poll("getTalteNoAppRepairTaskState", () =>
                 {
@@ -202,7 +202,7 @@ commands:
             case "move":
             {
                 var started = new LibpkappsNet.StartTalteNoAppMoveTaskResult();
-                string error = Print("startTalteNoAppMoveTask", LibpkappsNet.startTalteNoAppMoveTask(dir, meta, a[1], Option("--new-meta"), ref started),
+                string error = Print("startTalteNoAppMoveTask", LibpkappsNet.startTalteNoAppMoveTask(dir, meta, commandArgs[1], Option("--new-meta"), ref started),
                     started.talteNoAppMoveTaskId.ToString());
                 return error ?? Poll("getTalteNoAppMoveTaskState", () =>
                 {

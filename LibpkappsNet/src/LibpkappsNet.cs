@@ -138,11 +138,11 @@ public static partial class LibpkappsNet
 
         try
         {
-            var talteNoAppDirPath2 = new TalteNo.Core.IO.Path(talteNoAppDirPath);
+            var appDirPath = new TalteNo.Core.IO.Path(talteNoAppDirPath);
             // A null override file name stays null so the App gets no override, not an empty name.
-            var talteNoAppOverrideMetaDataFileName2 =
+            var appOverrideMetaDataFileName =
                 talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : (Text?)null;
-            var talteNoApp = new TalteNo.Apps.App(talteNoAppDirPath2, talteNoAppOverrideMetaDataFileName2);
+            var talteNoApp = new TalteNo.Apps.App(appDirPath, appOverrideMetaDataFileName);
 
             CreateAppRootDirDelegate createAppRootDir = libpkappsNetContext.ContainerResolve<CreateAppRootDirDelegate>();
             // The four trailing arguments are passed as null.
@@ -201,14 +201,14 @@ public static partial class LibpkappsNet
 
         try
         {
-            var talteNoAppDirPath2 = new TalteNo.Core.IO.Path(talteNoAppDirPath);
-            var talteNoAppOverrideMetaDataFileName2 =
+            var appDirPath = new TalteNo.Core.IO.Path(talteNoAppDirPath);
+            var appOverrideMetaDataFileName =
                 talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : (Text?)null;
-            var talteNoApp = new TalteNo.Apps.App(talteNoAppDirPath2, talteNoAppOverrideMetaDataFileName2);
+            var talteNoApp = new TalteNo.Apps.App(appDirPath, appOverrideMetaDataFileName);
 
-            DoesAppRootDirExistDelegate doesAppRootDirExists = libpkappsNetContext.ContainerResolve<DoesAppRootDirExistDelegate>();
+            DoesAppRootDirExistDelegate doesAppRootDirExist = libpkappsNetContext.ContainerResolve<DoesAppRootDirExistDelegate>();
             // Only an access failure gets its own code. Any other failure reports "fatal_error".
-            result = doesAppRootDirExists(talteNoApp, null);
+            result = doesAppRootDirExist(talteNoApp, null);
 
             return null;
         }
@@ -249,24 +249,24 @@ public static partial class LibpkappsNet
 
         try
         {
-            var talteNoAppDirPath2 = new TalteNo.Core.IO.Path(talteNoAppDirPath);
-            var talteNoAppOverrideMetaDataFileName2 =
+            var appDirPath = new TalteNo.Core.IO.Path(talteNoAppDirPath);
+            var appOverrideMetaDataFileName =
                 talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : (Text?)null;
             // The secret is wrapped without a null check, unlike the license key, auth key and
             // password, which stay null when not given.
-            var talteNoAppSecret2 = new AppSecret(talteNoAppSecret);
-            var talteNoAppTargetVersion2 = new AppVersionId(talteNoAppTargetVersionId);
-            var talteNoAppLicenseKey2 =
+            var appSecret = new AppSecret(talteNoAppSecret);
+            var appTargetVersionId = new AppVersionId(talteNoAppTargetVersionId);
+            var appLicenseKey =
                 talteNoAppLicenseKey != null ? new AppLicenseKey(talteNoAppLicenseKey) : (AppLicenseKey?)null;
-            var talteNoAppAuthKey2 =
+            var appAuthKey =
                 talteNoAppAuthKey != null ? new AppAuthKey(talteNoAppAuthKey) : (AppAuthKey?)null;
-            var talteNoAppPassword2 =
+            var appPassword =
                 talteNoAppPassword != null ? new AppPassword(talteNoAppPassword) : (AppPassword?)null;
 
-            var talteNoApp = new TalteNo.Apps.App(talteNoAppDirPath2, talteNoAppOverrideMetaDataFileName2);
+            var talteNoApp = new TalteNo.Apps.App(appDirPath, appOverrideMetaDataFileName);
             // The auth key goes to the remote, while the license key and password go straight to
             // the space check.
-            var talteNoAppRemote = new AppRemote(talteNoAppSecret2, talteNoAppAuthKey2);
+            var talteNoAppRemote = new AppRemote(appSecret, appAuthKey);
 
             DoesDirHaveFreeSpaceForUpdatingAppDelegate doesDirHaveFreeSpaceForUpdatingApp =
                 libpkappsNetContext.ContainerResolve<DoesDirHaveFreeSpaceForUpdatingAppDelegate>();
@@ -276,9 +276,9 @@ public static partial class LibpkappsNet
             result = doesDirHaveFreeSpaceForUpdatingApp(
                 talteNoApp,
                 talteNoAppRemote,
-                talteNoAppTargetVersion2,
-                talteNoAppLicenseKey2,
-                talteNoAppPassword2,
+                appTargetVersionId,
+                appLicenseKey,
+                appPassword,
                 default,
                 default,
                 e => throw new UnpredictedException(e),
@@ -364,20 +364,20 @@ public static partial class LibpkappsNet
 
         try
         {
-            var talteNoAppDirPath2 = new TalteNo.Core.IO.Path(talteNoAppDirPath);
-            var talteNoAppOverrideMetaDataFileName2 =
+            var appDirPath = new TalteNo.Core.IO.Path(talteNoAppDirPath);
+            var appOverrideMetaDataFileName =
                 talteNoAppOverrideMetaDataFileName != null ? new Text(talteNoAppOverrideMetaDataFileName) : (Text?)null;
-            var talteNoAppSecret2 = new AppSecret(talteNoAppSecret);
-            var talteNoAppTargetVersion2 = new AppVersionId(talteNoAppTargetVersionId);
-            var talteNoAppLicenseKey2 =
+            var appSecret = new AppSecret(talteNoAppSecret);
+            var appTargetVersionId = new AppVersionId(talteNoAppTargetVersionId);
+            var appLicenseKey =
                 talteNoAppLicenseKey != null ? new AppLicenseKey(talteNoAppLicenseKey) : (AppLicenseKey?)null;
-            var talteNoAppAuthKey2 =
+            var appAuthKey =
                 talteNoAppAuthKey != null ? new AppAuthKey(talteNoAppAuthKey) : (AppAuthKey?)null;
-            var talteNoAppPassword2 =
+            var appPassword =
                 talteNoAppPassword != null ? new AppPassword(talteNoAppPassword) : (AppPassword?)null;
 
-            var talteNoApp = new TalteNo.Apps.App(talteNoAppDirPath2, talteNoAppOverrideMetaDataFileName2);
-            var talteNoAppRemote = new AppRemote(talteNoAppSecret2, talteNoAppAuthKey2);
+            var talteNoApp = new TalteNo.Apps.App(appDirPath, appOverrideMetaDataFileName);
+            var talteNoAppRemote = new AppRemote(appSecret, appAuthKey);
 
             // A repair needs an existing directory, so that is checked first and the remote space
             // check is never reached for a missing folder.
@@ -395,9 +395,9 @@ public static partial class LibpkappsNet
             result = doesDirHaveFreeSpaceForUpdatingApp(
                 talteNoApp,
                 talteNoAppRemote,
-                talteNoAppTargetVersion2,
-                talteNoAppLicenseKey2,
-                talteNoAppPassword2,
+                appTargetVersionId,
+                appLicenseKey,
+                appPassword,
                 AppValidationMode.Hashes,
                 default,
                 e => throw new UnpredictedException(e),

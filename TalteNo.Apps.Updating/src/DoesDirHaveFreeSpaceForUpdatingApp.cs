@@ -260,15 +260,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onAppRootDirDoesNotExist.Invoke(ex);
+                    var handlerResult = onAppRootDirDoesNotExist.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -280,15 +280,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onUnauthorizedAccessToAppRootDir.Invoke(ex);
+                    var handlerResult = onUnauthorizedAccessToAppRootDir.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -300,15 +300,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onInvalidAppAuthKey.Invoke(ex);
+                    var handlerResult = onInvalidAppAuthKey.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -320,15 +320,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onExpiredAppAuthKey.Invoke(ex);
+                    var handlerResult = onExpiredAppAuthKey.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -340,15 +340,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onAppLicenseKeyRequired.Invoke(ex);
+                    var handlerResult = onAppLicenseKeyRequired.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -360,15 +360,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onInvalidAppLicenseKey.Invoke(ex);
+                    var handlerResult = onInvalidAppLicenseKey.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -380,15 +380,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onBlockedAppLicenseKey.Invoke(ex);
+                    var handlerResult = onBlockedAppLicenseKey.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -400,15 +400,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onInvalidAppPassword.Invoke(ex);
+                    var handlerResult = onInvalidAppPassword.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -420,15 +420,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onAppRemoteNotFound.Invoke(ex);
+                    var handlerResult = onAppRemoteNotFound.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }
@@ -440,15 +440,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onAppRemoteVersionNotFound.Invoke(ex);
+                    var handlerResult = onAppRemoteVersionNotFound.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }

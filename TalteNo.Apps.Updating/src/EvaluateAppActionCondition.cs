@@ -156,15 +156,15 @@ namespace TalteNo.Apps.Updating
                 }
                 else
                 {
-                    var rc = onUnauthorizedAccess.Invoke(ex);
+                    var handlerResult = onUnauthorizedAccess.Invoke(ex);
 
-                    if (rc == null)
+                    if (handlerResult == null)
                     {
                         return false;
                     }
                     else
                     {
-                        return (bool)rc;
+                        return (bool)handlerResult;
                     }
                 }
             }

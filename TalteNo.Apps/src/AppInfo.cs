@@ -72,10 +72,10 @@ namespace TalteNo.Apps
             {
                 // Validate currently accepts every combination, but keeping the call here means
                 // rules added to it apply to every construction and every Modify call.
-                string __validationError = Validate(secret, hashedSecret, licenseKey, encryptedLicenseSecret, encryptedPassword, installedVersionId, lastInstalledVersionId, startInfo, lastFilesOperationTaskState, lastUnfinishedWriteFileDataOperationInfo);
-                if (__validationError != null)
+                string validationError = Validate(secret, hashedSecret, licenseKey, encryptedLicenseSecret, encryptedPassword, installedVersionId, lastInstalledVersionId, startInfo, lastFilesOperationTaskState, lastUnfinishedWriteFileDataOperationInfo);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             Secret = secret;

@@ -44,10 +44,10 @@ namespace TalteNo.Apps
             Arg.IsValid(appLastRepairTaskState, nameof(appLastRepairTaskState));
 
             {
-                string __validationError = Validate(appLastInstallTaskState, appLastUpdateTaskState, appLastRepairTaskState);
-                if (__validationError != null)
+                string validationError = Validate(appLastInstallTaskState, appLastUpdateTaskState, appLastRepairTaskState);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             this.AppLastInstallTaskState = appLastInstallTaskState;

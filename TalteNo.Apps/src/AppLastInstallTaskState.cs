@@ -32,10 +32,10 @@ namespace TalteNo.Apps
             Arg.IsValid(progress, nameof(progress));
 
             {
-                string __validationError = Validate(versionId, progress, error);
-                if (__validationError != null)
+                string validationError = Validate(versionId, progress, error);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             VersionId = versionId;

@@ -37,10 +37,10 @@ namespace TalteNo.Apps
             Arg.IsValid(fileLastBytesCount, nameof(fileLastBytesCount));
 
             {
-                string __validationError = Validate(filePath, fileVersionId, fileLastBytesCount);
-                if (__validationError != null)
+                string validationError = Validate(filePath, fileVersionId, fileLastBytesCount);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             FilePath = filePath;

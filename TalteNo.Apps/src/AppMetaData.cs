@@ -32,10 +32,10 @@ namespace TalteNo.Apps
             Arg.IsValid(entries, nameof(entries));
 
             {
-                string __validationError = Validate(info, entries);
-                if (__validationError != null)
+                string validationError = Validate(info, entries);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             Info = info;

@@ -29,10 +29,10 @@ namespace TalteNo.Apps
             Arg.IsValid(versionId, nameof(versionId));
 
             {
-                string __validationError = Validate(path, versionId);
-                if (__validationError != null)
+                string validationError = Validate(path, versionId);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             Path = path;

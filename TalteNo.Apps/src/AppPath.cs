@@ -14,11 +14,11 @@ namespace TalteNo.Apps
             {
                 // General path rules run first; the app-specific checks below assume a string that
                 // already passed them.
-                string __validationError = TalteNo.Core.IO.Path.Validate(value);
+                string validationError = TalteNo.Core.IO.Path.Validate(value);
 
-                if (__validationError != null)
+                if (validationError != null)
                 {
-                    return __validationError;
+                    return validationError;
                 }
             };
             // A leading slash would make the path absolute, e.g. "/bin/a.dll" is refused while
@@ -47,10 +47,10 @@ namespace TalteNo.Apps
 
             Arg.IsNotNull(v, nameof(v));
             {
-                string __validationError = Validate(v);
-                if (__validationError != null)
+                string validationError = Validate(v);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             Value = v;

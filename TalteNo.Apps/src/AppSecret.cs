@@ -28,10 +28,10 @@ namespace TalteNo.Apps
 
             Arg.IsNotNull(v, nameof(v));
             {
-                string __validationError = Validate(v);
-                if (__validationError != null)
+                string validationError = Validate(v);
+                if (validationError != null)
                 {
-                    throw new ValidationFailed(__validationError);
+                    throw new ValidationFailed(validationError);
                 }
             }
             Value = v;

@@ -7,24 +7,24 @@ namespace TalteNo.Core.CSharp
     /// </summary>
     public static class Arg
     {
-        public static void IsValid<T>(T v, string n) where T : struct, IValidatedStruct
+        public static void IsValid<T>(T value, string argName) where T : struct, IValidatedStruct
         {
-            if (!v.IsValid)
+            if (!value.IsValid)
             {
-                throw new ArgNotValid(n);
+                throw new ArgNotValid(argName);
             }
         }
 
         /// <summary>
         /// A null nullable value is accepted. Only a value that is present is checked.
         /// </summary>
-        public static void IsValid<T>(T? v, string n) where T : struct, IValidatedStruct
+        public static void IsValid<T>(T? value, string argName) where T : struct, IValidatedStruct
         {
-            if (v.HasValue)
+            if (value.HasValue)
             {
-                if (!v.Value.IsValid)
+                if (!value.Value.IsValid)
                 {
-                    throw new ArgNotValid(n);
+                    throw new ArgNotValid(argName);
                 }
             }
         }
@@ -32,30 +32,30 @@ namespace TalteNo.Core.CSharp
         /// <summary>
         /// An empty array passes. One invalid element rejects the whole argument.
         /// </summary>
-        public static void IsValid<T>(ImmutableArray<T> v, string n) where T : struct, IValidatedStruct
+        public static void IsValid<T>(ImmutableArray<T> value, string argName) where T : struct, IValidatedStruct
         {
-            if (v.Any(x => !x.IsValid))
+            if (value.Any(x => !x.IsValid))
             {
-                throw new ArgNotValid(n);
+                throw new ArgNotValid(argName);
             }
         }
 
         /// <summary>
         /// Null elements are allowed. Only elements that are present must be valid.
         /// </summary>
-        public static void IsValid<T>(ImmutableArray<T?> v, string n) where T : struct, IValidatedStruct
+        public static void IsValid<T>(ImmutableArray<T?> value, string argName) where T : struct, IValidatedStruct
         {
-            if (v.Any(x => x.HasValue && !x.Value.IsValid))
+            if (value.Any(x => x.HasValue && !x.Value.IsValid))
             {
-                throw new ArgNotValid(n);
+                throw new ArgNotValid(argName);
             }
         }
 
-        public static void IsNotNull<T>(T v, string n) where T : class
+        public static void IsNotNull<T>(T value, string argName) where T : class
         {
-            if (v == null)
+            if (value == null)
             {
-                throw new ArgCantBeNull(n);
+                throw new ArgCantBeNull(argName);
             }
         }
     }
