@@ -53,7 +53,7 @@ namespace TalteNo.Apps.Remote
                 // Or try to use json format for diff summary as entire version content summary.
             }
 
-            return GetValue2(appRemote.Secret, versionId, cancellationToken);
+            return GetValueFromDiffSummary(appRemote.Secret, versionId, cancellationToken);
         }
 
         private ImmutableArray<AppRemoteVersionEntryInfo> GetValue(AppSecret secret, AppVersionId versionId, CancellationToken cancellationToken)
@@ -63,14 +63,14 @@ namespace TalteNo.Apps.Remote
             return files.Select(this.GetEntryInfo).AsImmutable();
         }
 
-        private ImmutableArray<AppRemoteVersionEntryInfo> GetValue2(AppSecret secret, AppVersionId versionId, CancellationToken cancellationToken)
+        private ImmutableArray<AppRemoteVersionEntryInfo> GetValueFromDiffSummary(AppSecret secret, AppVersionId versionId, CancellationToken cancellationToken)
         {
-            var content = GetRaw2Value(secret, versionId, cancellationToken);
+            var content = GetRawDiffSummaryValue(secret, versionId, cancellationToken);
 
             // The diff summary's added, modified and unchanged lists are combined to stand for the
             // whole version. Distinct drops a path that appears in more than one list, and removed
             // files are never included.
-            return content.AddedFiles.Concat(content.ModifiedFiles).Concat(content.UnchangedFiles).Distinct().Select(this.GetEntryInfo2).AsImmutable();
+            return content.AddedFiles.Concat(content.ModifiedFiles).Concat(content.UnchangedFiles).Distinct().Select(this.GetEntryInfoFromDiffSummary).AsImmutable();
         }
 
         private AppRemoteVersionEntryInfo GetEntryInfo(AppContentSummaryFile raw)
@@ -93,7 +93,7 @@ namespace TalteNo.Apps.Remote
             return new AppRemoteVersionFileInfo(path, hash, new BytesCount(raw.Size));
         }
 
-        private AppRemoteVersionEntryInfo GetEntryInfo2(string raw)
+        private AppRemoteVersionEntryInfo GetEntryInfoFromDiffSummary(string raw)
         {
             Assert.IsNotNull(raw);
 
@@ -144,7 +144,7 @@ namespace TalteNo.Apps.Remote
             return content.Value;
         }
 
-        private AppDiffSummary GetRaw2Value(AppSecret secret, AppVersionId versionId, CancellationToken cancellationToken)
+        private AppDiffSummary GetRawDiffSummaryValue(AppSecret secret, AppVersionId versionId, CancellationToken cancellationToken)
         {
             AppDiffSummary? content = null;
 
