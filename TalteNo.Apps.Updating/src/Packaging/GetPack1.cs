@@ -419,13 +419,13 @@ namespace TalteNo.Apps.Updating.Packaging
             builder
                 .Register(context =>
                 {
-                    var getpack1 = new GetPack1(
+                    var getPack1 = new GetPack1(
                         context.Resolve<GetPack1FileCDelegate>(),
                         context.Resolve<LogDelegate>(),
                         context.Resolve<BeginLogRegionDelegate>(),
                         context.Resolve<EndLogRegionDelegate>()
                     );
-                    return getpack1.GetDelegate();
+                    return getPack1.GetDelegate();
                 });
         }
 

@@ -406,12 +406,12 @@ namespace TalteNo.Apps.Updating.Packaging
             builder
                 .Register(context =>
                 {
-                    var getpack1filea = new GetPack1FileA(
+                    var getPack1FileA = new GetPack1FileA(
                         context.Resolve<LogDelegate>(),
                         context.Resolve<BeginLogRegionDelegate>(),
                         context.Resolve<EndLogRegionDelegate>()
                     );
-                    return getpack1filea.GetDelegate();
+                    return getPack1FileA.GetDelegate();
                 });
         }
 
