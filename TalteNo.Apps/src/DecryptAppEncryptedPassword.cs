@@ -17,14 +17,6 @@ namespace TalteNo.Apps
     /// </summary>
     public class DecryptAppEncryptedPassword
     {
-        private static readonly byte[] KeyHashSalt = new byte[32];
-
-        private static readonly byte[] EncryptionIv = new byte[16];
-
-        private const int KeySize = 256;
-
-        private const int KeyHashIterations = 1024;
-
         public LogDelegate Log { get; }
 
         public BeginLogRegionDelegate BeginLogRegion { get; }
@@ -48,9 +40,9 @@ namespace TalteNo.Apps
             {
                 byte[] cipherText = Convert.FromBase64String(appEncryptedPassword.Value);
 
-                using (var hashed = new Rfc2898DeriveBytes(appSecret.Value, KeyHashSalt, KeyHashIterations))
+                using (var hashed = new Rfc2898DeriveBytes(appSecret.Value, EncryptAppPassword.KeyHashSalt, EncryptAppPassword.KeyHashIterations))
                 {
-                    byte[] keyBytes = hashed.GetBytes(KeySize / 8);
+                    byte[] keyBytes = hashed.GetBytes(EncryptAppPassword.KeySize / 8);
 
                     using (var symmetricKey = new RijndaelManaged())
                     {
@@ -58,7 +50,7 @@ namespace TalteNo.Apps
                         symmetricKey.Mode = CipherMode.CBC;
                         symmetricKey.Padding = PaddingMode.PKCS7;
 
-                        using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, EncryptionIv))
+                        using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, EncryptAppPassword.EncryptionIv))
                         using (var memoryStream = new MemoryStream(cipherText))
                         using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                         using (var reader = new StreamReader(cryptoStream, Encoding.UTF8))

@@ -9,13 +9,13 @@ namespace TalteNo.Apps
 {
     public class EncryptAppLicenseSecret
     {
-        private static readonly byte[] KeyHashSalt = new byte[32];
+        internal static readonly byte[] KeyHashSalt = new byte[32];
 
-        private static readonly byte[] EncryptionIv = new byte[16];
+        internal static readonly byte[] EncryptionIv = new byte[16];
 
-        private const int KeySize = 256;
+        internal const int KeySize = 256;
 
-        private const int KeyHashIterations = 1024;
+        internal const int KeyHashIterations = 1024;
 
         public LogDelegate Log { get; }
 
