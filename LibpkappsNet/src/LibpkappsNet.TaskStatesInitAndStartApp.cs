@@ -437,8 +437,8 @@ public static partial class LibpkappsNet
 
             // The env var text is a list of entries joined by the array separator marker. Each
             // entry holds a name and a value joined by the field separator marker, for example
-            // "A=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=1". Empty entries and empty
-            // fields are dropped before indexing.
+            // "A=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=1". Empty entries are dropped;
+            // an empty field stays, so a variable can be given an empty value.
             ProcessId containerOperationProcessId = libpkappsNetContext.ContainerResolve<StartAppDelegate>()(
                 parsedTalteNoApp,
                 parsedTalteNoAppProcessExtraArgsAsText,
@@ -446,7 +446,7 @@ public static partial class LibpkappsNet
                 {
                     // The first field becomes the variable name and the second becomes its value.
                     // Any further fields are ignored.
-                    var fields = talteNoAppProcessEnvVarInfoAsText.Split(new[] { "=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=" }, StringSplitOptions.RemoveEmptyEntries);
+                    var fields = talteNoAppProcessEnvVarInfoAsText.Split(new[] { "=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=" }, StringSplitOptions.None);
                     
                     return new EnvVarInfo(new Text(fields[0]), new Text(fields[1]));
                 }).AsImmutable(),

@@ -239,6 +239,12 @@ namespace LibpkappsNetTests
             string ran = Path.Combine(dir, "bin", "ran.txt");
             Poll(() => (0, File.Exists(ran) && File.ReadAllText(ran).EndsWith("\n")));
             Assert.Equal("v1 a b bar\n", File.ReadAllText(ran));
+
+            File.Delete(ran);
+            AssertNoError(LibpkappsNet.startTalteNoApp(dir, null, "c",
+                "FOO=TALTENO_APP_PROCESS_ENV_VAR_INFO_FIELD_SEPARATOR=", ref result), "startTalteNoApp with an empty value");
+            Poll(() => (0, File.Exists(ran) && File.ReadAllText(ran).EndsWith("\n")));
+            Assert.Equal("v1 c\n", File.ReadAllText(ran));
         }
 
         [Fact]
