@@ -17,12 +17,15 @@ namespace TalteNo.Network
 
             try
             {
+                var bodyStream = NewBufferedHttpResponseBodyStream(httpStreamedResponse.BodyStream);
                 var bufferedResponse = NewBufferedHttpStreamedResponse(
                         httpStreamedResponse.StatusCode,
                         httpStreamedResponse.CharacterSet,
-                        NewBufferedHttpResponseBodyStream(httpStreamedResponse.BodyStream));
-                // Attaching hands disposal of the underlying response to the buffered one, so
-                // disposing the result also closes the connection.
+                        bodyStream);
+                // Attaching hands disposal of the body stream and of the underlying response to the
+                // buffered one, so disposing the result stops the filler thread, frees its ring and
+                // closes the connection.
+                bufferedResponse.AttachDisposable(bodyStream);
                 bufferedResponse.AttachDisposable(httpStreamedResponse);
                 return bufferedResponse;
             }

@@ -63,6 +63,9 @@ namespace TalteNo.Network.Tests
                 Assert.Equal(expectedHeader, rangeHeader);
                 Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
                 Assert.Equal(Resource.Skip((int) start).Take((int) ((end ?? 9) - start + 1)), read);
+
+                response.Dispose();
+                Assert.Throws<UsageOfDisposedObject>(() => response.BodyStream.GetBufferedBytes());
             }
         }
 
