@@ -5,11 +5,14 @@ using TalteNo.Core.CSharp;
 namespace TalteNo.Core.IO
 {
     /// <summary>
-    /// Deletes a directory tree, retrying every second while it is locked, and maps platform errors
-    /// to NotExistingDir or UnauthorizedAccess for callers to handle.
+    /// Deletes a directory tree, retrying every second, up to MaxAttempts times, while it is
+    /// locked, and maps platform errors to NotExistingDir or UnauthorizedAccess for callers to
+    /// handle.
     /// </summary>
     public class DeleteDirRecursively
     {
+        private const int MaxAttempts = 10;
+
         public LogDelegate Log { get; private set; }
 
         public BeginLogRegionDelegate BeginLogRegion { get; private set; }
@@ -37,14 +40,15 @@ namespace TalteNo.Core.IO
             try
             {
                 bool isExecutingDone = false;
-                // There is no retry limit: a directory that stays locked keeps this loop running,
-                // one warning and one second per attempt.
+                int attempts = 0;
+                // A directory that stays locked keeps this loop running, one warning and one
+                // second per attempt, until MaxAttempts; then the last IOException escapes.
                 do
                 {
                     try
                     {
                         // Passing true removes every file and subdirectory; without it a non-empty
-                        // directory raises IOException, which this loop would retry forever.
+                        // directory raises IOException, which this loop would retry in vain.
                         System.IO.Directory.Delete((string) path, true);
                         isExecutingDone = true;
                     }
@@ -52,7 +56,7 @@ namespace TalteNo.Core.IO
                     {
                         throw new NotExistingDir(path, e);
                     }
-                    catch (System.IO.IOException e)
+                    catch (System.IO.IOException e) when (++attempts < MaxAttempts)
                     {
                         // Any other IOException, such as a file in use, is treated as transient.
                         LogWarning("Retrying in 1 second...", e);

@@ -5,11 +5,13 @@ using TalteNo.Core.CSharp;
 namespace TalteNo.Core.IO
 {
     /// <summary>
-    /// Deletes one file, retrying every second while it is locked, and maps platform errors to
-    /// NotExistingFile or UnauthorizedAccess.
+    /// Deletes one file, retrying every second, up to MaxAttempts times, while it is locked, and
+    /// maps platform errors to NotExistingFile or UnauthorizedAccess.
     /// </summary>
     public class DeleteFile
     {
+        private const int MaxAttempts = 10;
+
         public LogDelegate Log { get; private set; }
 
         public BeginLogRegionDelegate BeginLogRegion { get; private set; }
@@ -35,8 +37,9 @@ namespace TalteNo.Core.IO
             try
             {
                 bool isExecutingDone = false;
-                // The loop has no attempt limit; a file that stays locked blocks the thread
-                // indefinitely.
+                int attempts = 0;
+                // A file that stays locked is retried until MaxAttempts; then the last
+                // IOException escapes.
                 do
                 {
                     try
@@ -54,7 +57,7 @@ namespace TalteNo.Core.IO
                     {
                         throw new NotExistingFile(path, e);
                     }
-                    catch (System.IO.IOException e)
+                    catch (System.IO.IOException e) when (++attempts < MaxAttempts)
                     {
                         // Other IOExceptions, such as a file opened by another process, are
                         // treated as transient and retried.

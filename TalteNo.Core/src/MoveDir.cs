@@ -12,6 +12,8 @@ namespace TalteNo.Core.IO
     /// </summary>
     public class MoveDir
     {
+        private const int MaxAttempts = 10;
+
         void Execute(Path path, Path newPath)
         {
             // Copying and deleting, rather than a single rename, means a failure part way through
@@ -45,9 +47,10 @@ namespace TalteNo.Core.IO
 
             bool retry = true;
             bool copyStarted = false;
+            int attempts = 0;
 
-            // Retries without limit on IOException, waiting one second between attempts; the
-            // target directory checks run again only until copying has begun.
+            // Retries on IOException up to MaxAttempts times, waiting one second between attempts;
+            // the target directory checks run again only until copying has begun.
             do
             {
                 try
@@ -97,7 +100,7 @@ namespace TalteNo.Core.IO
                     // Access errors are not retried; they go to the caller's handler.
                     throw new UnauthorizedAccess(exception);
                 }
-                catch (IOException exception)
+                catch (IOException exception) when (++attempts < MaxAttempts)
                 {
                     // Other I/O errors, such as files locked by a running process, are logged as a
                     // warning and the loop runs again.

@@ -7,16 +7,19 @@ using System.Threading;
 namespace TalteNo.Core.IO {
 
     /// <summary>
-    /// Removes a file or directory tree at a path, retrying every second while the deletion fails
-    /// with an IO error such as a lock.
+    /// Removes a file or directory tree at a path, retrying every second, up to MaxAttempts times,
+    /// while the deletion fails with an IO error such as a lock.
     /// </summary>
     public class MoveDirOrFileToSafePlace {
+        private const int MaxAttempts = 10;
+
         void Execute(Path path) {
             try {
                 bool moved = false;
-                // There is no retry limit, so a file that stays locked keeps this call looping
-                // forever. A path that is neither a file nor a directory counts as done on the
-                // first pass.
+                int attempts = 0;
+                // A file that stays locked keeps this call looping until MaxAttempts; then the
+                // last IOException escapes. A path that is neither a file nor a directory counts
+                // as done on the first pass.
                 do {
                     try {
                         if (new FileInfo(path).Exists) {
@@ -28,7 +31,7 @@ namespace TalteNo.Core.IO {
                             Directory.Delete(path, true);
                         }
                         moved = true;
-                    } catch (IOException exception) {
+                    } catch (IOException exception) when (++attempts < MaxAttempts) {
                         LogWarning("Retrying in 1 second...", exception);
                         Thread.Sleep(1000);
                     }

@@ -7,13 +7,16 @@ using System.Threading;
 namespace TalteNo.Core.IO {
 
     /// <summary>
-    /// Moves a file over whatever file sits at newPath, retrying every second while an IO error
-    /// such as a lock gets in the way.
+    /// Moves a file over whatever file sits at newPath, retrying every second, up to MaxAttempts
+    /// times, while an IO error such as a lock gets in the way.
     /// </summary>
     public class MoveFileOverwrite {
+        private const int MaxAttempts = 10;
+
         void Execute(Path path, Path newPath) {
             try {
                 bool moved = false;
+                int attempts = 0;
                 do {
                     try {
                         // A directory at the destination ends the call at once. It is never
@@ -34,7 +37,7 @@ namespace TalteNo.Core.IO {
                         throw new NotExistingFile(path, exception);
                     } catch (FileNotFoundException exception) {
                         throw new NotExistingFile(path, exception);
-                    } catch (IOException exception) {
+                    } catch (IOException exception) when (++attempts < MaxAttempts) {
                         LogWarning("Retrying in 1 second...", exception);
                         Thread.Sleep(1000);
                     }

@@ -7,15 +7,18 @@ using System.Threading;
 namespace TalteNo.Core.IO {
 
     /// <summary>
-    /// Reads a whole file as text, retrying every second while an IO error such as a lock blocks
-    /// the read.
+    /// Reads a whole file as text, retrying every second, up to MaxAttempts times, while an IO
+    /// error such as a lock blocks the read.
     /// </summary>
     public class ReadTextFromFile {
+        private const int MaxAttempts = 10;
+
         Text Execute(Path path) {
             try {
                 // Nullable so that the loop can tell "not yet read" apart from a read that
                 // returned empty text.
                 Text? text = null;
+                int attempts = 0;
                 do {
                     try {
                         text = new Text(File.ReadAllText(path));
@@ -23,7 +26,7 @@ namespace TalteNo.Core.IO {
                         throw new NotExistingFile(path, exception);
                     } catch (FileNotFoundException exception) {
                         throw new NotExistingFile(path, exception);
-                    } catch (IOException exception) {
+                    } catch (IOException exception) when (++attempts < MaxAttempts) {
                         LogWarning("Retrying in 1 second...", exception);
                         Thread.Sleep(1000);
                     }

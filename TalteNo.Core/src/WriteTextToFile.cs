@@ -12,13 +12,16 @@ namespace TalteNo.Core.IO
     /// </summary>
     public class WriteTextToFile
     {
+        private const int MaxAttempts = 10;
+
         private void Execute(Path path, Text text)
         {
             try
             {
                 var success = false;
-                // Retries every second without limit while an IOException occurs. A lasting IO
-                // fault keeps this loop running and the call never returns.
+                int attempts = 0;
+                // Retries every second while an IOException occurs. A lasting IO fault ends the
+                // loop after MaxAttempts, and the last IOException escapes.
                 while (!success)
                 {
                     try
@@ -44,7 +47,7 @@ namespace TalteNo.Core.IO
 
                         success = true;
                     }
-                    catch (IOException e)
+                    catch (IOException e) when (++attempts < MaxAttempts)
                     {
                         LogWarning("Retrying in 1 second...", e);
                         Thread.Sleep(TimeSpan.FromSeconds(1));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Autofac;
 using TalteNo.Core;
 using TalteNo.Core.CSharp;
@@ -137,6 +138,23 @@ namespace TalteNo.Core.Tests
             Assert.Equal(new DriveInfo(_dir).AvailableFreeSpace, free, 64L * 1024 * 1024);
             Assert.True(free > 0);
             Assert.Throws<NotExistingDir>(() => Get<GetDirFreeSpaceBytesCountDelegate>()(new Path(_dir + "/none")));
+        }
+
+        [Fact]
+        public async Task LastingIOErrorsEndTheRetriesWithFatalError()
+        {
+            Path file = FilePath("file", 1);
+            Path tooLong = new Path(System.IO.Path.Combine(_dir, new string('a', 300)));
+            Task AssertFatal(Action call) =>
+                Assert.ThrowsAsync<FunctionFatalError>(() => Task.Run(call).WaitAsync(TimeSpan.FromSeconds(60)));
+
+            await Task.WhenAll(
+                AssertFatal(() => Get<DeleteDirRecursivelyDelegate>()(tooLong)),
+                AssertFatal(() => Get<DeleteFileDelegate>()(tooLong)),
+                AssertFatal(() => Get<WriteTextToFileDelegate>()(tooLong, new Text("x"))),
+                AssertFatal(() => Get<ReadTextFromFileDelegate>()(tooLong)),
+                AssertFatal(() => Get<MoveFileOverwriteDelegate>()(file, tooLong)),
+                AssertFatal(() => Get<MoveDirDelegate>()(new Path(Directory.CreateDirectory(_dir + "/dir").FullName), tooLong)));
         }
     }
 }
